@@ -1,0 +1,7 @@
+namespace CoffeeBlueToothPC
+{
+    internal class FirewallManager
+    {
+
+    }
+}

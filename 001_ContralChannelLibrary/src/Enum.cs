@@ -1,0 +1,83 @@
+namespace ContralChannelLibrary
+{
+    /// <summary>
+    /// Passed to OnNotify together with an ActionStatus and an optional parameter object.
+    /// </summary>
+    public enum EventCode
+    {
+        NONE = 0x0000,
+        SCAN = 0x0001,
+        OPENCONTROLCHANNEL = 0x0002,
+        CLOSECONTROLCHANNEL = 0x0003,
+
+        OPENNETSHARE_REMOTE_HOTSPOT = 0x0004,
+        OPENNETSHARE_CONNECT_HOTSPOT = 0x0005,
+
+        CLOSENETSHARE = 0x0006,
+
+        CONTROLCHANNELSTATUS = 0x0007,
+
+        NETSAHRESTATUS = 0x0008,
+        FILESHARESTATUS = 0x0009,
+
+        WIFISTATUS = 0x000A,
+
+        OPENNETSHARE_ENABLE_HOTDATA = 0x000B,
+
+        CANCELCONNECTED = 0x000C
+    }
+
+    public enum ActionStatus
+    {
+        NONE = 0x0000,
+
+        COMPLETED = 0x0001,
+
+        ERROR = 0x0002,
+
+        RUNNING = 0x0003,
+
+        CLOSED = 0X0004,
+        ENABLED = 0X0005,
+        DISABLED = 0X0006,
+        CANCELED = 0X0007
+    }
+
+    public enum BlueTootheDeviceType
+	{
+        UNDEFINED = 0,
+        PHONE = 1,
+        COMPUTER = 2
+	};
+
+    public enum ChannelFailedCode
+    {
+        UNKNOWN = 0X0,
+        BT_DISABLED = 0X0001,
+        WIFI_DISABLED = 0X0002,
+        INTERNET_INTERRUPTED =0X0003
+    }
+
+    /// <summary>
+    /// HOTSPOTCONNECTED, CONNECTED and DOING take 2, 3 and 4 implicitly, so inserting a member
+    /// before them renumbers them.
+    /// </summary>
+    enum State
+    {
+        IDLE = 0,
+
+        /// <summary>
+        /// hotspot opened.
+        /// </summary>
+        HOTSPOTOPENED = 0x0001,
+
+        /// <summary>
+        /// hotspot connected
+        /// </summary>
+        HOTSPOTCONNECTED,
+
+        CONNECTED,
+
+        DOING
+    }
+}
