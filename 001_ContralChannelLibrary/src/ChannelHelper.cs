@@ -3,7 +3,6 @@ using System.Threading;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
-using Util.Message;
 
 namespace ContralChannelLibrary
 {
@@ -85,11 +84,7 @@ namespace ContralChannelLibrary
         
         public ChannelHelper()
         {
-            // MessageProcesser is passed to the constructor and then registered again, so if the
-            // channel keeps both, each received message may reach it twice; the handlers only act
-            // on the reply matching mCurrentOperaton.
             mChannel = new HwControlChannel(new OnReceivedHwMessage(MessageProcesser));
-            mChannel.Register(new OnReceivedHwMessage(MessageProcesser));
         }
 
         public void Register(Action OnDisConned)
@@ -359,6 +354,7 @@ namespace ContralChannelLibrary
                 }
                 if(!WaitEvent(EVENT_TIME_OUT, token))
                 {
+                    EventReasonCode = 100008;
                     Log.Instance().Error("ChannelHelper:EnableFileShare", "OpenHotSpot timeout");
                     return false;
                 }
@@ -430,11 +426,11 @@ namespace ContralChannelLibrary
                         Log.Instance().Error(GetType().Name + ":MessageProcesser", "received msg: REPLY_ENABLE_HOTDATA");
                         ProcessReplyEnableHotData(msg);
                         break;
-                    case MessageType.REPLY_CANCEL_CONNECTED:
+                    case MessageType.CANCEL_CONNECT:
                         Log.Instance().Error(GetType().Name + ":MessageProcesser", "received msg: REPLY_ENABLE_HOTDATA");
                         ProcessReplyCancelConnected(msg);
                         break;
-                    case MessageType.HOTDATA_CLOSE:
+                    case MessageType.REPLY_HOTDATA_CLOSE:
                         Log.Instance().Error(GetType().Name + ":MessageProcesser", "received msg: REPLAY_HOTDATA_CLOSE");
                         ProcessReplyCloseHotData(msg);
                         break;
@@ -619,6 +615,7 @@ namespace ContralChannelLibrary
             }
             if (msg.retCode != 1)
             {
+                EventReasonCode = msg.reasoncode;
                 mResult = false;
             }
             else

@@ -520,7 +520,7 @@ namespace ContralChannelLibrary
 
         public bool EnableHotData()
         {
-            return mChannel.EnableHotData(mCts.Token);
+            return mChannel.EnableHotData(mCts?.Token ?? CancellationToken.None);
         }
 
         public bool SendHotDataState(bool isOpend)

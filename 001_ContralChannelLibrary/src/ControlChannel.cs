@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Collections.Concurrent;
 using NativeWifi;
 using System.Net.NetworkInformation;
-using static ContralChannelLibrary.Rfcomm;
 
 
 

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
-using System.Runtime.Remoting;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
-using InTheHand.Net.Bluetooth.Widcomm;
-using Util.Message;
 
 namespace ContralChannelLibrary
 {

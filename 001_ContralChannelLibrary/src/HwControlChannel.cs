@@ -712,6 +712,9 @@ namespace ContralChannelLibrary
             Log.Instance().Info("CommandReceiver:onDeviceListChanged", devices.Count.ToString());
             if (devices.Count < 1)
             {
+                // The link is gone (closed or dropped).
+                HwRemoteDevice = null;
+                OnDisconnected?.Invoke();
                 return;
             }
             try

@@ -35,7 +35,7 @@ namespace ContralChannelLibrary
 
         REQUEST_ENABLE_NETSHARE = 0x000C,
 
-        REPLYA_ENABLE_NETSHARE = 0x000D,
+        REPLY_ENABLE_NETSHARE = 0x000D,
 
 
         REQUEST_DISABLE_NETSHARE = 0x000E,
@@ -53,6 +53,32 @@ namespace ContralChannelLibrary
 
         REPLY_HOTDATA_CLOSE = 0x0014
 
+    }
+
+    /// <summary>
+    /// The lynx replies as ChannelHelper dispatches them: each value is the MessageType it handles.
+    /// </summary>
+    internal enum MessageCmdWord
+    {
+        OpenFileShare = MessageType.REPLY_OPEN,
+        CloseFileShare = MessageType.REPLY_CLOSE,
+        OpenHotSpot = MessageType.REPLY_OPEN_NETWORKSHARE,
+        CloseHotSpot = MessageType.REPLY_CLOSE_NETWORKSHARE,
+        PingWifi = MessageType.REPLY_PING,
+        EnableHotData = MessageType.REPLY_ENABLE_HOTDATA,
+        HotDataStatuChange = MessageType.CANCEL_CONNECT,
+        OpenedHotData = MessageType.REPLY_HOTDATA_CLOSE
+    }
+
+    /// <summary>
+    /// Values of Message.notifyid.
+    /// </summary>
+    internal static class NotifyType
+    {
+        public const int DATA_STOPPED = 1;
+        public const int DATA_STARTED = 2;
+        public const int TUNNEL_BROKEN = 3;
+        public const int REQUEST_FILE_LIST = 4;
     }
 
     /// <summary>

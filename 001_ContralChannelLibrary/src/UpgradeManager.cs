@@ -142,6 +142,7 @@ namespace ContralChannelLibrary
                    mUpgradeInfo.DownloadCompleted = await DownloadUpgrade(mUpgradeInfo, onChanged);
                    if (OnDownloadCompleted != null)
                        OnDownloadCompleted(mUpgradeInfo);
+                   this.OnDownloadCompleted?.Invoke(mUpgradeInfo);
                }
                catch (Exception e)
                {

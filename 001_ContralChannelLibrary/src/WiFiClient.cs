@@ -109,6 +109,7 @@ namespace ContralChannelLibrary
                 if (this.mWiFiFinder == null)
                 {
                     this.mWiFiFinder = new WiFiFinder(this.mAdapter);
+                    this.mAdapter.WlanNotification += this.mWiFiFinder.OnScanNotified;
                 }
 
                 this.mSsid = ssid;
@@ -558,6 +559,7 @@ namespace ContralChannelLibrary
                     this.mAdapter.WlanConnectionNotification -= new WlanClient.WlanInterface.WlanConnectionNotificationEventHandler(
                         this.OnConnectionNotified);
                     this.mAdapter = null;
+                    this.mWiFiFinder = null;
                 }
 
                 if(this.mClient != null)
