@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Net.Security;
-using BelsaNex.Common;
+using CoffeeShare.Common;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -160,12 +160,12 @@ namespace BelsaNex.Mtp
             }
         }
 
-        public void Register(System.EventHandler<BelsaNex.Common.ConnectionEventArgs> handler)
+        public void Register(System.EventHandler<Common.ConnectionEventArgs> handler)
         {
             this.mReceiver.ConnectionNotifier += handler;
         }
 
-        public void UnRegister(System.EventHandler<BelsaNex.Common.ConnectionEventArgs> handler)
+        public void UnRegister(System.EventHandler<Common.ConnectionEventArgs> handler)
         {
             this.mReceiver.ConnectionNotifier -= handler;
         }
@@ -190,18 +190,18 @@ namespace BelsaNex.Mtp
             //对请求进行同步
             if (!mMonitor.Enter(this.LIVE_TIME_OUT,token))
             {
-                BelsaNex.Common.Logger.Instance.Error("MtpCommunication:Request", "can't enter: " + o.TransactionID);
+                Common.Logger.Instance.Error("MtpCommunication:Request", "can't enter: " + o.TransactionID);
                 return new MtpResponse();
             }
 
             //检查是否异常关闭
             if (!this.bConnected)
             {
-                BelsaNex.Common.Logger.Instance.Error("MtpCommunication:Request", "communication disconnected");
+                Common.Logger.Instance.Error("MtpCommunication:Request", "communication disconnected");
                 return new MtpResponse();
             }
 
-            BelsaNex.Common.Logger.Instance.Debug("MtpCommunication:Request", "enter: " + o.TransactionID);
+            Common.Logger.Instance.Debug("MtpCommunication:Request", "enter: " + o.TransactionID);
 
             try
             {
@@ -211,7 +211,7 @@ namespace BelsaNex.Mtp
                 //检查
                 if (this.mTransactionEndSignal.IsSet)
                 {
-                    BelsaNex.Common.Logger.Instance.Error("MtpCommunication:BeforeRequest", "mTransactionEndSignal is set");
+                    Common.Logger.Instance.Error("MtpCommunication:BeforeRequest", "mTransactionEndSignal is set");
                 }
 
                 //开启接收线程
@@ -227,7 +227,7 @@ namespace BelsaNex.Mtp
                 //检查
                 if (this.mTransactionEndSignal.IsSet)
                 {
-                    BelsaNex.Common.Logger.Instance.Error("MtpCommunication:AfterRequest", "mTransactionEndSignal is set");
+                    Common.Logger.Instance.Error("MtpCommunication:AfterRequest", "mTransactionEndSignal is set");
                 }
 
                 return this.mTransaction.Response;
@@ -244,7 +244,7 @@ namespace BelsaNex.Mtp
 
                 mMonitor.Exit();
 
-                BelsaNex.Common.Logger.Instance.Debug("MtpCommunication:Request", "exit: " + o.TransactionID);
+                Common.Logger.Instance.Debug("MtpCommunication:Request", "exit: " + o.TransactionID);
             }
         }
 
@@ -329,7 +329,7 @@ namespace BelsaNex.Mtp
         /// <summary>
         /// Every received chunk counts as a sign the transfer is still alive.
         /// </summary>
-        public void OnDataReceived(BelsaNex.Common.DataProgress progress)
+        public void OnDataReceived(Common.DataProgress progress)
         {
             SetSignal(this.mTransactionLiveSignal);
         }

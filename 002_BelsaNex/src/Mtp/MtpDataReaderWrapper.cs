@@ -5,7 +5,7 @@ namespace BelsaNex.Mtp
     /// <summary>
     /// 数据发送者的包装类，它包装一个byte数组，使发送一个byte数组看起来像从一个输入流中读取数据
     /// </summary>
-    class MtpDataReaderWrapper : BelsaNex.Common.IDataReader
+    class MtpDataReaderWrapper : Common.IDataReader
     {
         /// <summary>
         /// The stream wraps the caller's array without copying it, so the array must not change

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BelsaNex.Common;
+using CoffeeShare.Common;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -44,12 +44,12 @@ namespace BelsaNex.Mtp
 
         }
 
-        public void Register(EventHandler<BelsaNex.Common.ConnectionEventArgs> handler)
+        public void Register(EventHandler<Common.ConnectionEventArgs> handler)
         {
             mCommunication.Register(handler);
         }
 
-        public void UnRegister(EventHandler<BelsaNex.Common.ConnectionEventArgs> handler)
+        public void UnRegister(EventHandler<Common.ConnectionEventArgs> handler)
         {
             mCommunication.UnRegister(handler);
         }
@@ -232,7 +232,7 @@ namespace BelsaNex.Mtp
             }
         }
 
-        public bool GetObject(UInt32 objHandle, BelsaNex.Common.IDataReceiver receiver, CancellationToken token)
+        public bool GetObject(UInt32 objHandle, Common.IDataReceiver receiver, CancellationToken token)
         {
             try
             {
@@ -307,7 +307,7 @@ namespace BelsaNex.Mtp
         /// Parent handle goes in parameter 1; the reader supplies the file contents, sent after
         /// SendObjectPropList.
         /// </summary>
-        public bool SendObjectNew(uint parentHandle, BelsaNex.Common.IDataReader reader, CancellationToken token)
+        public bool SendObjectNew(uint parentHandle, Common.IDataReader reader, CancellationToken token)
         {
             try
             {
@@ -329,7 +329,7 @@ namespace BelsaNex.Mtp
             }
         }
 
-        public bool SendObject(uint parent, BelsaNex.Common.IDataReader reader, CancellationToken token)
+        public bool SendObject(uint parent, Common.IDataReader reader, CancellationToken token)
         {
             try
             {

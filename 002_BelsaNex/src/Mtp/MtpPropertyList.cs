@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BelsaNex.Common;
+using CoffeeShare.Common;
 using System.IO;
 
 namespace BelsaNex.Mtp
@@ -50,7 +50,7 @@ namespace BelsaNex.Mtp
         /// <param name="progress">
         /// 描述一次数据传送
         /// </param>
-        public void OnDataReceived(BelsaNex.Common.DataProgress progress)
+        public void OnDataReceived(Common.DataProgress progress)
         {
             // The buffer is created on the first chunk and reused, so every chunk of one transfer
             // lands in the same stream.

@@ -1,0 +1,2 @@
+// The MTP files name the CoffeeShare.Common types as Common.*.
+global using Common = CoffeeShare.Common;
