@@ -269,7 +269,7 @@ namespace BelsaNex.Mtp
             try
             {
                 byte[] data = MtpCdec.EncodeEvent(o);
-                if (data != null || data.Length < 1)
+                if (data != null && data.Length > 0)
                     Send(data, 0, data.Length);
             }
             catch (System.Exception e)
@@ -300,6 +300,7 @@ namespace BelsaNex.Mtp
                 {
                     if (this.mOutputStream != null)
                     {
+                        this.mTransaction.Encrypt(data, offset, length);
                         this.mOutputStream.Write(data, offset, length);
                         this.mOutputStream.Flush();
                     }
@@ -323,6 +324,10 @@ namespace BelsaNex.Mtp
             if (o.Code == 0x4002 && this.mFileChangedHandler != null)
             {
                 this.mFileChangedHandler.OnFileAdded(o.Parameters[0], o.Parameters[1], o.Parameters[2], o.TransactionID);
+            }
+            else if (o.Code == 0x4003 && this.mFileChangedHandler != null)
+            {
+                this.mFileChangedHandler.OnFileDeleted(o.Parameters[0]);
             }
         }
 
@@ -374,8 +379,18 @@ namespace BelsaNex.Mtp
             try
             {
                 // Cancelling the token throws OperationCanceledException, which is handled below
-                // by cancelling the transaction.
-                mTransactionEndSignal.Wait(token);
+                // by cancelling the transaction. Without a response for DONE_TIME_OUT the wait goes
+                // on only while data chunks keep arriving.
+                while (!mTransactionEndSignal.Wait(DONE_TIME_OUT, token))
+                {
+                    if (!mTransactionLiveSignal.IsSet)
+                    {
+                        CancelTransaction();
+                        Common.Logger.Instance.Error("MtpCommunication:WaitDone", "operation timed out");
+                        return false;
+                    }
+                    ResetSignal(this.mTransactionLiveSignal);
+                }
 
                 return true;
             }

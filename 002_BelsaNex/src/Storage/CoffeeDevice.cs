@@ -31,7 +31,10 @@ namespace BelsaNex.Storage
 		{
 			NONE,
 			FULL_REFRESH,
-			LOCAL_REFRESH
+			LOCAL_REFRESH,
+			UpdateAll = FULL_REFRESH,
+			Lazy = NONE,
+			NavigateFluent = NONE
 		}
 
 		/// <summary>
@@ -780,7 +783,7 @@ namespace BelsaNex.Storage
 				return false;
 			}
 
-			bool result = false; 
+			bool result = true; 
 
 			try
 			{
@@ -837,7 +840,7 @@ namespace BelsaNex.Storage
 				return false; 
 			}
 
-			bool result = false;
+			bool result = true;
 
 			try
 			{
@@ -1043,7 +1046,7 @@ namespace BelsaNex.Storage
 
 			try
 			{
-				bool result = false; 
+				bool result = true; 
 
 				foreach (PhysicalFile file in files)
 				{
@@ -1090,7 +1093,7 @@ namespace BelsaNex.Storage
 
 			try
 			{
-				bool result = false;
+				bool result = true;
 
 				foreach (PhysicalFile file in files)
 				{
@@ -1131,7 +1134,7 @@ namespace BelsaNex.Storage
 		/// <summary>
 		/// Passing 0 as inputParentHandle marks the top-level folder of a send. Only at that level
 		/// is the total size of the local tree measured with FileSystemObject and sent to the
-		/// device. Nested folders pass the storage ID returned for their parent.
+		/// device. Nested folders pass the handle returned for their parent folder.
 		/// </summary>
 		private bool SendFolderNew(uint inputParentHandle, CoffeeFile parent, string item, IFileTransfer cb, CancellationToken token)
 		{
@@ -1152,7 +1155,7 @@ namespace BelsaNex.Storage
 				UInt32 storageID = 0;
 				UInt32 categoryID = 0;
 				UInt32 parentFolder = 0;
-				bool result = false;
+				bool result = true;
 				int err = 0;
                 ulong total_dirsize = 0; 
 
@@ -1185,7 +1188,7 @@ namespace BelsaNex.Storage
 						return true;
 					}
 
-					if (!SendFileNew(storageID, folder, fileItem.FullName, cb, token))
+					if (!SendFileNew(handle, folder, fileItem.FullName, cb, token))
 					{
 						result = false;
 					}
@@ -1198,7 +1201,7 @@ namespace BelsaNex.Storage
 						return true;
 					}
 
-					if (!SendFolderNew(storageID, folder, sonFolder.FullName, cb, token))
+					if (!SendFolderNew(handle, folder, sonFolder.FullName, cb, token))
 					{
 						result = false;
 					}
@@ -1318,7 +1321,7 @@ namespace BelsaNex.Storage
 				UInt32 storageID = 0;
 				UInt32 categoryID = 0;
 				UInt32 parentFolder = 0;
-				bool result = false;
+				bool result = true;
 				int err = 0;
 
 				// This older path always sends parent 0 and size 0, so the device chooses where
@@ -1502,7 +1505,7 @@ namespace BelsaNex.Storage
 				return false;
 			}
 
-			bool result = false; 
+			bool result = true; 
 
 			try
 			{
@@ -1519,6 +1522,7 @@ namespace BelsaNex.Storage
 					if (!mDevice.DeleteObject(0, file.Handle, token))
 					{
 						Logger.Instance.Error("CoffeeStorage:DeleteFiles", file.Handle + ":" + file.BasicProperties.Name + " delete failed.");
+						result = false;
 					}
 					else
 					{
@@ -1568,6 +1572,7 @@ namespace BelsaNex.Storage
 				{
 					mFs.Delete(file);
 					DeleteThumb(file); 
+					result = true;
 				}
 				return result;
 			}
@@ -1624,7 +1629,8 @@ namespace BelsaNex.Storage
 				{
 					CoffeeFile categoryFile = mFs.Get(category);
 					categoryFile.Add(parentFile);
-					parentFile.Add(categoryFile);
+					parentFile.AddParent(category);
+					parentFile.Add(f);
 				}
 				else
 				{
