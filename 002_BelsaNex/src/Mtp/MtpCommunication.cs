@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Net.Security;
-using BelsaNex.Common;
+using CoffeeShare.Common;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -160,12 +160,12 @@ namespace BelsaNex.Mtp
             }
         }
 
-        public void Register(System.EventHandler<BelsaNex.Common.ConnectionEventArgs> handler)
+        public void Register(System.EventHandler<Common.ConnectionEventArgs> handler)
         {
             this.mReceiver.ConnectionNotifier += handler;
         }
 
-        public void UnRegister(System.EventHandler<BelsaNex.Common.ConnectionEventArgs> handler)
+        public void UnRegister(System.EventHandler<Common.ConnectionEventArgs> handler)
         {
             this.mReceiver.ConnectionNotifier -= handler;
         }
@@ -190,18 +190,18 @@ namespace BelsaNex.Mtp
             //对请求进行同步
             if (!mMonitor.Enter(this.LIVE_TIME_OUT,token))
             {
-                BelsaNex.Common.Logger.Instance.Error("MtpCommunication:Request", "can't enter: " + o.TransactionID);
+                Common.Logger.Instance.Error("MtpCommunication:Request", "can't enter: " + o.TransactionID);
                 return new MtpResponse();
             }
 
             //检查是否异常关闭
             if (!this.bConnected)
             {
-                BelsaNex.Common.Logger.Instance.Error("MtpCommunication:Request", "communication disconnected");
+                Common.Logger.Instance.Error("MtpCommunication:Request", "communication disconnected");
                 return new MtpResponse();
             }
 
-            BelsaNex.Common.Logger.Instance.Debug("MtpCommunication:Request", "enter: " + o.TransactionID);
+            Common.Logger.Instance.Debug("MtpCommunication:Request", "enter: " + o.TransactionID);
 
             try
             {
@@ -211,7 +211,7 @@ namespace BelsaNex.Mtp
                 //检查
                 if (this.mTransactionEndSignal.IsSet)
                 {
-                    BelsaNex.Common.Logger.Instance.Error("MtpCommunication:BeforeRequest", "mTransactionEndSignal is set");
+                    Common.Logger.Instance.Error("MtpCommunication:BeforeRequest", "mTransactionEndSignal is set");
                 }
 
                 //开启接收线程
@@ -227,7 +227,7 @@ namespace BelsaNex.Mtp
                 //检查
                 if (this.mTransactionEndSignal.IsSet)
                 {
-                    BelsaNex.Common.Logger.Instance.Error("MtpCommunication:AfterRequest", "mTransactionEndSignal is set");
+                    Common.Logger.Instance.Error("MtpCommunication:AfterRequest", "mTransactionEndSignal is set");
                 }
 
                 return this.mTransaction.Response;
@@ -244,7 +244,7 @@ namespace BelsaNex.Mtp
 
                 mMonitor.Exit();
 
-                BelsaNex.Common.Logger.Instance.Debug("MtpCommunication:Request", "exit: " + o.TransactionID);
+                Common.Logger.Instance.Debug("MtpCommunication:Request", "exit: " + o.TransactionID);
             }
         }
 
@@ -269,7 +269,7 @@ namespace BelsaNex.Mtp
             try
             {
                 byte[] data = MtpCdec.EncodeEvent(o);
-                if (data != null || data.Length < 1)
+                if (data != null && data.Length > 0)
                     Send(data, 0, data.Length);
             }
             catch (System.Exception e)
@@ -300,6 +300,7 @@ namespace BelsaNex.Mtp
                 {
                     if (this.mOutputStream != null)
                     {
+                        this.mTransaction.Encrypt(data, offset, length);
                         this.mOutputStream.Write(data, offset, length);
                         this.mOutputStream.Flush();
                     }
@@ -324,12 +325,16 @@ namespace BelsaNex.Mtp
             {
                 this.mFileChangedHandler.OnFileAdded(o.Parameters[0], o.Parameters[1], o.Parameters[2], o.TransactionID);
             }
+            else if (o.Code == 0x4003 && this.mFileChangedHandler != null)
+            {
+                this.mFileChangedHandler.OnFileDeleted(o.Parameters[0]);
+            }
         }
 
         /// <summary>
         /// Every received chunk counts as a sign the transfer is still alive.
         /// </summary>
-        public void OnDataReceived(BelsaNex.Common.DataProgress progress)
+        public void OnDataReceived(Common.DataProgress progress)
         {
             SetSignal(this.mTransactionLiveSignal);
         }
@@ -374,8 +379,18 @@ namespace BelsaNex.Mtp
             try
             {
                 // Cancelling the token throws OperationCanceledException, which is handled below
-                // by cancelling the transaction.
-                mTransactionEndSignal.Wait(token);
+                // by cancelling the transaction. Without a response for DONE_TIME_OUT the wait goes
+                // on only while data chunks keep arriving.
+                while (!mTransactionEndSignal.Wait(DONE_TIME_OUT, token))
+                {
+                    if (!mTransactionLiveSignal.IsSet)
+                    {
+                        CancelTransaction();
+                        Common.Logger.Instance.Error("MtpCommunication:WaitDone", "operation timed out");
+                        return false;
+                    }
+                    ResetSignal(this.mTransactionLiveSignal);
+                }
 
                 return true;
             }
