@@ -56,7 +56,8 @@ namespace ContralChannelLibrary
         /// </summary>
         public static object GetBTAuthenticationAgentValue()
         {
-            RegistryKey subKey = mRegistryKey.OpenSubKey(mKeyName, true);
+            // Registry.CurrentUser is null off Windows, where there is no such key either.
+            RegistryKey subKey = mRegistryKey?.OpenSubKey(mKeyName, true);
             if (subKey == null)
             {
                 return null;

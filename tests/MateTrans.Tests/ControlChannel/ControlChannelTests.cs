@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using com.galvorio.lynx.adapter.api;
+using com.galvorio.lynx.connection;
+using ContralChannelLibrary;
+using Xunit;
+
+namespace MateTrans.Tests.ControlChannel
+{
+    public class ControlChannelTests
+    {
+        [Theory]
+        [InlineData("192.168.43.10", "255.255.255.0", "192.168.43.1", true)]
+        [InlineData("192.168.1.10", "255.255.255.0", "192.168.43.1", false)]
+        [InlineData("10.1.2.3", "255.0.0.0", "10.200.0.1", true)]
+        public void SameWlanIsTheSubnetOfALocalAddress(string local, string mask, string phone, bool same)
+        {
+            Assert.Equal(same, NetworkDetector.InSubnet(IPAddress.Parse(local), IPAddress.Parse(mask), IPAddress.Parse(phone)));
+        }
+
+        private class DeviceLists : IHwDeviceListener
+        {
+            public readonly List<List<HwDevice>> Seen = new List<List<HwDevice>>();
+            public void onDeviceListChanged(List<HwDevice> devices) { lock (Seen) Seen.Add(devices); }
+        }
+
+        /// <summary>
+        /// A phone on 127.0.0.1 answers the connect request with the given code, then drops the link.
+        /// </summary>
+        [Theory]
+        [InlineData(100000, 0)]
+        [InlineData(100011, 1)]
+        public async Task LynxLinkAcceptedRefusedAndDropped(int answer, int expected)
+        {
+            TcpListener phone = new TcpListener(IPAddress.Loopback, 0);
+            phone.Start();
+            Environment.SetEnvironmentVariable("MATETRANS_BT_DEVICES", "Phone=A1B2C3D4E5F6@127.0.0.1:" + ((IPEndPoint)phone.LocalEndpoint).Port);
+            HwLynxPlatformAdapterFactory.getInstance().setBluetoothConnector(new CommandConnector());
+            SemaphoreSlim drop = new SemaphoreSlim(0);
+            Task<byte[]> request = Task.Run(() =>
+            {
+                using (TcpClient link = phone.AcceptTcpClient())
+                {
+                    byte[] got = new byte[6];
+                    for (int n = 0; n < got.Length;) n += link.GetStream().Read(got, n, got.Length - n);
+                    byte[] reply = new HwConnectCommandPackager().packConnectRespond(answer);
+                    link.GetStream().Write(new byte[] { 0, 0, 0, (byte)reply.Length }.Concat(reply).ToArray(), 0, reply.Length + 4);
+                    drop.Wait(5000);
+                    return got;
+                }
+            });
+            DeviceLists lists = new DeviceLists();
+
+            Assert.Equal(expected, new HwLynxStack(lists).connectBluetooth("A1B2C3D4E5F6"));
+            drop.Release();
+
+            Assert.Equal(new byte[] { 0, 0, 0, 2, 100, 1 }, await request);
+            SpinWait.SpinUntil(() => { lock (lists.Seen) return lists.Seen.Count == 2 * (1 - expected); }, 5000);
+            Assert.Equal(expected == 0 ? new[] { "A1B2C3D4E5F6:1", ":0" } : new string[0],
+                lists.Seen.Select(l => string.Concat(l.Select(d => d.BtMacAddr)) + ":" + l.Count));
+            phone.Stop();
+        }
+    }
+}
