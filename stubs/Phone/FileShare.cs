@@ -1,7 +1,6 @@
 // Stand-in for the phone (a device): file share on/off, which opens and closes its MTP session.
 using System;
 using com.galvorio.lynx.service.fileshare;
-using com.galvorio.lynx.util;
 
 namespace Phone
 {
@@ -10,7 +9,7 @@ namespace Phone
         private static readonly Random sRandom = new Random();
 
         /// <summary>
-        /// The file-share reply's info: address, ports, session id, and a fresh 16-byte key as hex when
+        /// The file-share reply's info: address, ports, session id, and a fresh 16-byte key in Base64 when
         /// encryption was asked.
         /// </summary>
         internal static FileShareInfo Start(bool encrypt)
@@ -18,7 +17,7 @@ namespace Phone
             byte[] key = new byte[16];
             sRandom.NextBytes(key);
             string sessionId = ((uint)sRandom.Next(1, int.MaxValue)).ToString();
-            return new FileShareInfo("0", Program.Option("ip", "127.0.0.1"), sessionId, encrypt ? HEXUtils.byteToHex(key) : "") { mPort1 = "0", mFileTransPort = "0" };
+            return new FileShareInfo("0", Program.Option("ip", "127.0.0.1"), sessionId, encrypt ? Convert.ToBase64String(key) : "") { mPort1 = "0", mFileTransPort = "0" };
         }
 
         internal static void Stop()

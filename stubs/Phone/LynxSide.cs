@@ -1,4 +1,4 @@
-// Stand-in for the phone (a device): its control side. Answers file share on/off and the Wi-Fi ping with the
+// Stand-in for the phone (a device): its control side. Answers the link handshake (refused with --refuse), file share on/off and the Wi-Fi ping with the
 // project's own packager, and runs the heartbeat peer that SessionLiveDetector connects to on the test port.
 using System;
 using System.Linq;
@@ -17,6 +17,7 @@ namespace Phone
         private readonly TcpListener mLynx = new TcpListener(IPAddress.Loopback, 0);
         private readonly TcpListener mHeartbeat = new TcpListener(IPAddress.Loopback, 0);
         private readonly HwFileShareCommandPackager mPackager = new HwFileShareCommandPackager();
+        private readonly HwConnectCommandPackager mConnectPackager = new HwConnectCommandPackager();
 
         internal int Port => ((IPEndPoint)mLynx.LocalEndpoint).Port;
         internal int TestPort => ((IPEndPoint)mHeartbeat.LocalEndpoint).Port;
@@ -64,6 +65,10 @@ namespace Phone
 
         public void receive(HwDevice remotDevice, int length, byte[] buffer)
         {
+            if (mConnectPackager.getOperationType(buffer) == 1)
+            {
+                CommandRouter.Instance.send(remotDevice, mConnectPackager.packConnectRespond(Program.Options.ContainsKey("refuse") ? 100011 : HwConnectCommandPackager.ACCEPTED));
+            }
             switch (mPackager.getOperationType(buffer))
             {
                 case 1:
