@@ -12,6 +12,7 @@ using Xunit;
 
 namespace MateTrans.Tests.ControlChannel
 {
+    [Collection(PhoneCollection.Name)]
     public class ControlChannelTests
     {
         [Theory]
