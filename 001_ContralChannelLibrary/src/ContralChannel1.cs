@@ -90,6 +90,8 @@ namespace ContralChannelLibrary
             mUpgradeMgr = new UpgradeManager();
 
             mSessionDetecter = new SessionLiveDetector(mWiFiClient);
+            // A dropped Bluetooth link ends the session like lost heartbeats, while the detector runs.
+            mChannel.Register(() => mSessionDetecter.ExecuteDisconnectedDelegate(ChannelFailedCode.UNKNOWN));
         }
 
         private void MChannel_CancelConnectChanged1(Message msg)

@@ -88,7 +88,8 @@ namespace ContralChannelLibrary
         {
             lock (this)
             {
-                if (Client != null)
+                // Already started. A Client alone may be the connection IsSameWlan left, which InitTcp reuses.
+                if (OnDisconnected != null)
                     return;
 
                 OnDisconnected = onDsiconned;
@@ -140,7 +141,7 @@ namespace ContralChannelLibrary
             
         }
 
-        private void ExecuteDisconnectedDelegate(ChannelFailedCode code)
+        internal void ExecuteDisconnectedDelegate(ChannelFailedCode code)
         {
             try
             {
@@ -384,6 +385,8 @@ namespace ContralChannelLibrary
                 while (!mCts.IsCancellationRequested)
                 {
                     int recv = NetworkChannel.Read(respData,offset,remain);
+                    if (recv == 0)      // the phone closed the connection
+                        break;
                     if (recv > 0)
                     {
                         mLastReceived = DateTime.Now;
