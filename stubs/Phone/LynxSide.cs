@@ -1,5 +1,6 @@
 // Stand-in for the phone (a device): its control side. Answers the link handshake (refused with --refuse), file share on/off and the Wi-Fi ping with the
-// project's own packager, and runs the heartbeat peer that SessionLiveDetector connects to on the test port.
+// project's own packager, and runs the heartbeat peer that SessionLiveDetector connects to on the test port (a beat every
+// --heartbeat seconds, default 5). It prints "fileshare off" when the PC stops the file share (as its Close does).
 using System;
 using System.Linq;
 using System.Net;
@@ -76,6 +77,7 @@ namespace Phone
                     CommandRouter.Instance.send(remotDevice, mPackager.packSetServerEnableRespond(true, 100000, FileShare.Start(encrypt)));
                     break;
                 case 2:
+                    Console.WriteLine("fileshare off");
                     FileShare.Stop();
                     CommandRouter.Instance.send(remotDevice, mPackager.packSetServerEnableRespond(false, 100000, null));
                     break;

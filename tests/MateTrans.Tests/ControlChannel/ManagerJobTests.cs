@@ -1,22 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using ContralChannelLibrary;
 using Xunit;
 
 namespace MateTrans.Tests.ControlChannel
 {
     /// <summary>
-    /// Manager's jobs, as the app calls them, against the phone stand-in.
+    /// Manager's jobs, called as the app (ConnectManagers) calls them, against the phone stand-in.
     /// </summary>
     [Collection(PhoneCollection.Name)]
     public class ManagerJobTests
     {
         [Fact]
-        public void OpenReachesThePhone()
+        public void ScanFindsThePhone()
         {
             using (PhoneRig rig = new PhoneRig())
+            {
+                rig.Manager.Scan(true);
+
+                List<BTDeviceInfo> found = (List<BTDeviceInfo>)rig.Wait(EventCode.SCAN, ActionStatus.COMPLETED);
+                Assert.Contains(found, d => d.Name == "Mate" && d.DeviceType == BlueTootheDeviceType.PHONE && d.Equals(rig.Device));
+            }
+        }
+
+        [Fact]
+        public async Task OpenReachesThePhoneAndLearnsItsState()
+        {
+            using (PhoneRig rig = new PhoneRig("--version", "2.3.9"))
             {
                 rig.Manager.Open(rig.Device);
 
                 Assert.Equal(LYNX_RET_CODE.SUCESS_CODE_NUMBER_OK, rig.Wait(EventCode.OPENCONTROLCHANNEL, ActionStatus.COMPLETED));
+                Assert.Equal("Mate", rig.Manager.GetConnectedDeviceInfo().Name);
+                Assert.Equal(PhoneRig.Mac, rig.Manager.GetRemoteMac());
+                Assert.False(rig.Manager.IsRemoteHotspot());
+                Assert.True(rig.Manager.IsVersionMatch(new Version(2, 3, 1)));
+                Assert.False(rig.Manager.IsVersionMatch(new Version(2, 4)));
+                Assert.True(await rig.Manager.IsSameWlan());
+                Assert.True(rig.Device.Equals(rig.Manager.GetCanAutoConnectedDevice()));
+            }
+        }
+
+        [Fact]
+        public void FileShareBringsAddressSessionAndKey()
+        {
+            using (PhoneRig rig = new PhoneRig())
+            {
+                rig.Connect();
+
+                rig.Manager.OpenFileShare(true);
+
+                Assert.Equal(true, rig.Wait(EventCode.FILESHARESTATUS, ActionStatus.COMPLETED));
+                Assert.Equal("127.0.0.1", rig.Manager.RemoteIP);
+                Assert.NotEqual(0u, rig.Manager.SessionID);
+                Assert.Equal(16, rig.Manager.EncryptKey.Length);
+                Assert.Same(rig.Manager.EncryptKey, rig.Manager.DecryptKey);
+            }
+        }
+
+        /// <summary>
+        /// The app's order: open, same-network check, file share, then the detector (which reuses the check's
+        /// connection to the test port).
+        /// </summary>
+        [Fact]
+        public async Task SessionLivesWhileThePhoneAnswersAndEndsWhenItGoes()
+        {
+            using (PhoneRig rig = new PhoneRig("--heartbeat", "1"))
+            {
+                rig.Connect();
+                Assert.True(await rig.Manager.IsSameWlan());
+                rig.Manager.OpenFileShare(false);
+                rig.Wait(EventCode.FILESHARESTATUS, ActionStatus.COMPLETED);
+
+                rig.Manager.StartSessionDetector();
+                Thread.Sleep(11000);
+                Assert.DoesNotContain(rig.Events, e => e.Code == EventCode.CONTROLCHANNELSTATUS);
+                rig.KillPhone();
+
+                Assert.Equal(ChannelFailedCode.UNKNOWN, rig.Wait(EventCode.CONTROLCHANNELSTATUS, ActionStatus.ERROR));
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task CloseTellsThePhoneAndEndsTheLinkThenReOpenReturns(bool noProtect)
+        {
+            using (PhoneRig rig = new PhoneRig())
+            {
+                rig.Connect();
+
+                if (noProtect) rig.Manager.CloseNoProtect(); else await rig.Manager.Close();
+
+                rig.WaitPhoneSays("fileshare off");
+                Assert.True(SpinWait.SpinUntil(() => !rig.Device.DeviceInfo.Connected, 5000));
+                rig.Manager.ReOpen();
+                rig.Wait(EventCode.OPENCONTROLCHANNEL, ActionStatus.COMPLETED);
+            }
+        }
+
+        [Theory]
+        [InlineData("MATETRANS_BT_RADIO", "off", ChannelFailedCode.BT_DISABLED)]
+        [InlineData("MATETRANS_WIFI_DIR", null, ChannelFailedCode.WIFI_DISABLED)]
+        public void OpenReportsARadioThatIsOff(string setting, string value, ChannelFailedCode code)
+        {
+            using (PhoneRig rig = new PhoneRig())
+            {
+                Environment.SetEnvironmentVariable(setting, value);
+                Manager manager = new Manager();
+                manager.Register(rig.OnNotify);
+
+                manager.Open(rig.Device);
+
+                Assert.Equal(code, rig.Wait(EventCode.CONTROLCHANNELSTATUS, ActionStatus.ERROR));
+            }
+        }
+
+        /// <summary>
+        /// A phone that refuses the link is not asked again; one that is gone (nothing listens) is tried three times.
+        /// </summary>
+        [Theory]
+        [InlineData(true, 100011)]
+        [InlineData(false, 100001)]
+        public void OpenReportsAPhoneThatRefusesOrIsGone(bool refuse, int reason)
+        {
+            using (PhoneRig rig = refuse ? new PhoneRig("--refuse") : new PhoneRig())
+            {
+                if (!refuse) rig.KillPhone();
+
+                rig.Manager.Open(rig.Device);
+
+                Assert.Equal(reason, rig.Wait(EventCode.OPENCONTROLCHANNEL, ActionStatus.ERROR));
             }
         }
     }

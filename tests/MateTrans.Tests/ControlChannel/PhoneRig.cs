@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using ContralChannelLibrary;
 using InTheHand.Net;
 using InTheHand.Net.Sockets;
@@ -48,7 +49,15 @@ namespace MateTrans.Tests.ControlChannel
                 Endpoints[line.Split(' ')[0]] = line.Split(' ')[1];
             Environment.SetEnvironmentVariable("MATETRANS_BT_DEVICES", "Mate=" + Mac + "@" + Endpoints["lynx"]);
             Manager = new Manager();
-            Manager.Register((code, status, parm) => { lock (mEvents) { mEvents.Add((code, status, parm)); Monitor.PulseAll(mEvents); } });
+            Manager.Register(OnNotify);
+        }
+
+        /// <summary>
+        /// The recorder, registered on Manager; register it on another Manager to record that one too.
+        /// </summary>
+        public void OnNotify(EventCode code, ActionStatus status, object parm)
+        {
+            lock (mEvents) { mEvents.Add((code, status, parm)); Monitor.PulseAll(mEvents); }
         }
 
         /// <summary>
@@ -61,29 +70,44 @@ namespace MateTrans.Tests.ControlChannel
         }
 
         /// <summary>
-        /// Waits for the event and returns its parameter; fails with the events seen so far.
+        /// Takes the first such event not taken yet, waiting for it, and returns its parameter; fails with the events
+        /// seen so far.
         /// </summary>
         public object Wait(EventCode code, ActionStatus status, int ms = 10000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(ms);
             lock (mEvents)
             {
-                while (true)
+                do
                 {
-                    foreach (var e in mEvents.Where(e => e.Code == code && e.Status == status)) return e.Parm;
-                    if (!Monitor.Wait(mEvents, Max(end - DateTime.Now))) break;
-                }
+                    int i = mEvents.FindIndex(e => e.Code == code && e.Status == status);
+                    if (i >= 0)
+                    {
+                        object parm = mEvents[i].Parm;
+                        mEvents.RemoveAt(i);
+                        return parm;
+                    }
+                } while (Monitor.Wait(mEvents, Max(end - DateTime.Now)));
                 Assert.Fail($"no {code} {status} within {ms} ms; seen: {string.Join(", ", mEvents.Select(e => e.Code + " " + e.Status + " " + e.Parm))}");
                 return null;
             }
         }
 
         /// <summary>
-        /// The events seen so far.
+        /// The events seen and not taken so far.
         /// </summary>
         public List<(EventCode Code, ActionStatus Status, object Parm)> Events
         {
             get { lock (mEvents) return mEvents.ToList(); }
+        }
+
+        /// <summary>
+        /// Waits until the phone prints the line (it tells what it was asked, e.g. "fileshare off").
+        /// </summary>
+        public void WaitPhoneSays(string line, int ms = 5000)
+        {
+            Task<bool> said = Task.Run(() => { for (string l; (l = mPhone.StandardOutput.ReadLine()) != null;) if (l == line) return true; return false; });
+            Assert.True(said.Wait(ms) && said.Result, "the phone did not say " + line);
         }
 
         /// <summary>
