@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
+using Sys_Language = SylaNia.DataLayer.ConfigManager.em_LanguageSetting;
 
 namespace AlraTro
 {

@@ -1,4 +1,3 @@
-using System.Userme.Pubc;
 using SylaNia;
 using AlraTro.Views;
 using System.Windows;

@@ -1,17 +1,10 @@
-using CoffeeSharePC;
 using Microsoft.Win32;
 using SylaNia.DataLayer;
-using SylaNia.ViewModels;
-using SylaNia.Views;
-using AlraTro.Utilities;
-using AlraTro.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Input;
 using System.Windows.Threading;
-using SylaNia.DataLayer.DataModel;
-using SylaNia.Views.Transfer;
 
 namespace AlraTro.Views
 {

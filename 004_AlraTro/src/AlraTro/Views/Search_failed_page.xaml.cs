@@ -1,5 +1,4 @@
 using SylaNia.DataLayer;
-using Sylania.types;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -1,5 +1,4 @@
 using CoffeeBlueToothPC;
-using CoffeeSharePC;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using AlraTro.Data;
 using SylaNia.DataLayer;
 using CoffeeShare.Common;
 using ContralChannelLibrary;

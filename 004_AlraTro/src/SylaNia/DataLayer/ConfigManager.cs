@@ -993,6 +993,15 @@ namespace SylaNia.DataLayer
             zh_HK,
             zh_TW,
             zh_CN,
+            // The same languages under the names App's startup uses (Sys_Language).
+            EN_US = en_us, EN_UK = en_gb, AR_SA = ar_sa, AZ_AZ = az_Latn_AZ, BG_BG = bg_BG, BO_CN = bo_CN, BS_BA = bs_Latn_BA, CA_ES = ca_ES,
+            CS_CZ = cs_CZ, DA_DK = da_DK, DE_DE = de_DE, EL_GR = el_GR, ES_ES = es_ES, ES_MX = es_US, ET_EE = et_EE, EU_ES = eu_ES,
+            FA_IR = fa_IR, FI_FI = fi_FI, FR_FR = fr_FR, FR_CA = fr_CA, GL_ES = gl_ES, HI_IN = hi_IN, HR_HR = hr_HR, HU_HU = hu_HU,
+            ID_ID = id_ID, IT_IT = it_IT, HE_IL = he_IL, JP_JP = ja_JP, KA_GE = ka_GE, KM_KH = km_KH, KO_KR = ko_KR, LT_LT = lt_LT,
+            LV_LV = lv_LV, MK_MK = mk_MK, MS_MY = ms_MY, MY_MM = my_MM, NB_NO = nb_NO, NL_NL = nl_NL, PL_PL = pl_PL, PT_BR = pt_BR,
+            PT_PT = pt_PT, RO_RO = ro_RO, RU_RU = ru_RU, SI_LK = si_LK, SK_SK = sk_SK, SL_SI = sl_SI, SR_SR = sr_Latn_RS, SV_SE = sv_SE,
+            TH_TH = th_TH, TR_TR = tr_TR, UK_UA = uk_UA, UR_IN = ur_PK, UZ_UZ = uz_Latn_UZ, VI_VN = vi_VN, ZH_HK = zh_HK, ZH_TW = zh_TW,
+            ZH_CN = zh_CN,
         }
 
         public enum em_cbtn

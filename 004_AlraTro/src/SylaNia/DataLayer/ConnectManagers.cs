@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
-using ContralChannelLibrary.protocol;
 using System.Windows.Forms;
 
 namespace SylaNia.DataLayer

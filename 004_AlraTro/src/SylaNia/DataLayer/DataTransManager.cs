@@ -1,4 +1,3 @@
-using CoffeeSharePC.ScanDetails;
 using Util;
 
 namespace SylaNia.DataLayer

@@ -4,7 +4,7 @@ using System.IO;
 using System.Windows.Media.Imaging;
 using CoffeeShare.Common;
 using BelsaNex.Storage;
-using ConfigManager;
+using static SylaNia.DataLayer.ConfigManager;
 using SylaNia.Utils;
 
 namespace SylaNia.DataLayer

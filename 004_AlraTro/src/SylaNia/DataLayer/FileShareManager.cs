@@ -1,4 +1,3 @@
-using SylaNia.DataLayer.Notification;
 using CoffeeShare.Common;
 using BelsaNex.Storage;
 using System;

@@ -2,7 +2,6 @@ using CoffeeShare.Common;
 using BelsaNex.Storage;
 using System.Windows;
 using System.Windows.Controls;
-using SylaNia.DataLayer.Notification;
 using System.Windows.Media.Animation;
 using AlraTro.Views;
 
