@@ -24,7 +24,13 @@ namespace ContralChannelLibrary
 
         OPENNETSHARE_ENABLE_HOTDATA = 0x000B,
 
-        CANCELCONNECTED = 0x000C
+        CANCELCONNECTED = 0x000C,
+
+        // The app's names for the same events (NETSAHRESTATUS and WIFISTATUS are raised by no Manager path; the app drops both).
+        NM_SCAN = SCAN, NM_OPENCONTROLCHANNEL = OPENCONTROLCHANNEL, NM_CLOSECONTROLCHANNEL = CLOSECONTROLCHANNEL,
+        NM_OPENNETSHARE_REMOTE_HOTSPOT = OPENNETSHARE_REMOTE_HOTSPOT, NM_OPENNETSHARE_CONNECT_HOTSPOT = OPENNETSHARE_CONNECT_HOTSPOT,
+        NM_HOTDATA_CLOSE = CLOSENETSHARE, NM_CONTROLCHANNELSTATUS = CONTROLCHANNELSTATUS, NM_UPGRADETOHOTDATA = NETSAHRESTATUS,
+        NM_FILESHARESTATUS = FILESHARESTATUS, NM_CANCELED = CANCELCONNECTED, NM_DEVSTATUS = WIFISTATUS, HOTDATA_OPEN = OPENNETSHARE_ENABLE_HOTDATA
     }
 
     public enum ActionStatus
@@ -40,14 +46,22 @@ namespace ContralChannelLibrary
         CLOSED = 0X0004,
         ENABLED = 0X0005,
         DISABLED = 0X0006,
-        CANCELED = 0X0007
+        CANCELED = 0X0007,
+
+        // The app's names for these statuses, each under the event it comes with (a refusal by the phone is DISABLED).
+        ScanSuccess = COMPLETED, ScanSuccessWithEnabledData = COMPLETED, OpenControlChannelSuccess = COMPLETED, OpenNetShareSuccess = COMPLETED, EnableFileShareSuccess = COMPLETED,
+        ScanFailed = ERROR, OpenControlChannelFailed = ERROR, ControlChannelFailed = ERROR, OpenNetShareFailed = ERROR, EnableFileShareFailed = ERROR, ACTION_STARSTATUS_CONNECTIONABNOMAL = ERROR,
+        OpenControlChannelRejected = DISABLED, OpenNetShareRejected = DISABLED, EnableHotDataFailed = DISABLED, ACTION_STATUS_BLUETOOTH_DISABLED = DISABLED,
+        ControlChannelClosed = CLOSED, HotPositionClosed = CLOSED, ACTION_STARSTATUS_CONTROLCHANEELDISCONNECTED = CLOSED
     }
 
     public enum BlueTootheDeviceType
 	{
         UNDEFINED = 0,
         PHONE = 1,
-        COMPUTER = 2
+        COMPUTER = 2,
+        // The app's names: a tablet reports the Computer major class.
+        Phone = PHONE, Pad = COMPUTER
 	};
 
     public enum ChannelFailedCode

@@ -2626,15 +2626,15 @@ namespace AlraTro
                     FileShareManager.Instance.Close();
                     if (transobj != null)
                     {
-                        if ((int)transobj == (int)ActionStatus.bluetooth_close)
+                        if ((int)transobj == (int)ChannelFailedCode.BT_DISABLED)
                         {
                             UISwitch((int)em_pages.em_devices, (int)em_devices.bt_disabled);
                         }
-                        else if ((int)transobj == (int)ActionStatus.wifi_close)
+                        else if ((int)transobj == (int)ChannelFailedCode.WIFI_DISABLED)
                         {
                             UISwitch((int)em_pages.em_devices, (int)em_devices.wifi_disabled);
                         }
-                        else if ((int)transobj == (int)ActionStatus.network_off)
+                        else if ((int)transobj == (int)ChannelFailedCode.INTERNET_INTERRUPTED)
                         {
                             UISwitch((int)em_pages.em_connectfailed, em_faild_reason.network_fail);
 

@@ -101,10 +101,10 @@ namespace AlraTro.Views
             {
                 grd_step1_guid.Visibility = Visibility.Visible;
             }
-            st_sel st;
+            st_sel st = new st_sel();
             st.img_multisel_tb = Application.Current.TryFindResource("fbstr_selall") as String;
             img_mulitisel.DataContext = st;
-            st_sel st2;
+            st_sel st2 = new st_sel();
             st2.img_multisel_tb = Application.Current.TryFindResource("fbstr_selall") as String;
             img_recvbox.DataContext = st2;
             txtb_slug005.Text = String.Format(Application.Current.TryFindResource("sl_ug_005") as String, Environment.NewLine);
@@ -1899,7 +1899,7 @@ namespace AlraTro.Views
             bi.UriSource = new Uri(@"..\Resources\SL_CHECK_BLUE_0.png", UriKind.Relative);
             bi.EndInit();
             img_mulitisel.Source = bi;
-            st_sel st;
+            st_sel st = new st_sel();
             st.img_multisel_tb = Application.Current.TryFindResource("fbstr_selall") as String;
             img_mulitisel.DataContext = st;
         }
@@ -1911,7 +1911,7 @@ namespace AlraTro.Views
             bi.UriSource = new Uri(@"..\Resources\SL_CHECK_BLUE_1.png", UriKind.Relative);
             bi.EndInit();
             img_mulitisel.Source = bi;
-            st_sel st;
+            st_sel st = new st_sel();
             st.img_multisel_tb = Application.Current.TryFindResource("fbstr_unselall") as String;
             img_mulitisel.DataContext = st;
         }
@@ -2407,14 +2407,14 @@ namespace AlraTro.Views
             if(img_recv_msg.Visibility == Visibility.Visible)
             {
                 tip = FileBrowse_page.STR_INBOX_RECVED_TIPS;
-                st_sel st;
+                st_sel st = new st_sel();
                 st.img_multisel_tb = tip;
                 img_recvbox.DataContext = st;
             }
             else
             {
                 tip = FileBrowse_page.STR_INBOX_TIPS;
-                st_sel st;
+                st_sel st = new st_sel();
                 st.img_multisel_tb = tip;
                 img_recvbox.DataContext = st;
             }

@@ -544,7 +544,7 @@ namespace AlraTro.Views
                 if (coffefile != null)
                 {
                     // 画面跳转
-                    MainWindow.Current.UISwitch((int)PAGEID.FILE_SHARE_BROWSE, coffefile);
+                    MainWindow.Current.UISwitch((int)MainWindow.em_pages.em_filebrowse, coffefile);
                 }
             }
             catch (Exception e)
@@ -567,7 +567,7 @@ namespace AlraTro.Views
             if (storage != null)
             {
                 // 画面跳转
-                MainWindow.Current.UISwitch((int)PAGEID.FILE_SHARE_BROWSE, storage.Root);
+                MainWindow.Current.UISwitch((int)MainWindow.em_pages.em_filebrowse, storage.Root);
                 // Clearing the selection lets the same storage be chosen again; this raises
                 // SelectionChanged once more with no selected item, which the null check ignores.
                 StorageList.SelectedItem = null;

@@ -62,7 +62,7 @@ namespace AlraTro.Views
             {
                  Logger.Instance.Info("FileBrowsePage:ImgBack_MouseUp", "ImgBack_MouseUp Root Folder");
                  // The second argument is always 0 here.
-                 MainWindow.Current.UISwitch((int)UIElement.TranslateHistoryPage, 0);
+                 MainWindow.Current.UISwitch((int)MainWindow.em_pages.em_connected, 0);
             }
             TitleMenu.Current.ReLoadMenu();
         }
