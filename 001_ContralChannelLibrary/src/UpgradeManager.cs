@@ -338,11 +338,11 @@ namespace ContralChannelLibrary
                 if (info == null || info.DownloadUrl == null)
                     return false;
 
-                string folder = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create) + "\\MateTrans\\VERSION";
+                string folder = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "MateTrans", "VERSION");
                 if (!Directory.Exists(folder))
                     Directory.CreateDirectory(folder);
 
-                info.LocalPath = folder + "\\MateTrans" + info.Version.ToString() + ".exe";
+                info.LocalPath = Path.Combine(folder, "MateTrans" + info.Version.ToString() + ".exe");
 
                 if (!File.Exists(info.LocalPath))
                 {

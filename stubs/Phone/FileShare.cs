@@ -24,9 +24,4 @@ namespace Phone
         {
         }
     }
-
-    internal static class Hotspot
-    {
-        internal static volatile bool Enabled;
-    }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the phone (a device): its control side. Answers the link handshake (refused with --refuse), file share on/off and the Wi-Fi ping with the
-// project's own packager, and runs the heartbeat peer that SessionLiveDetector connects to on the test port.
+// project's own packager, hot data on/off (hotspot ops 8/9, refused while its mobile data is off) and the PC's
+// auto-connect state (11/12), sends its own notices (Notice), and runs the heartbeat peer that SessionLiveDetector
+// connects to on the test port.
 using System;
 using System.Linq;
 using System.Net;
@@ -8,6 +10,7 @@ using System.Threading;
 using com.galvorio.lynx.adapter.api;
 using com.galvorio.lynx.connection;
 using com.galvorio.lynx.service.fileshare;
+using com.galvorio.lynx.service.hotsport;
 using com.galvorio.lynx.util;
 
 namespace Phone
@@ -18,6 +21,9 @@ namespace Phone
         private readonly TcpListener mHeartbeat = new TcpListener(IPAddress.Loopback, 0);
         private readonly HwFileShareCommandPackager mPackager = new HwFileShareCommandPackager();
         private readonly HwConnectCommandPackager mConnectPackager = new HwConnectCommandPackager();
+        private readonly HwHotsportCommandPackager mHotspotPackager = new HwHotsportCommandPackager();
+        private readonly Hotspot mHotspot = new Hotspot();
+        private static HwDevice sPc;
 
         internal int Port => ((IPEndPoint)mLynx.LocalEndpoint).Port;
         internal int TestPort => ((IPEndPoint)mHeartbeat.LocalEndpoint).Port;
@@ -42,6 +48,7 @@ namespace Phone
             TcpChannel channel = new TcpChannel(client);
             HwDevice pc = new HwDevice("PC", ((IPEndPoint)client.Client.RemoteEndPoint).ToString());
             CommandRouter.Instance.attach(pc, channel);
+            sPc = pc;
             CommandRouter.Instance.pump(pc, channel);
             CommandRouter.Instance.detach(pc);
             channel.close();
@@ -63,8 +70,30 @@ namespace Phone
             }
         }
 
+        /// <summary>
+        /// A hotspot message from the phone on its own (op 9 hot data off, 10 cancel connect, 12 hot data closed) to the
+        /// PC last connected.
+        /// </summary>
+        internal static void Notice(int operation)
+        {
+            if (operation != 10)
+                HotDataOn = false;
+            Console.WriteLine("notice " + operation + ": " + CommandRouter.Instance.send(sPc, new byte[] { 101, (byte)operation }));
+        }
+
         public void receive(HwDevice remotDevice, int length, byte[] buffer)
         {
+            int hotspotOperation = mHotspotPackager.getOperationType(buffer);
+            if (hotspotOperation == 8 || hotspotOperation == 9)
+            {
+                HotDataOn = hotspotOperation == 8 && Hotspot.MobileData;
+                Console.WriteLine("hotdata " + (HotDataOn ? "on" : "off"));
+                CommandRouter.Instance.send(remotDevice, mHotspotPackager.packSetHotDataState(HotDataOn));
+            }
+            else if (hotspotOperation == 11 || hotspotOperation == 12)
+            {
+                Console.WriteLine("autoconnect " + (hotspotOperation == 11 ? "on" : "off"));
+            }
             if (mConnectPackager.getOperationType(buffer) == 1)
             {
                 CommandRouter.Instance.send(remotDevice, mConnectPackager.packConnectRespond(Program.Options.ContainsKey("refuse") ? 100011 : HwConnectCommandPackager.ACCEPTED));

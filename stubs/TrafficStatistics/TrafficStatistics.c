@@ -1,12 +1,15 @@
 /* Stand-in for TrafficStatistics.dll (a native packet counter): counts the real bytes of the IPv4 packets to and from
  * one address, as SessionLiveDetector.cs declares it. Linux: a packet socket (needs root, or CAP_NET_RAW; without it
- * StartCapture returns 0). The build compiles it into the output folder as libTrafficStatistics.so. */
+ * StartCapture returns 0). MATETRANS_CAPTURE_IF names the one interface to capture on (default: all); StartCapture
+ * returns 0 when there is no such interface, as the capture driver does without its adapter. The build compiles it into
+ * the output folder as libTrafficStatistics.so. */
 #include <arpa/inet.h>
 #include <linux/if_packet.h>
 #include <net/ethernet.h>
 #include <net/if.h>
 #include <netinet/ip.h>
 #include <stdint.h>
+#include <stdlib.h>
 #include <sys/socket.h>
 #include <unistd.h>
 
@@ -19,6 +22,12 @@ int StartCapture(uint32_t addr, int timeoutMs)
     int fd = socket(AF_PACKET, SOCK_DGRAM, htons(ETH_P_IP));
     if (fd < 0)
         return 0;
+    const char *name = getenv("MATETRANS_CAPTURE_IF");
+    struct sockaddr_ll at = { .sll_family = AF_PACKET, .sll_protocol = htons(ETH_P_IP), .sll_ifindex = name ? (int)if_nametoindex(name) : 0 };
+    if ((name && !at.sll_ifindex) || bind(fd, (struct sockaddr *)&at, sizeof at) < 0) {
+        close(fd);
+        return 0;
+    }
     struct timeval tv = { timeoutMs / 1000, (timeoutMs % 1000) * 1000 };
     setsockopt(fd, SOL_SOCKET, SO_RCVTIMEO, &tv, sizeof tv);
     g_addr = addr;
