@@ -30,6 +30,8 @@ int StartCapture(uint32_t addr, int timeoutMs)
     }
     struct timeval tv = { timeoutMs / 1000, (timeoutMs % 1000) * 1000 };
     setsockopt(fd, SOL_SOCKET, SO_RCVTIMEO, &tv, sizeof tv);
+    int size = 8 << 20; /* a capture driver's buffer, so that bursts are not dropped */
+    setsockopt(fd, SOL_SOCKET, SO_RCVBUFFORCE, &size, sizeof size);
     g_addr = addr;
     g_fd = fd;
     return 1;
