@@ -36,14 +36,9 @@ namespace MateTrans.Tests.ControlChannel
 
         public PhoneRig(params string[] phoneArgs)
         {
-            DirectoryInfo output = new DirectoryInfo(AppContext.BaseDirectory), root = output;
-            while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "Phone"))) root = root.Parent;
-            string phone = Path.Combine(root.FullName, "stubs", "Phone", "bin", output.Parent.Name, output.Name, "Phone.dll");
             Environment.SetEnvironmentVariable("MATETRANS_WIFI_DIR", WifiDir);
             Environment.SetEnvironmentVariable("MATETRANS_BT_RADIO", null);
-            ProcessStartInfo start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-            foreach (string arg in new[] { phone, "--name", "Mate", "--mac", Mac }.Concat(phoneArgs)) start.ArgumentList.Add(arg);
-            mPhone = Process.Start(start);
+            mPhone = StartStub("Phone", new[] { "--name", "Mate", "--mac", Mac }.Concat(phoneArgs));
             for (string line; Endpoints.Count < 2 && (line = mPhone.StandardOutput.ReadLine()) != null;)
                 Endpoints[line.Split(' ')[0]] = line.Split(' ')[1];
             Environment.SetEnvironmentVariable("MATETRANS_BT_DEVICES", "Mate=" + Mac + "@" + Endpoints["lynx"]);
@@ -93,6 +88,27 @@ namespace MateTrans.Tests.ControlChannel
         {
             if (!mPhone.HasExited) mPhone.Kill();
             mPhone.WaitForExit();
+        }
+
+        /// <summary>
+        /// Writes a line to the phone's input: it sends its own notices ("hotdata-off", "cancel", "hotdata-close").
+        /// </summary>
+        public void Tell(string line)
+        {
+            mPhone.StandardInput.WriteLine(line);
+        }
+
+        /// <summary>
+        /// Starts the stand-in program stubs/NAME (built with the tests) with its input and output redirected.
+        /// </summary>
+        public static Process StartStub(string name, IEnumerable<string> args)
+        {
+            DirectoryInfo output = new DirectoryInfo(AppContext.BaseDirectory), root = output;
+            while (!Directory.Exists(Path.Combine(root.FullName, "stubs", name))) root = root.Parent;
+            ProcessStartInfo start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(root.FullName, "stubs", name, "bin", output.Parent.Name, output.Name, name + ".dll"));
+            foreach (string arg in args) start.ArgumentList.Add(arg);
+            return Process.Start(start);
         }
 
         public void Dispose()
