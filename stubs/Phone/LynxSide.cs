@@ -1,7 +1,8 @@
 // Stand-in for the phone (a device): its control side. Answers the link handshake (refused with --refuse), file share on/off and the Wi-Fi ping with the
 // project's own packager, hot data on/off (hotspot ops 8/9, refused while its mobile data is off) and the PC's
 // auto-connect state (11/12), sends its own notices (Notice), and runs the heartbeat peer that SessionLiveDetector
-// connects to on the test port.
+// connects to on the test port (a beat every --heartbeat seconds, default 5). It prints what it was asked
+// ("fileshare off" when the PC stops the file share, as its Close does; "hotdata on", "autoconnect off", ...).
 using System;
 using System.Linq;
 using System.Net;
@@ -105,6 +106,7 @@ namespace Phone
                     CommandRouter.Instance.send(remotDevice, mPackager.packSetServerEnableRespond(true, 100000, FileShare.Start(encrypt)));
                     break;
                 case 2:
+                    Console.WriteLine("fileshare off");
                     FileShare.Stop();
                     CommandRouter.Instance.send(remotDevice, mPackager.packSetServerEnableRespond(false, 100000, null));
                     break;
