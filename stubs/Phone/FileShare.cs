@@ -1,4 +1,4 @@
-// Stand-in for the phone (a device): file share on/off, which opens and closes its MTP session.
+// Stand-in for the phone (a device): file share on/off, which starts and stops its MTP side (MtpSide) for --folder.
 using System;
 using com.galvorio.lynx.service.fileshare;
 
@@ -7,6 +7,7 @@ namespace Phone
     internal static class FileShare
     {
         private static readonly Random sRandom = new Random();
+        private static MtpSide sMtp;
 
         /// <summary>
         /// The file-share reply's info: address, ports, session id, and a fresh 16-byte key in Base64 when
@@ -16,12 +17,17 @@ namespace Phone
         {
             byte[] key = new byte[16];
             sRandom.NextBytes(key);
-            string sessionId = ((uint)sRandom.Next(1, int.MaxValue)).ToString();
-            return new FileShareInfo("0", Program.Option("ip", "127.0.0.1"), sessionId, encrypt ? Convert.ToBase64String(key) : "") { mPort1 = "0", mFileTransPort = "0" };
+            uint sessionId = (uint)sRandom.Next(1, int.MaxValue);
+            Stop();
+            sMtp = new MtpSide(Program.Option("folder", Environment.CurrentDirectory), sessionId, encrypt ? key : null);
+            string port = sMtp.Port.ToString();
+            return new FileShareInfo(port, Program.Option("ip", "127.0.0.1"), sessionId.ToString(), encrypt ? Convert.ToBase64String(key) : "") { mPort1 = port, mFileTransPort = port };
         }
 
         internal static void Stop()
         {
+            sMtp?.Stop();
+            sMtp = null;
         }
     }
 

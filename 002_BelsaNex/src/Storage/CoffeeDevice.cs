@@ -889,7 +889,7 @@ namespace BelsaNex.Storage
 
 		private static string GetChildPath(string folder, string name)
 		{
-			return IsValidChildName(name) ? folder + "\\" + name : null;
+			return IsValidChildName(name) ? Path.Combine(folder, name) : null;
 		}
 
 		private bool SaveSingleFile(CoffeeFile file, string saved, IFileTransfer cb, CancellationToken token)

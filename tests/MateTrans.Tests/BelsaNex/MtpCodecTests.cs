@@ -9,6 +9,7 @@ using Xunit;
 
 namespace MateTrans.Tests.BelsaNex
 {
+    [Collection("MtpSecurity")]
     public class MtpCodecTests
     {
         private sealed class Wire : IMtpCommunication
