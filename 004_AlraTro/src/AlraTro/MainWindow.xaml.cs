@@ -3243,12 +3243,16 @@ namespace AlraTro
             }
         }
 
+        private bool m_closing = false;
         /// <summary>
         /// Each step runs inside its own try block so that a failing step does not stop Shutdown.
-        /// Close is called even if Shutdown throws.
+        /// Close is called even if Shutdown throws, unless this runs from Closed. It runs once:
+        /// the Closed event that Close and Shutdown raise returns at once.
         /// </summary>
-        public void CloseThisMainWindow()
+        public void CloseThisMainWindow(bool closed = false)
         {
+            if (m_closing) return;
+            m_closing = true;
             try
             {
                 NotifyIconManager.Instance.Release();
@@ -3268,7 +3272,7 @@ namespace AlraTro
             }
             catch (Exception e)
             { }
-            Close();
+            if (!closed) Close();
         }
 
         /// <summary>
@@ -3811,7 +3815,7 @@ namespace AlraTro
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            CloseThisMainWindow();
+            CloseThisMainWindow(true);
         }
 
         private void scrll_detail_TouchEnter(object sender, TouchEventArgs e)
