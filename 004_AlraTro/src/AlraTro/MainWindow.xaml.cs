@@ -178,6 +178,7 @@ namespace AlraTro
 
             this.tb_tl2.Inlines.Clear();
             this.tb_tl2.Inlines.Add(run0);
+            this.tb_tl2.Inlines.Add(run);
 
             this.tb_tl1.Foreground = new SolidColorBrush(Color.FromArgb(255, 35, 150, 226));
             this.tb_tl1.Text = Application.Current.TryFindResource("imgtitle1_1") as string;
@@ -385,7 +386,7 @@ namespace AlraTro
             // Keeps the round button in the state it had before the page switch, closed or open.
             if (m_circlebtnstatu == 0)
             {
-                CircleButtonUISwitch((int)em_circlebtnstate.em_close);
+                CircleButtonUISwitch((int)em_cirrclebtn.em_open_normal);
             }
             else if ((int)em_circlebtnstate.em_open == m_circlebtnstatu)
             {
@@ -399,7 +400,7 @@ namespace AlraTro
         {
             if (ConfigManager.Instance.GetSplitFileUGFlag() == 0)
             {
-
+                grd_step2_guid.Visibility = Visibility.Visible;
             }
         }
 
@@ -497,9 +498,10 @@ namespace AlraTro
                 {
 
                 }
+                int frame = innerloopnum;
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    UpdateUI(innerloopnum);
+                    UpdateUI(frame);
 
                 }));
                 innerloopnum++;
@@ -854,7 +856,6 @@ namespace AlraTro
             else
             {
                 db_mbused = realBytesUsed / (1024.0 * 1024);
-                db_flowused = realBytesUsed / (1024.0 * 1024);
                 unitsstr = "MB";
 
                 if (ConfigManager.Instance.CurrentLanguageSetting == ConfigManager.em_LanguageSetting.ar_sa)
@@ -873,6 +874,7 @@ namespace AlraTro
             // The ring works in MB whatever the display unit is, so it is compared with a limit in
             // MB.
             db_alreadyused = (realBytesUsed / (1.0 * 1024 * 1024));
+            db_flowused = db_alreadyused;
 
             double db_totalflow = ConfigManager.Instance.GetFlowControlData();
 
@@ -1496,7 +1498,7 @@ namespace AlraTro
                     FileShareManager.Instance.Close();
                     ConnectManagers.Instance.DisconnectWifi();
                     ConnectManagers.Instance.SendHotDataState(false);
-                    UISwitch((int)em_pages.em_connectfailed, (int)em_faild_reason.network_fail);
+                    UISwitch((int)em_pages.em_connectfailed, em_faild_reason.network_fail);
                     img_tunning_01.Visibility = Visibility.Collapsed;
                     img_tunning.Visibility = Visibility.Collapsed;
                     img_tunning_fast.Visibility = Visibility.Collapsed;
@@ -2565,7 +2567,7 @@ namespace AlraTro
                     {
                         ConnectManagers.Instance.Scan(false);
                     }
-                    else if ((int)transobj == (int)LYNX_RET_CODE.LYNX_ERR_USER_NOT_AUTH)
+                    else if (transobj != null && (int)transobj == (int)LYNX_RET_CODE.LYNX_ERR_USER_NOT_AUTH)
                     {
                         UISwitch((int)em_pages.em_connected, (int)em_fileshare.em_disabled);
                     }
@@ -2852,11 +2854,11 @@ namespace AlraTro
         //MTP网络连接状态改变
         private void OnMtpConnectionChanged(ConnectionState state)
         {
-            // Any state other than Disconnected is treated as connected, and the success page is
-            // shown.
+            // Any state other than Connected (a disconnect, or the phone's cancel, which comes as
+            // Connecting) is treated as disconnected; Connected shows the success page.
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
             {
-                if (state == ConnectionState.Disconnected)
+                if (state != ConnectionState.Connected)
                 {
                     if (Visibility.Visible == FSF_page.Visibility)
                     {
@@ -2923,9 +2925,7 @@ namespace AlraTro
 
             FSF_page.HideFlow();
 
-            // Passes em_circlebtnstate.em_close, value 0, which CircleButtonUISwitch reads as
-            // em_open_normal.
-            CircleButtonUISwitch((int)em_circlebtnstate.em_close);
+            CircleButtonUISwitch((int)em_cirrclebtn.em_open_normal);
         }
 
         private void tb_title_MouseLeftButtonDown(object sender, System.EventArgs e)
@@ -3449,7 +3449,7 @@ namespace AlraTro
                         this.img_button.Width = ball_big;
                         this.img_button.Height = ball_big;
                         this.img_button.Margin = tk_big;
-                        ConfigManager.Instance.GetHotpotUGFlag();
+                        if (0 == ConfigManager.Instance.GetHotpotUGFlag() && Visibility.Visible == GRD_CONNECTED.Visibility) ShowSurfInternetTips();
                     }
                     break;
                 case (int)em_cirrclebtn.em_open_click:
