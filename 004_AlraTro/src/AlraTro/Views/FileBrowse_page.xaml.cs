@@ -576,16 +576,16 @@ namespace AlraTro.Views
             img_close.Source = new BitmapImage(new Uri(@"..\Resources\btn_close_on.png", UriKind.Relative));
 
             // The close button follows saved preferences once the warning has been answered: 1
-            // minimises and 0 closes. Without an answer, the warning dialog is shown.
+            // closes and 0 minimises, as in MainWindow. Without an answer, the warning dialog is shown.
             if (ConfigManager.Instance.GetCloseWarnFlag() == 1)
             {
                 if (ConfigManager.Instance.GetCloseFlage() == 1)
                 {
-                    MainWindow.Current.MinSizeThisMainWindow();
+                    MainWindow.Current.CloseThisMainWindow();
                 }
                 else if (ConfigManager.Instance.GetCloseFlage() == 0)
                 {
-                    MainWindow.Current.CloseThisMainWindow();
+                    MainWindow.Current.MinSizeThisMainWindow();
                 }
             }
             else
@@ -795,8 +795,8 @@ namespace AlraTro.Views
             {
                 this.PictureList.SelectionChanged -= PictureList_SelectionChanged;
                 PictureList.SelectionMode = SelectionMode.Multiple;
-                tb_count.Text = String.Format(FileBrowse_page.STR_SELECTED_FILES_INFO, FileList.SelectedItems.Count);
                 PictureList.SelectedItem = null;
+                tb_count.Text = String.Format(FileBrowse_page.STR_SELECTED_FILES_INFO, PictureList.SelectedItems.Count);
                 PictureList_EnterSelectionMode();
                 this.PictureList.SelectionChanged += PictureList_SelectionChanged;
             }
@@ -2269,7 +2269,7 @@ namespace AlraTro.Views
                         fitem = lbitem.DataContext as FileItem;
                     }
                 }
-                else if (sender is ListViewItem)
+                else if (sender is ListView)
                 {
                     ListViewItem lbitem = FindAnchestor<ListViewItem>(e.OriginalSource as DependencyObject);
                     if (lbitem != null)
