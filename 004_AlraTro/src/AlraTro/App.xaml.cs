@@ -59,15 +59,12 @@ namespace AlraTro
         }
         /// <summary>
         /// Runs before the window named by StartupUri is created, so the language is already chosen
-        /// when MainWindow is built. The steps must stay in this order: the instance check, then
-        /// the error handlers, then the language choice, then the tray icon.
+        /// when MainWindow is built. The steps must stay in this order: the error handlers, then
+        /// the language choice, then the instance check (it sends the window title that the
+        /// language dictionary holds), then the tray icon.
         /// </summary>
         private void Application_Startup(object sender, StartupEventArgs e)
         {
-            // Called before the error handlers are attached, so anything thrown here is logged
-            // only by the method's own catch. If another copy is found, the process exits before
-            // any language or tray setup.
-            this.CheckPreviousInstance();
             // Handled is never set to true, so after logging, the dispatcher exception still
             // counts as unhandled and the application ends as it normally would.
             Application.Current.DispatcherUnhandledException += new System.Windows.Threading.DispatcherUnhandledExceptionEventHandler(Current_DispatcherUnhandledException);
@@ -499,6 +496,8 @@ namespace AlraTro
              // always stored.
              tempmsg = string.Format("Init Laguage OK: {0}", SylaNia.DataLayer.ConfigManager.LanguageDesc[SylaNia.DataLayer.ConfigManager.Instance.GetLanguageFlag()]);
              CoffeeShare.Common.Logger.Instance.Error("运行语言", tempmsg);
+            // If another copy is found, the process exits before any tray setup.
+            this.CheckPreviousInstance();
 
             // The flow-start flag is reset to 0 before the tray instance is created, so the tray
             // starts from a cleared state.
@@ -550,6 +549,7 @@ namespace AlraTro
                         return;
                     }
                 }
+                mSingleInstance = new Mutex(true, STR_APP_NAME);
             }
             catch (Exception ex)
             {

@@ -60,7 +60,7 @@ namespace SylaNia.DataLayer
         /// </summary>
         private static string[] m_reserval_desc = new string[]
         {
-            "ar_sa","ar_sa"
+            "ar-sa","ar-sa"
         };
 
         /// <summary>
@@ -565,31 +565,33 @@ namespace SylaNia.DataLayer
             // language dictionaries.
             foreach(ResourceDictionary rd in resourcess)
             {
-                string r = rd.Source.ToString();
-                if (r.Contains("Languages/"))
+                string r = rd.Source?.OriginalString;
+                if (r != null && r.Contains("Languages/"))
                 {
                     count.Add(i);
                 }
                 i++;
             }
 
-            foreach(int ilan in count)
+            // Removed from the last index back, so earlier removals do not shift the later ones.
+            for (int k = count.Count - 1; k >= 0; k--)
             {
-                resourcess.RemoveAt(ilan);
+                resourcess.RemoveAt(count[k]);
             }
 
             ResourceDictionary dictionary = new ResourceDictionary();
             // For example, iflag 0 gives "../Languages/en-us.xaml".
             string surl = string.Format("../Languages/{0}.xaml", LanguageDesc[iflag]);
-            dictionary.Source = new Uri(surl, UriKind.Relative);
             try
             {
+                // Setting Source loads the file, so a missing language throws here.
+                dictionary.Source = new Uri(surl, UriKind.Relative);
                 // The new language dictionary goes first in the merged list.
                 resourcess.Insert(0, dictionary);
             }
             catch
             {
-                // If inserting the chosen language fails, the English dictionary is loaded
+                // If the chosen language fails to load, the English dictionary is loaded
                 // instead. A failure here is not caught.
                 dictionary.Source = new Uri("../Languages/en-us.xaml", UriKind.Relative);
                 resourcess.Insert(0, dictionary);
@@ -699,9 +701,7 @@ namespace SylaNia.DataLayer
         #region hotspotcheck
         public int GetOpenHotSpotCheck()
         {
-            // Always returns 1. The OpenHotSpotCheck key written by SetOpenHotSpotCheck is not
-            // read here.
-            return 1;
+            return this.GetInt32("Info", "OpenHotSpotCheck", 1);
         }
 
         public void SetOpenHotSpotCheck(int iflag)
