@@ -20,11 +20,12 @@ namespace AlraTro.DataLayer
             // The resource lookup yields null if "maintitle" is missing or not a string. The
             // balloon and tooltip then show no text.
             notifyIcon.BalloonTipText = System.Windows.Application.Current.TryFindResource("maintitle") as string;
-            notifyIcon.ShowBalloonTip(2000);
             notifyIcon.Text = System.Windows.Application.Current.TryFindResource("maintitle") as string;
             // Uses the running executable's own icon, so the tray matches the program file.
             notifyIcon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
             notifyIcon.Visible = true;
+            // Shown once the icon is in the tray; before that the balloon has nowhere to appear.
+            notifyIcon.ShowBalloonTip(2000);
             System.Windows.Forms.MenuItem exit = new System.Windows.Forms.MenuItem("Exit");
             exit.Click += new EventHandler(Close);
             System.Windows.Forms.MenuItem[] childen = new System.Windows.Forms.MenuItem[] { exit };

@@ -29,7 +29,7 @@ namespace AlraTro.DataLayer
             {
                 // Every assignment raises a notification, even when the value does not change.
                 needborder = value;
-                OnPropertyChanged("needborder");
+                OnPropertyChanged("isneedborder");
             }
         }
 

@@ -255,7 +255,7 @@ namespace AlraTro.Views
                     // devices.
                     if (devices.Count < 1 && ConnectManagers.Instance.IsBluetoothDeviceOn()) return;
                     if (!ConnectManagers.Instance.IsBluetoothDeviceOn())
-                        NotifyCenter.Instance.OnNM_CONTROLCHANNELSTATUS(ActionStatus.ACTION_STATUS_BLUETOOTH_DISABLED, "bluetooth is closed");
+                        NotifyCenter.Instance.OnNM_CONTROLCHANNELSTATUS?.Invoke(ActionStatus.ACTION_STATUS_BLUETOOTH_DISABLED, "bluetooth is closed");
                     var ds = ConnectManagers.Instance.Convert(devices);
                     lock (this)
                     {

@@ -192,9 +192,7 @@ namespace AlraTro.Views
                     item.SpaceInfo = string.Format(STR_STORAGE_CAP_DESCRIPTION, item.Total, item.Free);
                 }
             }
-            // The list is fetched a second time here, so the SpaceInfo text set above only shows
-            // if GetStorages returns the same storage objects both times.
-            StorageList.ItemsSource = FileShareManager.Instance.GetStorages();
+            StorageList.ItemsSource = lstStorage;
         }
 
         /// <summary>

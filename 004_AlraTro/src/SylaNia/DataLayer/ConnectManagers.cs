@@ -174,31 +174,31 @@ namespace SylaNia.DataLayer
             switch (action)
             {
                 case EventCode.NM_SCAN:
-                    NotifyCenter.Instance.OnNM_SCAN(ret, description);
+                    NotifyCenter.Instance.OnNM_SCAN?.Invoke(ret, description);
                     break;
 
                 case EventCode.NM_OPENCONTROLCHANNEL:
-                    NotifyCenter.Instance.OnNM_OPENCONTROLCHANNEL(ret, description);
+                    NotifyCenter.Instance.OnNM_OPENCONTROLCHANNEL?.Invoke(ret, description);
                     break;
 
                 case EventCode.NM_CLOSECONTROLCHANNEL:
-                    NotifyCenter.Instance.OnNM_CLOSECONTROLCHANNEL(ret, description);
+                    NotifyCenter.Instance.OnNM_CLOSECONTROLCHANNEL?.Invoke(ret, description);
                     break;
 
                 case EventCode.NM_OPENNETSHARE_REMOTE_HOTSPOT:
-                    NotifyCenter.Instance.OnNM_OPENNETSHARE_REMOTE_HOTSPOT(ret, description);
+                    NotifyCenter.Instance.OnNM_OPENNETSHARE_REMOTE_HOTSPOT?.Invoke(ret, description);
                     break;
 
                 case EventCode.NM_OPENNETSHARE_CONNECT_HOTSPOT:
-                    NotifyCenter.Instance.OnNM_OPENNETSHARE_CONNECT_HOTSPOT(ret, description);
+                    NotifyCenter.Instance.OnNM_OPENNETSHARE_CONNECT_HOTSPOT?.Invoke(ret, description);
                     break;
 
                 case EventCode.NM_HOTDATA_CLOSE:
-                    NotifyCenter.Instance.OnHotDataClose(ret, description);
+                    NotifyCenter.Instance.OnHotDataClose?.Invoke(ret, description);
                     break;
 
                 case EventCode.NM_CONTROLCHANNELSTATUS:
-                    NotifyCenter.Instance.OnNM_CONTROLCHANNELSTATUS(ret, description);
+                    NotifyCenter.Instance.OnNM_CONTROLCHANNELSTATUS?.Invoke(ret, description);
 
                     break;
 
@@ -206,20 +206,20 @@ namespace SylaNia.DataLayer
                     break;
 
                 case EventCode.NM_FILESHARESTATUS:
-                    NotifyCenter.Instance.OnFileShareStatus(ret, description);
+                    NotifyCenter.Instance.OnFileShareStatus?.Invoke(ret, description);
                     break;
 
                 // Cancel is always reported against the Connecting state, whatever state the event
                 // came from.
                 case EventCode.NM_CANCELED:
-                    NotifyCenter.Instance.OnCancelConnect(CoffeeShare.Common.ConnectionState.Connecting);
+                    NotifyCenter.Instance.OnCancelConnect?.Invoke(CoffeeShare.Common.ConnectionState.Connecting);
                     break;
 
                 case EventCode.NM_DEVSTATUS:
                     break;
 
                 case EventCode.HOTDATA_OPEN:
-                    NotifyCenter.Instance.OnEnableHotData(ret, description);
+                    NotifyCenter.Instance.OnEnableHotData?.Invoke(ret, description);
                     break;
                 default:
                     break;
