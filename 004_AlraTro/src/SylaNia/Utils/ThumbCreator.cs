@@ -44,8 +44,8 @@ namespace SylaNia.Utils
                 // CacheOption must be set between BeginInit and EndInit; OnLoad reads the whole
                 // stream during EndInit, so the picture does not depend on the stream after this
                 // returns.
-                image.CacheOption = BitmapCacheOption.OnLoad;
                 image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
                 image.StreamSource = new MemoryStream(data);
                 image.EndInit();
                 return image;
