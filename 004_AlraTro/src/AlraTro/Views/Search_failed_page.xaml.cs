@@ -17,8 +17,6 @@ namespace AlraTro.Views
 
         private void grd_searched_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            // The rectangle and its parent grid both handle the bubbling mouse-up, so one click
-            // can start Scan twice.
             ConnectManagers.Instance.Scan(false);
         }
     }
