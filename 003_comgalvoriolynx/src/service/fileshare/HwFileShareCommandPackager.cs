@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Text;
 using com.galvorio.lynx.service.common;
 using com.galvorio.lynx.util;
@@ -65,65 +66,37 @@ namespace com.galvorio.lynx.service.fileshare
 
 		public virtual SetServerEnableRespond unpackSetServerStateRespond(byte[] buffer)
 		{
+			Dictionary<int, string> values = unpackValues(buffer);
 			// Always non-null, so that a failure reply still reaches the observer with its code.
-			SetServerEnableRespond respond = new SetServerEnableRespond { mFileShareInfo = new FileShareInfo() };
-			foreach (TLV tlv in new TlvUtils().builderTlvList(getValue(HEXUtils.byteToHex(buffer))).tlvs)
-			{
-				switch (HEXUtils.hexToInt(tlv.Tag))
-				{
-					case 127:
-						respond.mCode = HEXUtils.hexToInt(tlv.Value);
-						respond.mResult = respond.mCode == SUCCESS;
-						break;
-					case 1:
-						respond.mFileShareInfo.mIP = HEXUtils.hexToString(tlv.Value);
-						break;
-					case 2:
-						respond.mFileShareInfo.mPort = HEXUtils.hexToString(tlv.Value);
-						break;
-					case 3:
-						respond.mFileShareInfo.mPort1 = HEXUtils.hexToString(tlv.Value);
-						break;
-					case 4:
-						respond.mFileShareInfo.mFileTransPort = HEXUtils.hexToString(tlv.Value);
-						break;
-					case 5:
-						respond.mFileShareInfo.mUUID = HEXUtils.hexToString(tlv.Value);
-						break;
-					case 6:
-						respond.mFileShareInfo.mKey = HEXUtils.hexToString(tlv.Value);
-						break;
-				}
-			}
-			return respond;
+			FileShareInfo info = new FileShareInfo(text(values, 2), text(values, 1), text(values, 5), text(values, 6)) { mPort1 = text(values, 3), mFileTransPort = text(values, 4) };
+			int code = values.ContainsKey(127) ? HEXUtils.hexToInt(values[127]) : 0;
+			return new SetServerEnableRespond { mCode = code, mResult = code == SUCCESS, mFileShareInfo = info };
 		}
 
 		public virtual PingWifiRespond unpackPingWifiRespond(byte[] buffer)
 		{
-			PingWifiRespond respond = new PingWifiRespond { mPingInfo = new PingInfo() };
+			Dictionary<int, string> values = unpackValues(buffer);
+			PingInfo info = new PingInfo { mIP = text(values, 1), mPort = text(values, 2), mVersion = text(values, 3), mIsHotSpot = values.ContainsKey(4) && HEXUtils.hexToInt(values[4]) != 0 };
+			int code = values.ContainsKey(127) ? HEXUtils.hexToInt(values[127]) : 0;
+			return new PingWifiRespond { mCode = code, mResult = code == SUCCESS, mPingInfo = info };
+		}
+
+		/// <summary>
+		/// The values of a reply's TLV body by tag, as hex text.
+		/// </summary>
+		private Dictionary<int, string> unpackValues(byte[] buffer)
+		{
+			Dictionary<int, string> values = new Dictionary<int, string>();
 			foreach (TLV tlv in new TlvUtils().builderTlvList(getValue(HEXUtils.byteToHex(buffer))).tlvs)
 			{
-				switch (HEXUtils.hexToInt(tlv.Tag))
-				{
-					case 127:
-						respond.mCode = HEXUtils.hexToInt(tlv.Value);
-						respond.mResult = respond.mCode == SUCCESS;
-						break;
-					case 1:
-						respond.mPingInfo.mIP = HEXUtils.hexToString(tlv.Value);
-						break;
-					case 2:
-						respond.mPingInfo.mPort = HEXUtils.hexToString(tlv.Value);
-						break;
-					case 3:
-						respond.mPingInfo.mVersion = HEXUtils.hexToString(tlv.Value);
-						break;
-					case 4:
-						respond.mPingInfo.mIsHotSpot = HEXUtils.hexToInt(tlv.Value) != 0;
-						break;
-				}
+				values[HEXUtils.hexToInt(tlv.Tag)] = tlv.Value;
 			}
-			return respond;
+			return values;
+		}
+
+		private static string text(Dictionary<int, string> values, int tag)
+		{
+			return values.ContainsKey(tag) ? HEXUtils.hexToString(values[tag]) : null;
 		}
 
 		/// <summary>
