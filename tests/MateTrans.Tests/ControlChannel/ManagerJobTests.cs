@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using ContralChannelLibrary;
+using System.IO;
+using BelsaNex.Storage;
 using Xunit;
 
 namespace MateTrans.Tests.ControlChannel
@@ -44,9 +46,10 @@ namespace MateTrans.Tests.ControlChannel
         }
 
         [Fact]
-        public void FileShareBringsAddressSessionAndKey()
+        public async Task FileShareBringsAddressSessionAndKeyThatOpenTheMtpSession()
         {
-            using (PhoneRig rig = new PhoneRig())
+            string folder = Directory.CreateTempSubdirectory("matetrans-share").FullName;
+            using (PhoneRig rig = new PhoneRig("--folder", folder))
             {
                 rig.Connect();
 
@@ -54,10 +57,15 @@ namespace MateTrans.Tests.ControlChannel
 
                 Assert.Equal(true, rig.Wait(EventCode.FILESHARESTATUS, ActionStatus.COMPLETED));
                 Assert.Equal("127.0.0.1", rig.Manager.RemoteIP);
-                Assert.NotEqual(0u, rig.Manager.SessionID);
                 Assert.Equal(16, rig.Manager.EncryptKey.Length);
                 Assert.Same(rig.Manager.EncryptKey, rig.Manager.DecryptKey);
+                // As FileShareManager.OpenNew hands them on.
+                CoffeeDevice device = new CoffeeDevice();
+                Assert.True(await device.OpenAsyncNew(rig.Manager.RemoteIP, new List<int> { rig.Manager.RemotePort, rig.Manager.RemotePort1 },
+                    rig.Manager.SessionID, true, rig.Manager.EncryptKey, rig.Manager.DecryptKey, rig.Manager.GetRemoteMac(), false));
+                device.Close();
             }
+            Directory.Delete(folder, true);
         }
 
         /// <summary>
