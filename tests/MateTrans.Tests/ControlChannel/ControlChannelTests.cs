@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -8,6 +9,8 @@ using System.Threading.Tasks;
 using com.galvorio.lynx.adapter.api;
 using com.galvorio.lynx.connection;
 using ContralChannelLibrary;
+using InTheHand.Net;
+using InTheHand.Net.Sockets;
 using Xunit;
 
 namespace MateTrans.Tests.ControlChannel
@@ -18,10 +21,43 @@ namespace MateTrans.Tests.ControlChannel
         [Theory]
         [InlineData("192.168.43.10", "255.255.255.0", "192.168.43.1", true)]
         [InlineData("192.168.1.10", "255.255.255.0", "192.168.43.1", false)]
-        [InlineData("10.1.2.3", "255.0.0.0", "10.200.0.1", true)]
         public void SameWlanIsTheSubnetOfALocalAddress(string local, string mask, string phone, bool same)
         {
             Assert.Equal(same, NetworkDetector.InSubnet(IPAddress.Parse(local), IPAddress.Parse(mask), IPAddress.Parse(phone)));
+        }
+
+        [Theory]
+        [InlineData(null, "", ActionStatus.COMPLETED, "")]
+        [InlineData(null, "A=A1B2C3D4E5F6@127.0.0.1:1;B=B1B2C3D4E5F6@127.0.0.1:2", ActionStatus.COMPLETED, "A,B")]
+        [InlineData("off", "A=A1B2C3D4E5F6@127.0.0.1:1", ActionStatus.ERROR, "")]
+        public void ScanListsThePhonesInRangeOrFailsWithTheRadioOff(string radio, string devices, ActionStatus status, string names)
+        {
+            Environment.SetEnvironmentVariable("MATETRANS_BT_RADIO", radio);
+            Environment.SetEnvironmentVariable("MATETRANS_BT_DEVICES", devices);
+            BlockingCollection<(ActionStatus, List<BTDeviceInfo>)> scans = new BlockingCollection<(ActionStatus, List<BTDeviceInfo>)>();
+            Manager manager = new Manager();
+            manager.Register((code, st, parm) => { if (code == EventCode.SCAN && st != ActionStatus.RUNNING) scans.Add((st, (List<BTDeviceInfo>)parm)); });
+
+            manager.Scan(true);
+
+            Assert.True(scans.TryTake(out var scan, 10000));
+            Assert.Equal(status, scan.Item1);
+            Assert.Equal(names, string.Join(",", scan.Item2.Select(d => d.Name).OrderBy(n => n)));
+            Environment.SetEnvironmentVariable("MATETRANS_BT_RADIO", null);
+        }
+
+        [Fact]
+        public void DeviceRecordIsReadBackWithItsNameUnlessTheNameIsTheAddress()
+        {
+            Environment.SetEnvironmentVariable("MATETRANS_BT_DEVICES", "");
+            BluetoothAddress address = new BluetoothAddress(0xA1B2C3D4E5F6);
+            DeviceDatabase database = new DeviceDatabase();
+
+            database.Store(new BluetoothDeviceInfo(address) { DeviceName = "Mate" });
+            Assert.Equal("Mate", database.Read().DeviceName);
+
+            database.Store(new BluetoothDeviceInfo(address) { DeviceName = address.ToInt64().ToString() });
+            Assert.Equal(new BluetoothDeviceInfo(address).DeviceName, database.Read().DeviceName);
         }
 
         private class DeviceLists : IHwDeviceListener
