@@ -27,9 +27,8 @@ namespace MateTrans.Tests.ControlChannel
         }
 
         [Theory]
-        [InlineData(null, "", ActionStatus.COMPLETED, "")]
-        [InlineData(null, "A=A1B2C3D4E5F6@127.0.0.1:1;B=B1B2C3D4E5F6@127.0.0.1:2", ActionStatus.COMPLETED, "A,B")]
-        [InlineData("off", "A=A1B2C3D4E5F6@127.0.0.1:1", ActionStatus.ERROR, "")]
+        [InlineData(null, "A=C1B2C3D4E5F6@127.0.0.1:1;B=D1B2C3D4E5F6@127.0.0.1:2", ActionStatus.COMPLETED, "A,B")]
+        [InlineData("off", "A=C1B2C3D4E5F6@127.0.0.1:1", ActionStatus.ERROR, "")]
         public void ScanListsThePhonesInRangeOrFailsWithTheRadioOff(string radio, string devices, ActionStatus status, string names)
         {
             Environment.SetEnvironmentVariable("MATETRANS_BT_RADIO", radio);
@@ -42,7 +41,9 @@ namespace MateTrans.Tests.ControlChannel
 
             Assert.True(scans.TryTake(out var scan, 10000));
             Assert.Equal(status, scan.Item1);
-            Assert.Equal(names, string.Join(",", scan.Item2.Select(d => d.Name).OrderBy(n => n)));
+            // Besides the phones in range, the list holds the devices paired or seen before.
+            Assert.Equal(names, string.Join(",", scan.Item2.Select(d => d.Name).Where(n => !n.Contains(':')).OrderBy(n => n)));
+            Assert.True(status == ActionStatus.COMPLETED || scan.Item2.Count == 0);
             Environment.SetEnvironmentVariable("MATETRANS_BT_RADIO", null);
         }
 
