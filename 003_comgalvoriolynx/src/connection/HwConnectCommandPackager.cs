@@ -39,14 +39,7 @@ namespace com.galvorio.lynx.connection
 			{
 				return -1;
 			}
-			foreach (TLV tlv in new TlvUtils().builderTlvList(getValue(HEXUtils.byteToHex(buffer))).tlvs)
-			{
-				if (HEXUtils.hexToInt(tlv.Tag) == 127)
-				{
-					return HEXUtils.hexToInt(tlv.Value);
-				}
-			}
-			return -1;
+			return resultCode(unpackValues(buffer), -1);
 		}
 	}
 }

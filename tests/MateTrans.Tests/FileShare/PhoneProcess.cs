@@ -33,12 +33,7 @@ namespace MateTrans.Tests.FileShare
 
         public PhoneProcess()
         {
-            string tfm = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-            string dll = Path.Combine(tfm, "..", "..", "..", "..", "..", "stubs", "Phone", "bin", Path.GetFileName(Path.GetDirectoryName(tfm)), "net10.0", "Phone.dll");
-            ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-            foreach (string a in new[] { dll, "--folder", Folder, "--mac", Mac })
-                start.ArgumentList.Add(a);
-            mProcess = Process.Start(start);
+            mProcess = ControlChannel.PhoneRig.StartStub("Phone", new[] { "--folder", Folder, "--mac", Mac });
             string line;
             while ((line = mProcess.StandardOutput.ReadLine()) != null && !line.StartsWith("lynx "))
             {

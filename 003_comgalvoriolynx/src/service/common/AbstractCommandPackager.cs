@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Text;
 using com.galvorio.lynx.util;
 
@@ -38,6 +39,27 @@ namespace com.galvorio.lynx.service.common
 		protected string getValue(string hex)
 		{
 			return hex.Length > 4 ? hex.Substring(4) : "";
+		}
+
+		/// <summary>
+		/// The values of a message's TLV body by tag, as hex text.
+		/// </summary>
+		protected Dictionary<int, string> unpackValues(byte[] buffer)
+		{
+			Dictionary<int, string> values = new Dictionary<int, string>();
+			foreach (TLV tlv in new TlvUtils().builderTlvList(getValue(HEXUtils.byteToHex(buffer))).tlvs)
+			{
+				values[HEXUtils.hexToInt(tlv.Tag)] = tlv.Value;
+			}
+			return values;
+		}
+
+		/// <summary>
+		/// The result code of a reply (tag 127), or missing when it has none.
+		/// </summary>
+		protected static int resultCode(Dictionary<int, string> values, int missing)
+		{
+			return values.ContainsKey(127) ? HEXUtils.hexToInt(values[127]) : missing;
 		}
 
 		/// <summary>

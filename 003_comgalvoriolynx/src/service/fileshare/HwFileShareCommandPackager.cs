@@ -69,7 +69,7 @@ namespace com.galvorio.lynx.service.fileshare
 			Dictionary<int, string> values = unpackValues(buffer);
 			// Always non-null, so that a failure reply still reaches the observer with its code.
 			FileShareInfo info = new FileShareInfo(text(values, 2), text(values, 1), text(values, 5), text(values, 6)) { mPort1 = text(values, 3), mFileTransPort = text(values, 4) };
-			int code = values.ContainsKey(127) ? HEXUtils.hexToInt(values[127]) : 0;
+			int code = resultCode(values, 0);
 			return new SetServerEnableRespond { mCode = code, mResult = code == SUCCESS, mFileShareInfo = info };
 		}
 
@@ -77,21 +77,8 @@ namespace com.galvorio.lynx.service.fileshare
 		{
 			Dictionary<int, string> values = unpackValues(buffer);
 			PingInfo info = new PingInfo { mIP = text(values, 1), mPort = text(values, 2), mVersion = text(values, 3), mIsHotSpot = values.ContainsKey(4) && HEXUtils.hexToInt(values[4]) != 0 };
-			int code = values.ContainsKey(127) ? HEXUtils.hexToInt(values[127]) : 0;
+			int code = resultCode(values, 0);
 			return new PingWifiRespond { mCode = code, mResult = code == SUCCESS, mPingInfo = info };
-		}
-
-		/// <summary>
-		/// The values of a reply's TLV body by tag, as hex text.
-		/// </summary>
-		private Dictionary<int, string> unpackValues(byte[] buffer)
-		{
-			Dictionary<int, string> values = new Dictionary<int, string>();
-			foreach (TLV tlv in new TlvUtils().builderTlvList(getValue(HEXUtils.byteToHex(buffer))).tlvs)
-			{
-				values[HEXUtils.hexToInt(tlv.Tag)] = tlv.Value;
-			}
-			return values;
 		}
 
 		private static string text(Dictionary<int, string> values, int tag)
