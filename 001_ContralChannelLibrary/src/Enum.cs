@@ -49,7 +49,7 @@ namespace ContralChannelLibrary
         CANCELED = 0X0007,
 
         // The app's names for these statuses, each under the event it comes with (a refusal by the phone is DISABLED).
-        ScanSuccess = COMPLETED, ScanSuccessWithEnabledData = COMPLETED, OpenControlChannelSuccess = COMPLETED, OpenNetShareSuccess = COMPLETED, EnableFileShareSuccess = COMPLETED,
+        ScanSuccess = RUNNING, ScanSuccessWithEnabledData = COMPLETED, OpenControlChannelSuccess = COMPLETED, OpenNetShareSuccess = COMPLETED, EnableFileShareSuccess = COMPLETED,
         ScanFailed = ERROR, OpenControlChannelFailed = ERROR, ControlChannelFailed = ERROR, OpenNetShareFailed = ERROR, EnableFileShareFailed = ERROR, ACTION_STARSTATUS_CONNECTIONABNOMAL = ERROR,
         OpenControlChannelRejected = DISABLED, OpenNetShareRejected = DISABLED, EnableHotDataFailed = DISABLED, ACTION_STATUS_BLUETOOTH_DISABLED = DISABLED,
         ControlChannelClosed = CLOSED, HotPositionClosed = CLOSED, ACTION_STARSTATUS_CONTROLCHANEELDISCONNECTED = CLOSED

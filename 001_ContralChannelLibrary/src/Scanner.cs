@@ -8,7 +8,7 @@ using InTheHand.Net.Sockets;
 namespace ContralChannelLibrary
 {
     /// <summary>
-    /// Bluetooth discovery for Manager. Scan reports its result as SCAN/COMPLETED through the context.
+    /// Bluetooth discovery for Manager. Scan reports its result as SCAN/COMPLETED through the context, then ends the scan with SCAN/COMPLETED null.
     /// </summary>
     internal class Scanner
     {
@@ -43,6 +43,7 @@ namespace ContralChannelLibrary
             }
             List<BTDeviceInfo> devices = found.Select(ToInfo).ToList();
             mContext.Notify(EventCode.SCAN, ActionStatus.COMPLETED, devices);
+            mContext.Notify(EventCode.SCAN, ActionStatus.COMPLETED, null);
         }
 
         /// <summary>

@@ -2,10 +2,12 @@
 // RFCOMM connect, with only the members MateTrans calls.
 // MATETRANS_BT_DEVICES names the phones in range: "name=AABBCCDDEEFF@127.0.0.1:port;..."; Connect opens a TCP stream
 // to the named endpoint (the phone stand-in). MATETRANS_BT_RADIO=off means there is no radio; any other value names
-// it (default: the machine name). Pairings and remembered devices last as long as the process.
+// it (default: the machine name). Pairings and remembered devices are kept, as the system keeps them, in the file
+// MateTrans-bluetooth.txt in the local application data folder, and read back by the next process.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using InTheHand.Net.Bluetooth;
@@ -46,7 +48,8 @@ namespace InTheHand.Net.Bluetooth
     /// <summary>The air around this PC: the phones the setting names, and what this radio knows of them.</summary>
     internal static class Air
     {
-        internal static readonly HashSet<long> Paired = new HashSet<long>(), Remembered = new HashSet<long>();
+        private static readonly string sStore = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "MateTrans-bluetooth.txt");
+        internal static readonly HashSet<long> Paired = Load(0), Remembered = Load(1);
         internal static readonly Dictionary<long, int> Links = new Dictionary<long, int>();
 
         internal static Dictionary<long, (string Name, string Host, int Port)> Phones()
@@ -62,6 +65,18 @@ namespace InTheHand.Net.Bluetooth
         }
 
         internal static bool Has(HashSet<long> set, BluetoothAddress a) { lock (set) return set.Contains(a.ToInt64()); }
+
+        /// <summary>Line 0 of the store lists the paired devices, line 1 the remembered ones.</summary>
+        private static HashSet<long> Load(int line)
+        {
+            string[] lines = File.Exists(sStore) ? File.ReadAllLines(sStore) : new string[0];
+            return new HashSet<long>(lines.Length > line ? lines[line].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(a => long.Parse(a, NumberStyles.AllowHexSpecifier)) : new long[0]);
+        }
+
+        internal static void Save()
+        {
+            lock (Paired) lock (Remembered) File.WriteAllLines(sStore, new[] { string.Join(" ", Paired.Select(a => a.ToString("X12"))), string.Join(" ", Remembered.Select(a => a.ToString("X12"))) });
+        }
     }
 
     public class BluetoothRadio
@@ -94,10 +109,17 @@ namespace InTheHand.Net.Bluetooth
                     return false;
             }
             lock (Air.Paired) Air.Paired.Add(device.ToInt64());
+            Air.Save();
             return true;
         }
 
-        public static bool RemoveDevice(BluetoothAddress device) { lock (Air.Paired) return Air.Paired.Remove(device.ToInt64()); }
+        public static bool RemoveDevice(BluetoothAddress device)
+        {
+            bool removed;
+            lock (Air.Paired) removed = Air.Paired.Remove(device.ToInt64());
+            Air.Save();
+            return removed;
+        }
     }
 
     public class BluetoothWin32AuthenticationEventArgs : EventArgs
@@ -178,7 +200,10 @@ namespace InTheHand.Net.Sockets
         {
             var found = new List<long>();
             if (unknown)
+            {
                 lock (Air.Remembered) foreach (long a in Air.Phones().Keys) { found.Add(a); Air.Remembered.Add(a); }
+                Air.Save();
+            }
             if (authenticated) lock (Air.Paired) found.AddRange(Air.Paired);
             if (remembered) lock (Air.Remembered) found.AddRange(Air.Remembered);
             return found.Distinct().Take(maxDevices).Select(a => new BluetoothDeviceInfo(new BluetoothAddress(a))).ToArray();

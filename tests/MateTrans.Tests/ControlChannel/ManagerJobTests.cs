@@ -4,6 +4,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using ContralChannelLibrary;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
 using BelsaNex.Storage;
 using Xunit;
 
@@ -15,6 +17,9 @@ namespace MateTrans.Tests.ControlChannel
     [Collection(PhoneCollection.Name)]
     public class ManagerJobTests
     {
+        /// <summary>
+        /// The devices page reads the SCAN events as start (ScanSuccess, an empty list), results, then end (null).
+        /// </summary>
         [Fact]
         public void ScanFindsThePhone()
         {
@@ -22,8 +27,36 @@ namespace MateTrans.Tests.ControlChannel
             {
                 rig.Manager.Scan(true);
 
-                List<BTDeviceInfo> found = (List<BTDeviceInfo>)rig.Wait(EventCode.SCAN, ActionStatus.COMPLETED);
+                rig.Wait(EventCode.SCAN, ActionStatus.ScanSuccess);
+                List<BTDeviceInfo> found = (List<BTDeviceInfo>)rig.Wait(EventCode.SCAN, ActionStatus.ScanSuccessWithEnabledData);
                 Assert.Contains(found, d => d.Name == "Mate" && d.DeviceType == BlueTootheDeviceType.PHONE && d.Equals(rig.Device));
+                Assert.Null(rig.Wait(EventCode.SCAN, ActionStatus.ScanSuccessWithEnabledData));
+                Assert.DoesNotContain(rig.Events, e => e.Code == EventCode.SCAN);
+            }
+        }
+
+        /// <summary>
+        /// The libraries loaded afresh, as at the next start of the app, with the same data.
+        /// </summary>
+        private class NextStart : AssemblyLoadContext
+        {
+            protected override Assembly Load(AssemblyName name)
+            {
+                string path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
+                return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
+            }
+        }
+
+        [Fact]
+        public void PhoneConnectedBeforeIsTheAutoConnectDeviceAtTheNextStart()
+        {
+            using (PhoneRig rig = new PhoneRig())
+            {
+                rig.Connect();
+
+                dynamic manager = new NextStart().LoadFromAssemblyName(typeof(Manager).Assembly.GetName()).CreateInstance(typeof(Manager).FullName);
+                dynamic device = manager.GetCanAutoConnectedDevice();
+                Assert.Equal(PhoneRig.Mac, device.DeviceInfo.DeviceAddress.ToString());
             }
         }
 
