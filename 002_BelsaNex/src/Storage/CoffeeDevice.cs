@@ -611,7 +611,7 @@ namespace BelsaNex.Storage
 						var basicProperties = GetBasicProperties(loadChildProps);
 						var newChild = new CoffeeFile(folder, childHandle, basicProperties);
 						folder.Add(newChild);
-						mFs.Add(newChild, false);
+						mFs.Add(newChild, true);
 
 						// If the device sent a thumbnail with the properties, it is cached
 						// locally. Otherwise the cache or the device is asked for one.

@@ -29,7 +29,7 @@ namespace BelsaNex.Storage
         }
 
         public CoffeeFile(CoffeeFile parent, uint handle, CoffeeFileBasicProperties properties)
-            : this(parent, parent.StorageID, handle, properties)
+            : this(parent, properties.StorageID, handle, properties)
         {
         }
 
@@ -71,7 +71,8 @@ namespace BelsaNex.Storage
 
         public bool Navigated { get; private set; }
 
-        public bool IsVirtualNavigate { get; set; }
+        private bool mIsVirtualNavigate;
+        public bool IsVirtualNavigate { get { return mIsVirtualNavigate; } set { if (value != mIsVirtualNavigate) Clear(); mIsVirtualNavigate = value; } }
 
         public IEnumerable<uint> ChildHandles { get { return mChildHandles; } }
 

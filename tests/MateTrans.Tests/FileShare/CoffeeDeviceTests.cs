@@ -102,6 +102,46 @@ namespace MateTrans.Tests.FileShare
         }
 
         [Fact]
+        public async Task AFolderOpenedFromTheInboxAfterItsAlbumListsAllItsFiles()
+        {
+            using (PhoneProcess phone = new PhoneProcess())
+            {
+                phone.Put("Holiday/beach.png", 10);
+                phone.Put("Holiday/sunset.jpg", 20);
+                phone.Put("Holiday/itinerary.txt", 30);
+                CoffeeDevice device = await phone.Open(false);
+                CoffeeFile pictures = (await List(device.NavigateCategoriesAsync)).Single(c => c.Handle == (uint)CoffeeFileCategory.CATEGORY_PICTURE);
+                pictures.IsVirtualNavigate = true;
+                CoffeeFile album = (await Browse(device, pictures)).Single();
+                album.IsVirtualNavigate = true;
+                Assert.Equal(new[] { "beach.png", "sunset.jpg" }, (await Browse(device, album)).Select(f => f.BasicProperties.Name));
+
+                CoffeeFile holiday = (await Browse(device, device.InBox)).Single();
+                holiday.IsVirtualNavigate = false;
+                Assert.Equal(new[] { "beach.png", "itinerary.txt", "sunset.jpg" }, (await Browse(device, holiday)).Select(f => f.BasicProperties.Name));
+                album.IsVirtualNavigate = true;
+                Assert.Equal(new[] { "beach.png", "sunset.jpg" }, (await Browse(device, album)).Select(f => f.BasicProperties.Name));
+            }
+        }
+
+        [Fact]
+        public async Task AFileRefreshedInItsFolderIsSeenFromItsCategory()
+        {
+            using (PhoneProcess phone = new PhoneProcess())
+            {
+                string notes = phone.Put("Documents/notes.txt", 10);
+                CoffeeDevice device = await phone.Open(false);
+                CoffeeFile documents = (await List(device.NavigateCategoriesAsync)).Single(c => c.Handle == (uint)CoffeeFileCategory.CATEGORY_DOCUMENT);
+                CoffeeFile folder = (await Browse(device, device.InBox)).Single();
+                await Browse(device, folder);
+
+                File.WriteAllBytes(notes, new byte[25]);
+                Assert.Equal(25UL, (await Browse(device, folder, CoffeeDevice.NavigatePolicy.UpdateAll)).Single().BasicProperties.Size);
+                Assert.Equal(25UL, (await Browse(device, documents)).Single().BasicProperties.Size);
+            }
+        }
+
+        [Fact]
         public async Task SaveFilesAndFoldersToALocalFolder()
         {
             using (PhoneProcess phone = new PhoneProcess())
