@@ -49,6 +49,7 @@ namespace InTheHand.Net.Bluetooth
     internal static class Air
     {
         private static readonly string sStore = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "MateTrans-bluetooth.txt");
+        private static readonly string[] sSaved = File.Exists(sStore) ? File.ReadAllLines(sStore) : new string[0];
         internal static readonly HashSet<long> Paired = Load(0), Remembered = Load(1);
         internal static readonly Dictionary<long, int> Links = new Dictionary<long, int>();
 
@@ -67,11 +68,8 @@ namespace InTheHand.Net.Bluetooth
         internal static bool Has(HashSet<long> set, BluetoothAddress a) { lock (set) return set.Contains(a.ToInt64()); }
 
         /// <summary>Line 0 of the store lists the paired devices, line 1 the remembered ones.</summary>
-        private static HashSet<long> Load(int line)
-        {
-            string[] lines = File.Exists(sStore) ? File.ReadAllLines(sStore) : new string[0];
-            return new HashSet<long>(lines.Length > line ? lines[line].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(a => long.Parse(a, NumberStyles.AllowHexSpecifier)) : new long[0]);
-        }
+        private static HashSet<long> Load(int line) =>
+            new HashSet<long>(sSaved.Skip(line).Take(1).SelectMany(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Select(a => long.Parse(a, NumberStyles.AllowHexSpecifier)));
 
         internal static void Save()
         {
