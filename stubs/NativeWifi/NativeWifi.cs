@@ -167,9 +167,12 @@ namespace NativeWifi
                     WlanConnectionNotification?.Invoke(data, new Wlan.WlanConnectionNotificationData { profileName = profileName });
             }
 
+            /// <summary>A hotspot whose file goes while it is read (the phone closing it) is not there: no ssid.</summary>
             private static Dictionary<string, string> ReadHotspot(string file)
             {
-                var h = File.ReadAllLines(file).Select(l => l.Split(new[] { '=' }, 2)).Where(kv => kv.Length == 2).ToDictionary(kv => kv[0].Trim(), kv => kv[1].Trim());
+                string[] lines;
+                try { lines = File.ReadAllLines(file); } catch (FileNotFoundException) { lines = new string[0]; }
+                var h = lines.Select(l => l.Split(new[] { '=' }, 2)).Where(kv => kv.Length == 2).ToDictionary(kv => kv[0].Trim(), kv => kv[1].Trim());
                 h.TryGetValue("key", out string key);
                 h["key"] = key ?? "";
                 if (key == null || key.Length == 0) { h["auth"] = "open"; h["cipher"] = "none"; }
