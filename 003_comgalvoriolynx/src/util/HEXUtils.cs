@@ -87,15 +87,13 @@ namespace com.galvorio.lynx.util
             StringBuilder unicode = new StringBuilder();
             for (int i = 0; i < @string.Length; i++)
             {
-                // Each char becomes one UTF-16 code unit in hex. Chars up to 128 get a "00"
-                // prefix, so a char such as 'A' gives "0041".
+                // Each char becomes one UTF-16 code unit in four hex digits. Chars up to 128 get a
+                // "00" prefix, so a char such as 'A' gives "0041"; the others are padded to four.
                 int chr = @string[i];
-                string hexStr = chr.ToString("x");
-                // Chars from 129 to 0xFFF get no padding and produce fewer than four digits, so
-                // the output no longer splits into 4-digit groups for unicodeToString.
+                string hexStr = chr.ToString("x2");
                 if (chr > 128)
                 {
-                    unicode.Append(hexStr);
+                    unicode.Append(hexStr.PadLeft(4, '0'));
                 }
                 else
                 {
@@ -259,13 +257,12 @@ namespace com.galvorio.lynx.util
         public static int byteToInt(sbyte data)
         {
             int value = -1;
-            // Maps a signed byte to 0 to 255. Example: -1 (0xFF) minus 0x80 gives -129, plus 256
-            // gives 127, not 255.
+            // Maps a signed byte to 0 to 255. Example: -1 (0xFF) gives 255.
             int tag = data & 0x80;
             value = data;
             if (tag > 0)
             {
-                value = data - 0x80;
+                value = data & 0xFF;
                 if (value < 0)
                 {
                     value = value + 256;

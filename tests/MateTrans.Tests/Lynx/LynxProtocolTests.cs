@@ -41,6 +41,8 @@ namespace MateTrans.Tests.Lynx
             Assert.Equal("6501", HEXUtils.byteToHex(new byte[] { 0x65, 0x01 }));
             Assert.Equal("热点-AP", HEXUtils.hexToString(HEXUtils.stringToHex("热点-AP")));
             Assert.Equal(100000, HEXUtils.hexToInt("000186A0"));
+            Assert.Equal("é\n中", HEXUtils.unicodeToString(HEXUtils.stringToUnicode("é\n中")));
+            Assert.Equal(255, HEXUtils.byteToInt(-1));
         }
 
         [Fact]
