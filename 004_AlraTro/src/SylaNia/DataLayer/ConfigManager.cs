@@ -30,8 +30,8 @@ namespace SylaNia.DataLayer
         /// </summary>
         public double[] netflowdb = new double[] { 20.0, 50.0, 100.0, 500.0, -1 };
         /// <summary>
-        /// Buffer size passed to every read below. Data longer than this is cut off by the API, not
-        /// reported as an error.
+        /// Buffer size in characters passed to every read below. Data longer than this is cut off by
+        /// the API, not reported as an error.
         /// </summary>
         public const int MaxSectionSize = 32767;
 
@@ -206,7 +206,7 @@ namespace SylaNia.DataLayer
             }
             // The native buffer is freed in the finally block even if the call or the parsing
             // throws.
-            IntPtr returnBuffer = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr returnBuffer = Marshal.AllocCoTaskMem(MaxSectionSize * Marshal.SystemDefaultCharSize);
 
             string[] keyValues;
             try
@@ -263,7 +263,7 @@ namespace SylaNia.DataLayer
             {
                 return new string[0];
             }
-            IntPtr buffer = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr buffer = Marshal.AllocCoTaskMem(MaxSectionSize * Marshal.SystemDefaultCharSize);
             int retVal;
             string[] keyValues;
             try
@@ -282,7 +282,7 @@ namespace SylaNia.DataLayer
 
         public string[] GetSectionNames()
         {
-            IntPtr returnBuffer = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr returnBuffer = Marshal.AllocCoTaskMem(MaxSectionSize * Marshal.SystemDefaultCharSize);
             int retVal;
             string[] sectionNames;
             try
