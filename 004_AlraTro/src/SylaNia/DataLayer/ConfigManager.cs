@@ -413,14 +413,14 @@ namespace SylaNia.DataLayer
                 String fpath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).TrimEnd('\\') + "\\MateTrans";
                 // TrimEnd guards against a doubled separator if the folder path ends in a
                 // backslash.
+                // GetUpgradeFilePath builds its path from the same folder, so both files sit side
+                // by side. It is set before the folder is made, so that a failure there leaves no
+                // null file name, which the API would take as the system's win.ini.
+                m_path = fpath + "\\config.ini";
                 if (!System.IO.Directory.Exists(fpath))
                 {
                     System.IO.Directory.CreateDirectory(fpath);
                 }
-
-                // GetUpgradeFilePath builds its path from the same folder, so both files sit side
-                // by side.
-                m_path = fpath + "\\config.ini";
 
                 //Createfile
                 FileTool.CreateFile(m_path);
