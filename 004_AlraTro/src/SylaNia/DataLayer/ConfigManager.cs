@@ -741,8 +741,8 @@ namespace SylaNia.DataLayer
 
         public string GetEnUrl()
         {
-            // Returns a fixed value. The EnUrl key written by SetEnUrl is read by GetEnUser and
-            // GetEnDBHIDE, not here.
+            // Returns a fixed value. The EnUrl key written by SetEnUrl is read by GetEnUser, not
+            // here.
             return @"http://www.product.example/worldwide/en/index.html";
         }
 
@@ -831,9 +831,7 @@ namespace SylaNia.DataLayer
         /// <returns></returns>
         public string GetEnUser()
         {
-            // Shares the EnUrl key with GetEnDBHIDE. Once EnUrl is set, both return the same
-            // stored value, and the built-in fallback applies only while the key is missing or
-            // empty.
+            // The built-in fallback applies only while the EnUrl key is missing or empty.
             return this.GetString("Info", "EnUrl", @"http://policy.example/policy/user/en");
         }
         /// <summary>
@@ -846,19 +844,20 @@ namespace SylaNia.DataLayer
         }
 
         /// <summary>
-        /// Reads the same EnUrl key as GetEnUser, with a different fallback.
+        /// Reads its own key, not the EnUrl key of GetEnUser, so a stored user protocol url is not
+        /// returned as the privacy url.
         /// </summary>
         public string GetEnDBHIDE()
         {
-            return this.GetString("Info", "EnUrl", @"http://policy.example/policy/privacy/en");
+            return this.GetString("Info", "EnDBHIDE", @"http://policy.example/policy/privacy/en");
         }
 
         /// <summary>
-        /// Reads the same ZhUrl key as GetZhUser, with a different fallback.
+        /// Reads its own key, not the ZhUrl key of GetZhUser.
         /// </summary>
         public string GetZhDBHIDE()
         {
-            return this.GetString("Info", "ZhUrl", @"http://policy.example/policy/privacy/zhCN");
+            return this.GetString("Info", "ZhDBHIDE", @"http://policy.example/policy/privacy/zhCN");
         }
         #endregion
 
