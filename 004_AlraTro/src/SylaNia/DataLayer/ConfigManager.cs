@@ -30,8 +30,8 @@ namespace SylaNia.DataLayer
         /// </summary>
         public double[] netflowdb = new double[] { 20.0, 50.0, 100.0, 500.0, -1 };
         /// <summary>
-        /// Buffer size passed to every read below. Data longer than this is cut off by the API, not
-        /// reported as an error.
+        /// Buffer size in characters passed to every read below. Data longer than this is cut off by
+        /// the API, not reported as an error.
         /// </summary>
         public const int MaxSectionSize = 32767;
 
@@ -206,7 +206,7 @@ namespace SylaNia.DataLayer
             }
             // The native buffer is freed in the finally block even if the call or the parsing
             // throws.
-            IntPtr returnBuffer = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr returnBuffer = Marshal.AllocCoTaskMem(MaxSectionSize * Marshal.SystemDefaultCharSize);
 
             string[] keyValues;
             try
@@ -263,7 +263,7 @@ namespace SylaNia.DataLayer
             {
                 return new string[0];
             }
-            IntPtr buffer = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr buffer = Marshal.AllocCoTaskMem(MaxSectionSize * Marshal.SystemDefaultCharSize);
             int retVal;
             string[] keyValues;
             try
@@ -282,7 +282,7 @@ namespace SylaNia.DataLayer
 
         public string[] GetSectionNames()
         {
-            IntPtr returnBuffer = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr returnBuffer = Marshal.AllocCoTaskMem(MaxSectionSize * Marshal.SystemDefaultCharSize);
             int retVal;
             string[] sectionNames;
             try
@@ -413,14 +413,14 @@ namespace SylaNia.DataLayer
                 String fpath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).TrimEnd('\\') + "\\MateTrans";
                 // TrimEnd guards against a doubled separator if the folder path ends in a
                 // backslash.
+                // GetUpgradeFilePath builds its path from the same folder, so both files sit side
+                // by side. It is set before the folder is made, so that a failure there leaves no
+                // null file name, which the API would take as the system's win.ini.
+                m_path = fpath + "\\config.ini";
                 if (!System.IO.Directory.Exists(fpath))
                 {
                     System.IO.Directory.CreateDirectory(fpath);
                 }
-
-                // GetUpgradeFilePath builds its path from the same folder, so both files sit side
-                // by side.
-                m_path = fpath + "\\config.ini";
 
                 //Createfile
                 FileTool.CreateFile(m_path);
@@ -741,8 +741,8 @@ namespace SylaNia.DataLayer
 
         public string GetEnUrl()
         {
-            // Returns a fixed value. The EnUrl key written by SetEnUrl is read by GetEnUser and
-            // GetEnDBHIDE, not here.
+            // Returns a fixed value. The EnUrl key written by SetEnUrl is read by GetEnUser, not
+            // here.
             return @"http://www.product.example/worldwide/en/index.html";
         }
 
@@ -831,9 +831,7 @@ namespace SylaNia.DataLayer
         /// <returns></returns>
         public string GetEnUser()
         {
-            // Shares the EnUrl key with GetEnDBHIDE. Once EnUrl is set, both return the same
-            // stored value, and the built-in fallback applies only while the key is missing or
-            // empty.
+            // The built-in fallback applies only while the EnUrl key is missing or empty.
             return this.GetString("Info", "EnUrl", @"http://policy.example/policy/user/en");
         }
         /// <summary>
@@ -846,19 +844,20 @@ namespace SylaNia.DataLayer
         }
 
         /// <summary>
-        /// Reads the same EnUrl key as GetEnUser, with a different fallback.
+        /// Reads its own key, not the EnUrl key of GetEnUser, so a stored user protocol url is not
+        /// returned as the privacy url.
         /// </summary>
         public string GetEnDBHIDE()
         {
-            return this.GetString("Info", "EnUrl", @"http://policy.example/policy/privacy/en");
+            return this.GetString("Info", "EnDBHIDE", @"http://policy.example/policy/privacy/en");
         }
 
         /// <summary>
-        /// Reads the same ZhUrl key as GetZhUser, with a different fallback.
+        /// Reads its own key, not the ZhUrl key of GetZhUser.
         /// </summary>
         public string GetZhDBHIDE()
         {
-            return this.GetString("Info", "ZhUrl", @"http://policy.example/policy/privacy/zhCN");
+            return this.GetString("Info", "ZhDBHIDE", @"http://policy.example/policy/privacy/zhCN");
         }
         #endregion
 
