@@ -426,8 +426,9 @@ namespace AlraTro.Views
 
 
         /// <summary>
-        /// Only non-folder items add to the size and the count. A selection of only folders starts
-        /// with 0 files and a zero-size bar.
+        /// Files add to the size and the count; a folder adds the files under it, because the
+        /// device reports each of those as it is saved. A folder that cannot be listed adds only
+        /// the files counted before the failure.
         /// </summary>
         public void InitReceiveUI()
         {
@@ -438,6 +439,10 @@ namespace AlraTro.Views
                 {
                     num += (ulong)coffeeFile.BasicProperties.Size;
                     this.mFilesCount++;
+                }
+                else
+                {
+                    try { num += RecruisveFolder(coffeeFile); } catch (OperationCanceledException) { }
                 }
             }
             this.mRestFilesCount = this.mFilesCount;
