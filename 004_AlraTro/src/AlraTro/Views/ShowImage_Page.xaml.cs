@@ -69,10 +69,11 @@ namespace AlraTro.Views
                 }
 
                 string path = FileShareManager.Instance.GetCachePath(file.File);
-                // With no cache path there is nowhere to save, so the current display is left as
-                // it is.
+                // With no cache path there is nowhere to save, so the thumbnail is final and the
+                // ring is hidden, as for a file with no content.
                 if (path == null)
                 {
+                    ShowImage(file.Thumbnail, true);
                     return;
                 }
                 if (FileTool.FileExist(path))
