@@ -458,7 +458,9 @@ namespace AlraTro
                     // The extra argument is ignored because the format string has no placeholders.
                     string strurl = string.Format(@"..\Resources\SL_CONNECT_00.png", new object());
 
-                    this.Dispatcher.BeginInvoke(new Action(() =>
+                    // Set at once, not queued, so that an image the caller sets next (the failed
+                    // image) is not replaced by this one later.
+                    this.Dispatcher.Invoke(new Action(() =>
                     {
                         img_connecting.Source = new BitmapImage(new System.Uri(strurl, UriKind.RelativeOrAbsolute));
                     }));
