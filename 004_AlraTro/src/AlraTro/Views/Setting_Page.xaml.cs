@@ -126,11 +126,11 @@ namespace AlraTro.Views
         public void InitUI()
         {
             //版本
-            this.tb_version.Text = String.Format("{0}.{1}.{2}", Upgrade_dlg.GetAppVersion().Major, Upgrade_dlg.GetAppVersion().Minor, Upgrade_dlg.GetAppVersion().MinorRevision);
+            this.tb_version.Text = String.Format("{0}.{1}.{2}", Upgrade_dlg.GetAppVersion().Major, Upgrade_dlg.GetAppVersion().Minor, Upgrade_dlg.GetAppVersion().Build);
             // For the ar_sa language the version parts are separated by hyphens instead of dots.
             if (ConfigManager.Instance.CurrentLanguageSetting == ConfigManager.em_LanguageSetting.ar_sa)
             {   
-                 this.tb_version.Text = String.Format("{0}-{1}-{2}", Upgrade_dlg.GetAppVersion().Major, Upgrade_dlg.GetAppVersion().Minor, Upgrade_dlg.GetAppVersion().MinorRevision);
+                 this.tb_version.Text = String.Format("{0}-{1}-{2}", Upgrade_dlg.GetAppVersion().Major, Upgrade_dlg.GetAppVersion().Minor, Upgrade_dlg.GetAppVersion().Build);
             }
 
             //断开文件传输自动连接
