@@ -716,8 +716,8 @@ namespace AlraTro.Views
                 double Width = System.Windows.SystemParameters.WorkArea.Width;
                 double Height = System.Windows.SystemParameters.WorkArea.Height;
                 double mainwidth = 394;
-                // The clamp height is 560 + 133 (693).
-                double mainheight = 560 + 133;
+                // The clamp height is the window height, 560 + 143 (703).
+                double mainheight = 560 + 143;
                 // Keeps the window within the work area, allowing 10 px to hang off the left and
                 // top. For example, a 1920-wide area gives a largest Left of 1526.
                 if (this.Left <= -10)
@@ -745,7 +745,7 @@ namespace AlraTro.Views
             double Width = System.Windows.SystemParameters.WorkArea.Width;
             double Height = System.Windows.SystemParameters.WorkArea.Height;
             double mainwidth = 394;
-            double mainheight = 560 + 133;
+            double mainheight = 560 + 143;
             if (this.Left <= -10)
             {
                 this.Left = -10;
