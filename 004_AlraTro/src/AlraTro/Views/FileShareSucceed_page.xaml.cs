@@ -522,10 +522,6 @@ namespace AlraTro.Views
         /// <param name="c">分类</param>
         private void NavigateCategory(CoffeeFileCategory c)
         {
-            // The title bar is told about the folder before the lock is taken, so it is updated
-            // even when navigation is then refused.
-            TitleMenu.Current.GetInFolder(c.ToString());
-
             // Navigation is refused while a load holds the critical section, because the category
             // list may still be incomplete.
             if (!mCritical.Enter())
@@ -541,6 +537,8 @@ namespace AlraTro.Views
                 CoffeeFile coffefile = mCategories.Find((f) => { return f.Handle == (uint)c; });
                 if (coffefile != null)
                 {
+                    // The title bar is told about the folder only when the view goes into it.
+                    TitleMenu.Current.GetInFolder(c.ToString());
                     // 画面跳转
                     MainWindow.Current.UISwitch((int)MainWindow.em_pages.em_filebrowse, coffefile);
                 }
@@ -828,33 +826,40 @@ namespace AlraTro.Views
         //右侧分类页面添加的keyEvent()
         private void ImgPicture_KeyUp(object sender, KeyEventArgs e)
         {
-            // Any key release on a focused tile opens its category, not only Return.
-            NavigateCategory(CoffeeFileCategory.CATEGORY_PICTURE);
+            // Only Return opens the focused tile's category, as on the storage list; the release
+            // of Tab, which moved the focus here, does not.
+            if (e.Key == Key.Return)
+                NavigateCategory(CoffeeFileCategory.CATEGORY_PICTURE);
         }
 
         private void ImgAudio_KeyUp(object sender, KeyEventArgs e)
         {
-            NavigateCategory(CoffeeFileCategory.CATEGORY_AUDIO);
+            if (e.Key == Key.Return)
+                NavigateCategory(CoffeeFileCategory.CATEGORY_AUDIO);
         }
 
         private void ImgVideo_KeyUp(object sender, KeyEventArgs e)
         {
-            NavigateCategory(CoffeeFileCategory.CATEGORY_VIDEO);
+            if (e.Key == Key.Return)
+                NavigateCategory(CoffeeFileCategory.CATEGORY_VIDEO);
         }
 
         private void ImgDocument_KeyUp(object sender, KeyEventArgs e)
         {
-            NavigateCategory(CoffeeFileCategory.CATEGORY_DOCUMENT);
+            if (e.Key == Key.Return)
+                NavigateCategory(CoffeeFileCategory.CATEGORY_DOCUMENT);
         }
 
         private void ImgCompress_KeyUp(object sender, KeyEventArgs e)
         {
-            NavigateCategory(CoffeeFileCategory.CATEGORY_COMPRESS);
+            if (e.Key == Key.Return)
+                NavigateCategory(CoffeeFileCategory.CATEGORY_COMPRESS);
         }
 
         private void ImgApp_KeyUp(object sender, KeyEventArgs e)
         {
-            NavigateCategory(CoffeeFileCategory.CATEGORY_APPLICATION);
+            if (e.Key == Key.Return)
+                NavigateCategory(CoffeeFileCategory.CATEGORY_APPLICATION);
         }
 
         public void TabSwitch()
