@@ -1680,7 +1680,8 @@ namespace AlraTro.Views
                         System.Drawing.PointF upleft = new System.Drawing.PointF((bodypigment.Width - handsqure.Width) / 2, bodypigment.Height - handsqure.Height);
                         fg.DrawImage(handsqure, upleft);
                         fg.Dispose();
-                        NativeMethods.GetIconInfo(finalbitmap.GetHicon(), ref iconInfo);
+                        IntPtr hicon = finalbitmap.GetHicon();
+                        NativeMethods.GetIconInfo(hicon, ref iconInfo);
                         // The hotspot sits at the top-left of the hand image, which is centred
                         // horizontally at the bottom of the thumbnail. For a 100x100 thumbnail and
                         // a 30x20 hand image, the hotspot is (35, 80). Integer division drops any
@@ -1690,7 +1691,15 @@ namespace AlraTro.Views
                         // fIcon false makes CreateIconIndirect build a cursor that uses the
                         // hotspot instead of an icon.
                         iconInfo.fIcon = false;
-                        return System.Windows.Interop.CursorInteropHelper.Create(NativeMethods.CreateIconIndirect(ref iconInfo));
+                        System.Windows.Input.Cursor cursor = System.Windows.Interop.CursorInteropHelper.Create(NativeMethods.CreateIconIndirect(ref iconInfo));
+                        // CreateIconIndirect copies the bitmaps, so the icon, the two bitmaps that
+                        // GetIconInfo made and the two GDI+ bitmaps are released here.
+                        NativeMethods.DestroyIcon(hicon);
+                        NativeMethods.DeleteObject(iconInfo.hbmMask);
+                        NativeMethods.DeleteObject(iconInfo.hbmColor);
+                        bodypigment.Dispose();
+                        handsqure.Dispose();
+                        return cursor;
                     }
                 }
                 return null;
@@ -1718,7 +1727,9 @@ namespace AlraTro.Views
                 System.Windows.Media.Imaging.BmpBitmapEncoder enc = new System.Windows.Media.Imaging.BmpBitmapEncoder();
                 enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmapImage));
                 enc.Save(outStream);
-                return new System.Drawing.Bitmap(outStream, true);
+                // Copied, because a bitmap read from a stream needs the stream for as long as it
+                // lives, and this one is disposed on return.
+                using (System.Drawing.Bitmap streamed = new System.Drawing.Bitmap(outStream, true)) { return new System.Drawing.Bitmap(streamed); }
           }     
         }
         System.Drawing.Bitmap GetHandeBitmap()
@@ -1923,7 +1934,9 @@ namespace AlraTro.Views
             foreach (var f in files)
             {
                 FileItem item = null;
-                if (mFilesSet.TryGetValue(f.Handle, out item))
+                // The map is read and changed here off the UI thread, so under the lock AddFile uses.
+                lock (this) { mFilesSet.TryGetValue(f.Handle, out item); }
+                if (item != null)
                 {
                     // The device delete uses the item's category handle, which is 0 for inbox
                     // items (see AddFile).
@@ -1958,7 +1971,7 @@ namespace AlraTro.Views
                             }
                         }));
 
-                        mFilesSet.Remove(f.Handle);
+                        lock (this) { mFilesSet.Remove(f.Handle); }
                     }
                 }
             }
@@ -2131,6 +2144,7 @@ namespace AlraTro.Views
             {
                 mTree.Push(CurrentFolder);
                 LoadFiles(fitem.File);
+                return;
             }
             if (!fitem.IsPictureCategofy) { return; }
 

@@ -5,7 +5,7 @@ using Microsoft.Win32.SafeHandles;
 namespace AlraTro.Views
 {
     /// <summary>
-    /// user32 calls that build the drag cursor from a bitmap's icon.
+    /// user32 and gdi32 calls that build the drag cursor from a bitmap's icon and free what it used.
     /// </summary>
     internal static class NativeMethods
     {
@@ -33,6 +33,9 @@ namespace AlraTro.Views
         public static extern SafeIconHandle CreateIconIndirect(ref IconInfo icon);
 
         [DllImport("user32.dll")]
-        private static extern bool DestroyIcon(IntPtr hIcon);
+        public static extern bool DestroyIcon(IntPtr hIcon);
+
+        [DllImport("gdi32.dll")]
+        public static extern bool DeleteObject(IntPtr hObject);
     }
 }
