@@ -142,7 +142,7 @@ namespace AlraTro
             }
             img_qrcode.Source = createQRCode(strurl, 100, 100);
 
-            // Every page change stops the connect animation. UI_Connectfailed stops it again after
+            // Every page change stops the connect animation. UI_Connectfailed stops it again before
             // it sets the failed image.
             CloseConnectThread();
 
