@@ -198,6 +198,7 @@ namespace BelsaNex.Mtp
             if (!this.bConnected)
             {
                 Common.Logger.Instance.Error("MtpCommunication:Request", "communication disconnected");
+                mMonitor.Exit();
                 return new MtpResponse();
             }
 

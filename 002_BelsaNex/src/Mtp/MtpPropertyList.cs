@@ -63,10 +63,9 @@ namespace BelsaNex.Mtp
                 // This replaces the whole list, so any properties added earlier through the Add
                 // methods are dropped.
                 this.mPropList = MtpCdec.DecodePropertyList(mMemory.ToArray());
-                // Rewinding without truncating means a later, shorter transfer overwrites the
-                // start of the buffer but keeps the old tail, and ToArray would then include those
-                // stale bytes.
+                // Rewound and truncated, so a later, shorter transfer leaves no stale tail behind.
                 mMemory.Seek(0, System.IO.SeekOrigin.Begin);
+                mMemory.SetLength(0);
             }
         }
 

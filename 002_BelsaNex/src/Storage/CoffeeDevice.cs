@@ -135,6 +135,7 @@ namespace BelsaNex.Storage
 			// until then.
 			mMonitor = new SimpleMonitor();
 			mOpenCts = new CancellationTokenSource();
+			CancellationToken token = mOpenCts.Token;
 
 			// The security keys and the cache manager are set before the background open starts.
 			// GetCachePath and the thumbnail helpers rely on mCacheMgr from this point on.
@@ -146,7 +147,7 @@ namespace BelsaNex.Storage
 				// OpenNew is async, so Task.Run unwraps its Task<bool>. The returned task
 				// completes only after the whole open sequence, including the finally block, has
 				// finished.
-				return OpenNew(hostname, ports, sessionid, bEncrypt, mOpenCts.Token, isArabic);
+				return OpenNew(hostname, ports, sessionid, bEncrypt, token, isArabic);
 			});
 		}
 
@@ -158,13 +159,14 @@ namespace BelsaNex.Storage
 		{
 			mMonitor = new SimpleMonitor();
 			mOpenCts = new CancellationTokenSource();
+			CancellationToken token = mOpenCts.Token;
 
 			MtpSecurity.Init(encrypt, decrypt);
 			mCacheMgr = new CacheManager(mac);
 
 			return Task.Run<bool>(() =>
 			{
-				return Open(hostname, servicename, sessionid, bEncrypt, mOpenCts.Token, isArabic);
+				return Open(hostname, servicename, sessionid, bEncrypt, token, isArabic);
 			});
 		}
 
@@ -321,10 +323,11 @@ namespace BelsaNex.Storage
 			// This replaces mOpenCts, so a later Close cancels this navigation and no longer
 			// reaches the token of an earlier open.
 			mOpenCts = new CancellationTokenSource();
+			CancellationToken token = mOpenCts.Token;
 
 			return Task.Run<bool>(() =>
 			{
-				return NavigateCategories(OnReceived, mOpenCts.Token);
+				return NavigateCategories(OnReceived, token);
 			});
 		}
 
@@ -414,6 +417,7 @@ namespace BelsaNex.Storage
 						{
 							Logger.Instance.Error("CoffeeDevice:NavigateCategories", handle + " load inbox failed"); 
 						}
+						propList.Dispose();
 					}
 				}
 
@@ -1249,11 +1253,13 @@ namespace BelsaNex.Storage
 				// reported to cb carries it.
 				if (!mDevice.SendObjectPropList(0, intputParentHandle, (ulong)fi.Length, propList, token, out handle, out parentFolder, out storageID, out categoryID, out progress.ErrrCode))
 				{
+					propList.Dispose();
 					progress.Cancled = true; 
 					cb.OnFileTransfered(new TransferRecord(null, TransferDirect.SEND), progress);
 					Logger.Instance.Error("CoffeeStorage:SendFile", "SendObjectPropList failed");
 					return false;
 				}
+				propList.Dispose();
 
 				mFs.Get(storageID);
 
@@ -1291,6 +1297,7 @@ namespace BelsaNex.Storage
 					file.BasicProperties.ChildNum = 0;
 					file.BasicProperties.ChildNum_No_Cate = 0;
 				}
+				retrieveFileProps.Dispose();
 
 				file.BasicProperties.Thumbnail = AutoGetThumb(file, token);
 				return true;
@@ -1610,9 +1617,11 @@ namespace BelsaNex.Storage
 				if (mDevice.GetObjectPropertyList(handle, 1, loadListNew, token) == false)
 				{
 					Logger.Instance.Error("CoffeeDevice:PreviewFile", "get object props failed");
+					loadListNew.Dispose();
 					return false;
 				}
 				var basicProperties = GetBasicProperties(loadListNew);
+				loadListNew.Dispose();
 				CoffeeFile f = new CoffeeFile(storageID, category, parent, handle, basicProperties);
 				mFs.Add(f, category);
 				f.BasicProperties.Thumbnail = AutoGetThumb(f, token); 
