@@ -859,14 +859,17 @@ namespace BelsaNex.Storage
 
 					if (!item.BasicProperties.IsFolder)
 					{
-						SaveSingleFile(item, GetChildPath(saved, item.BasicProperties.Name), cb, token);
+						if (!SaveSingleFile(item, GetChildPath(saved, item.BasicProperties.Name), cb, token))
+						{
+							result = false;
+						}
 					}
 					else
 					{
 						DirectoryInfo di = IsValidChildName(item.BasicProperties.Name) ? FileTool.CreateFolder(saved, item.BasicProperties.Name) : null;
-						if (di != null)
+						if (di == null || !SaveFolder(item, di.FullName, cb, token))
 						{
-							SaveFolder(item, di.FullName, cb, token);
+							result = false;
 						}
 					}
 				}

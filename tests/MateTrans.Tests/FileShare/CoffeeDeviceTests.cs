@@ -170,6 +170,9 @@ namespace MateTrans.Tests.FileShare
                     Assert.True(await device.SaveFilesAsync(new List<CoffeeFile> { dir, inbox.Single(f => f.BasicProperties.Name == "empty.txt") }, target, sink, CancellationToken.None));
                     Assert.Equal(new[] { "dir/deeper/y.txt:6", "dir/x.txt:5", "empty.txt:0" },
                         Directory.GetFiles(target, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(target, f) + ":" + new FileInfo(f).Length).OrderBy(s => s));
+                    // A file the phone no longer has fails its folder and the folders above it.
+                    File.Delete(Path.Combine(phone.Folder, "dir", "deeper", "y.txt"));
+                    Assert.False(await device.SaveFilesAsync(new List<CoffeeFile> { dir }, target, sink, CancellationToken.None));
                 }
                 finally
                 {
@@ -228,6 +231,7 @@ namespace MateTrans.Tests.FileShare
                 Assert.Empty(Directory.GetFileSystemEntries(phone.Folder));
                 Assert.Empty(device.InBox.Children);
                 Assert.False(await device.DeleteFileAsync(one, CancellationToken.None));
+                Assert.False(await device.DeleteFilesAsync(new List<CoffeeFile> { one }, CancellationToken.None));
             }
         }
 
@@ -263,6 +267,22 @@ namespace MateTrans.Tests.FileShare
 
                 await phone.Open(false, new List<int> { port }, false);
                 await phone.Open(false, new List<int> { port, int.Parse(phone.Info.mPort) });
+            }
+        }
+
+        [Fact]
+        public async Task APeerThatNeverAnswersFailsTheOpenAfterTheDoneTimeout()
+        {
+            using (PhoneProcess phone = new PhoneProcess())
+            {
+                System.Net.Sockets.TcpListener silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                silent.Start();
+                phone.ShareOn(false);
+
+                Task open = phone.Open(false, new List<int> { ((System.Net.IPEndPoint)silent.LocalEndpoint).Port }, false);
+                Assert.Same(open, await Task.WhenAny(open, Task.Delay(60000)));
+                await open;
+                silent.Stop();
             }
         }
 
