@@ -440,6 +440,9 @@ namespace ContralChannelLibrary
             }
             finally
             {
+                // The handler confirms every request, so it is removed once this pairing is done.
+                mAuth?.Dispose();
+                mAuth = null;
                 //如果之前有打开“蓝牙配对过程中气泡提示”则在此重新打开
                 if (notifyState)
                 {
@@ -858,7 +861,8 @@ namespace ContralChannelLibrary
                         Log.Instance().Info("FileShareNotifier:FileShareInfo", string.Format("IP={0},Port={1},Port1={2},FileTransPort={3}", info.mIP, info.mPort, info.mPort1, info.mFileTransPort));
                         msg.ip = info.mIP;
                         msg.port = 12121;
-                        int.TryParse(info.mPort, out msg.port);
+                        if (int.TryParse(info.mPort, out int port))
+                            msg.port = port;
                         int.TryParse(info.mPort1, out msg.port1);
                         int.TryParse(info.mFileTransPort, out msg.fileTransPort);
                         msg.sessionid = 0;

@@ -78,6 +78,23 @@ namespace MateTrans.Tests.ControlChannel
             }
         }
 
+        /// <summary>
+        /// The open pairs the unpaired phone; a pairing asked afterwards for another device in range is not confirmed.
+        /// </summary>
+        [Fact]
+        public void PairingAtOpenConfirmsNoLaterRequest()
+        {
+            using (PhoneRig rig = new PhoneRig())
+            {
+                Manager.RemoveDevice(rig.Device);
+                rig.Connect();
+                Assert.True(rig.Device.DeviceInfo.Authenticated);
+                Environment.SetEnvironmentVariable("MATETRANS_BT_DEVICES", Environment.GetEnvironmentVariable("MATETRANS_BT_DEVICES") + ";Other=B1B2C3D4E5F6@127.0.0.1:1");
+
+                Assert.False(InTheHand.Net.Bluetooth.BluetoothSecurity.PairRequest(new InTheHand.Net.BluetoothAddress(0xB1B2C3D4E5F6), null));
+            }
+        }
+
         [Fact]
         public async Task FileShareBringsAddressSessionAndKeyThatOpenTheMtpSession()
         {
