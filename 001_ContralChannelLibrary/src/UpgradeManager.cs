@@ -65,9 +65,9 @@ namespace ContralChannelLibrary
         {
             try
             {
-                VersionCode = ver.Major * 10000 + ver.Minor * 100 + ver.MinorRevision;
+                VersionCode = ver.Major * 10000 + ver.Minor * 100 + ver.Build;
                 String verStr = "{0}.{1}.{2}";
-                VersionName = String.Format(verStr, ver.Major, ver.Minor, ver.MinorRevision);
+                VersionName = String.Format(verStr, ver.Major, ver.Minor, ver.Build);
 
                 Log.Instance().Info("UpgradeManager:GetCurrentVersion", "version: " + VersionName);
             }
@@ -133,12 +133,17 @@ namespace ContralChannelLibrary
         {
             await Task.Run(async () =>
            {
-               try
+               // Checked and set under one lock, and outside the try, so that a second call neither
+               // starts the same download nor clears the flag of the running one in the finally.
+               lock (this)
                {
                    if (Downloading)
                        return;
 
                    Downloading = true;
+               }
+               try
+               {
                    mUpgradeInfo.DownloadCompleted = await DownloadUpgrade(mUpgradeInfo, onChanged);
                    if (OnDownloadCompleted != null)
                        OnDownloadCompleted(mUpgradeInfo);

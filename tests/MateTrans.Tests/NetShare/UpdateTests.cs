@@ -52,7 +52,7 @@ namespace MateTrans.Tests.NetShare
             {
                 Manager manager = new Manager();
                 UpgradeInfo found = null;
-                await manager.CheckUpdate(info => found = info, new Version(2, 0, 0, 5));
+                await manager.CheckUpdate(info => found = info, new Version(2, 0, 5, 0));
 
                 if (!published)
                 {
