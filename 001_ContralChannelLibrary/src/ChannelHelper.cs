@@ -27,10 +27,10 @@ namespace ContralChannelLibrary
         private MessageType mCurrentOperaton = MessageType.NONE;    //当前正在处理的请求消息
 
         /// <summary>
-        /// Entry gate, initially set so the first request can enter; only one request-and-wait runs
+        /// Entry gate, initially free so the first request can enter; only one request-and-wait runs
         /// at a time, and a caller that cannot get in within ENTRY_TIME_OUT gives up.
         /// </summary>
-        private readonly ManualResetEventSlim mEntrySignal = new ManualResetEventSlim(true);
+        private readonly SemaphoreSlim mEntrySignal = new SemaphoreSlim(1, 1);
         /// <summary>
         /// Reply signal, set by the message handlers when the awaited reply arrives and reset by
         /// WaitEvent after it is consumed.
@@ -102,13 +102,12 @@ namespace ContralChannelLibrary
         {
             try
             {
-                // Returns false on a 10 s timeout or cancellation; the entry signal is then left
+                // Returns false on a 10 s timeout or cancellation; the entry gate is then left
                 // as it was and no operation is recorded.
                 if (mEntrySignal.Wait(ENTRY_TIME_OUT, token))
                 {
-                    // Reset before recording the operation so a second caller waiting on the same
-                    // signal blocks until ExitOperation sets it again.
-                    mEntrySignal.Reset();
+                    // The wait took the gate, so a second caller blocks until ExitOperation
+                    // releases it.
                     mCurrentOperaton = msg;
                     return true;
                 }
@@ -135,7 +134,7 @@ namespace ContralChannelLibrary
                 // Cleared before the gate opens, so a late reply arriving after this point sees
                 // NONE and is ignored by the request handlers.
                 mCurrentOperaton = MessageType.NONE;
-                mEntrySignal.Set();
+                mEntrySignal.Release();
             }
             catch (Exception ex)
             {
@@ -190,9 +189,9 @@ namespace ContralChannelLibrary
         {
             try
             {
-                // While the entry gate is set no operation is waiting, so there is nothing to
+                // While the entry gate is free no operation is waiting, so there is nothing to
                 // wake.
-                if (mEntrySignal.IsSet)
+                if (mEntrySignal.CurrentCount > 0)
                 {
                     return;
                 }
@@ -235,7 +234,7 @@ namespace ContralChannelLibrary
                     return false;
                 }
 
-                if (!WaitEvent(EVENT_TIME_OUT))
+                if (!WaitEvent(EVENT_TIME_OUT, token))
                 {
                     // 100008 is the reason code this class reports for a reply timeout.
                     EventReasonCode = 100008;
@@ -275,7 +274,7 @@ namespace ContralChannelLibrary
                 {
                     return false;
                 }
-                if (!WaitEvent(EVENT_TIME_OUT))
+                if (!WaitEvent(EVENT_TIME_OUT, token))
                 {
                     EventReasonCode = 100008;
                     Log.Instance().Error("ChannelHelper:EnableHotData", "EnableFileShare timeout");
@@ -316,7 +315,7 @@ namespace ContralChannelLibrary
                 {
                     return false;
                 }
-                if (!WaitEvent(EVENT_TIME_OUT))
+                if (!WaitEvent(EVENT_TIME_OUT, token))
                 {
                     EventReasonCode = 100008;
                     Log.Instance().Error("ChannelHelper:EnableFileShare", "EnableFileShare timeout");
