@@ -149,14 +149,14 @@ namespace ContralChannelLibrary
         }
 
         /// <summary>
-        /// Close and CloseNoProtect dispose and null mCts, so the first operation after a close
-        /// gets a fresh token here. Returns false if the gate is still held after ms milliseconds.
+        /// Close disposes and nulls mCts and CloseNoProtect cancels it, so the first operation after
+        /// a close gets a fresh token here. Returns false if the gate is still held after ms milliseconds.
         /// </summary>
         bool Enter(string info, int ms = 15000)
         {
             if (mEntrySignal.WaitOne(ms))
             {
-                if (mCts == null)
+                if (mCts == null || mCts.IsCancellationRequested)
                 {
                     mCts = new CancellationTokenSource();
                 }
@@ -390,7 +390,7 @@ namespace ContralChannelLibrary
         }
         /// <summary>
         /// Runs without the gate and isn't awaited, so it can overlap a gated operation.
-        /// OnSessionClosed uses it.
+        /// OnSessionClosed uses it. It only cancels mCts, which that operation may still read.
         /// </summary>
         public void CloseNoProtect()
         {
@@ -401,8 +401,6 @@ namespace ContralChannelLibrary
                     if (mCts != null)
                     {
                         mCts.Cancel();
-                        mCts.Dispose();
-                        mCts = null;
                     }
 
                     DisconnectWifiNative();
