@@ -53,8 +53,8 @@ namespace ContralChannelLibrary
         public bool Connected { get; private set; }
 
         /// <summary>
-        /// Starts signaled, so the first Connect does not wait. Each Connect sets it again in its
-        /// finally block.
+        /// Starts signaled, so the first Connect does not wait. Each Connect that got it sets it
+        /// again in its finally block.
         /// </summary>
         private AutoResetEvent mSignal = new AutoResetEvent(true);
 
@@ -91,12 +91,14 @@ namespace ContralChannelLibrary
         /// </summary>
         public async Task<bool> Connect(string ssid, string pwd, string remoteIP, CancellationToken token )
 		{
+            // Outside the try, so that a Connect that timed out here does not set the signal that the
+            // running Connect holds.
+            if (!this.mSignal.WaitOne(WiFiClient.TIME_OUT))
+            {
+                return false;
+            }
             try
             {
-                if (!this.mSignal.WaitOne(WiFiClient.TIME_OUT))
-                {
-                    return false;
-                }
                 if (this.mAdapter == null)
                     this.InitWifiAdapter();
 
@@ -569,6 +571,11 @@ namespace ContralChannelLibrary
                 }
 
                 this.InitWifiAdapter();
+                if (this.mAdapter != null)
+                {
+                    this.mWiFiFinder = new WiFiFinder(this.mAdapter);
+                    this.mAdapter.WlanNotification += this.mWiFiFinder.OnScanNotified;
+                }
             }
             catch(Exception e)
             {
@@ -597,8 +604,8 @@ namespace ContralChannelLibrary
         }
 
         /// <summary>
-        /// Profiles are named after the SSID, so a Disconnected event for mSsid clears Connected.
-        /// DisConnect then skips calling Disconnect again.
+        /// Profiles are named after the SSID, so a Disconnected event for mSsid clears Connected and
+        /// runs the registered callback. DisConnect then skips calling Disconnect again.
         /// </summary>
         public void OnConnectionNotified(Wlan.WlanNotificationData notifyData, 
                                                                 Wlan.WlanConnectionNotificationData connNotifyData)
@@ -621,6 +628,7 @@ namespace ContralChannelLibrary
                         if (connNotifyData.profileName == this.mSsid)
                         {
                             Connected = false;
+                            ExecuteDisconnectedDelegate();
                         }
                         break;
                 }
