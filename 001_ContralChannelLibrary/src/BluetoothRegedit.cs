@@ -64,6 +64,7 @@ namespace ContralChannelLibrary
             }
 
             object value = subKey.GetValue(mKeyValueName);
+            subKey.Close();
             if (value == null)
             {
                 return null;
@@ -85,6 +86,7 @@ namespace ContralChannelLibrary
             // With DWord, the string "0" or "1" is stored as a number. A non-numeric string would
             // throw.
             subKey.SetValue(keyName, keyValue, RegistryValueKind.DWord);
+            subKey.Close();
         }
 
        

@@ -50,6 +50,7 @@ namespace ContralChannelLibrary
             mChannel = null;
             try
             {
+                mClient?.Close();
                 mClient = new BluetoothClient();
 
                 BluetoothAddress ba = null;

@@ -292,6 +292,7 @@ namespace ContralChannelLibrary
 
                             Thread.Sleep(500);     //重试一次
                         }
+                        DisposeSocket();
             }
             catch (Exception e)
             {
