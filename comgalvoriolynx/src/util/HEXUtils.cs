@@ -75,21 +75,21 @@ namespace com.galvorio.lynx.util
 
         /// <summary>
         /// 中文字符串转Unicode
-        /// @param string
+        /// @param str
         /// @return
         /// </summary>
-        public static string stringToUnicode(string @string)
+        public static string stringToUnicode(string str)
         {
-            if (@string == null)
+            if (str == null)
             {
                 return null;
             }
             StringBuilder unicode = new StringBuilder();
-            for (int i = 0; i < @string.Length; i++)
+            for (int i = 0; i < str.Length; i++)
             {
                 // Each char becomes one UTF-16 code unit in four hex digits. Chars up to 128 get a
                 // "00" prefix, so a char such as 'A' gives "0041"; the others are padded to four.
-                int chr = @string[i];
+                int chr = str[i];
                 string hexStr = chr.ToString("x2");
                 if (chr > 128)
                 {
@@ -114,7 +114,7 @@ namespace com.galvorio.lynx.util
             {
                 return null;
             }
-            StringBuilder @string = new StringBuilder();
+            StringBuilder builder = new StringBuilder();
             // Any trailing characters beyond a multiple of four are ignored.
             int hexNum = unicode.Length / 4;
             string rightStr = "";
@@ -124,26 +124,26 @@ namespace com.galvorio.lynx.util
                 rightStr = temp.Substring(2);
                 // The high two digits times 0x100 plus the low two digits rebuild the code unit.
                 // Example: "4e2d" gives 0x4e00 + 0x2d.
-                @string.Append(Convert.ToChar(Convert.ToInt32(temp.Substring(0, 2) + "00", 16) + Convert.ToInt32(rightStr, 16)).ToString());
+                builder.Append(Convert.ToChar(Convert.ToInt32(temp.Substring(0, 2) + "00", 16) + Convert.ToInt32(rightStr, 16)).ToString());
             }
-            return @string.ToString();
+            return builder.ToString();
         }
 
         /// <summary>
         /// Hex字符串转byte
-        /// @param string
+        /// @param str
         /// @return
         /// </summary>
-        public static byte[] hexToBytes(string @string)
+        public static byte[] hexToBytes(string str)
         {
-            if (@string == null)
+            if (str == null)
             {
                 return null;
             }
             // Spaces are removed first so that input such as "0A 1B" parses as pairs. An odd
             // trailing digit is dropped by the integer division.
-            @string = @string.Replace(" ", ""); // 处理空格对问题
-            int length = @string.Length / 2;
+            str = str.Replace(" ", ""); // 处理空格对问题
+            int length = str.Length / 2;
             byte[] bytes = new byte[length];
             int endIndex = 0;
             int nextIndex = 0;
@@ -153,8 +153,8 @@ namespace com.galvorio.lynx.util
             {
                 endIndex = (2 * bytesIndex + 1);
                 nextIndex = endIndex + 1;
-                tempStr1 = @string.Substring(bytesIndex * 2, endIndex - 2 * bytesIndex);
-                pasteStr2 = @string.Substring(endIndex, nextIndex - endIndex);
+                tempStr1 = str.Substring(bytesIndex * 2, endIndex - 2 * bytesIndex);
+                pasteStr2 = str.Substring(endIndex, nextIndex - endIndex);
                 try
                 {
                     // A pair that fails to parse is swallowed, and its byte stays 0.
@@ -226,16 +226,16 @@ namespace com.galvorio.lynx.util
 
         /// <summary>
         /// 字符串转16进制字符串
-        /// @param string
+        /// @param str
         /// @return
         /// </summary>
-        public static string stringToHex(string @string)
+        public static string stringToHex(string str)
         {
             //如果要想转换为包含16进制前缀形式的字符串，还应当加上0，0x以及?之类的修饰字符串，或者直接修改表 HEX。
             char[] HEX = { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9', 'A', 'B', 'C', 'D', 'E', 'F' };
             StringBuilder builder = new StringBuilder("");
             // A null input is not checked here and goes straight to GetBytes.
-            sbyte[] bytes = StringHelperClass.GetBytes(@string);
+            sbyte[] bytes = StringHelperClass.GetBytes(str);
             int value;
             for (int i = 0; i < bytes.Length; i++)
             {
