@@ -129,7 +129,7 @@ namespace com.galvorio.lynx.util
 				vL = vL + L;
 			}
 			position += 2;
-			return new LPositon(this, vL, position);
+			return new LPositon(vL, position);
 		}
 
         /// <summary>
@@ -168,16 +168,10 @@ namespace com.galvorio.lynx.util
 		/// </summary>
 		internal class LPositon
 		{
-			/// <summary>
-			/// Kept only for construction, and not read anywhere in this class.
-			/// </summary>
-			private readonly TlvUtils outerInstance;
-
 			internal int _vL;
 			internal int _position;
-			public LPositon(TlvUtils outerInstance, int _vL, int position)
+			public LPositon(int _vL, int position)
 			{
-				this.outerInstance = outerInstance;
 				this._vL = _vL;
 				this._position = position;
 			}
