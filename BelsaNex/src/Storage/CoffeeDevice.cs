@@ -409,9 +409,9 @@ namespace BelsaNex.Storage
 							CoffeeFileBasicProperties basicProperties = GetBasicProperties(propList);
 							// The inbox has no parent file. Its storage ID comes from the device
 							// properties and not from the virtual root.
-							var inBoxHandle = new CoffeeFile((CoffeeFile)null, basicProperties.StorageID, handle, basicProperties);
-							mFs.Add(inBoxHandle, false);
-							mFs.InBox = inBoxHandle;
+							var inBox = new CoffeeFile((CoffeeFile)null, basicProperties.StorageID, handle, basicProperties);
+							mFs.Add(inBox, false);
+							mFs.InBox = inBox;
 						}
 						else
 						{
@@ -517,7 +517,7 @@ namespace BelsaNex.Storage
 				// folder is not navigated. 
 				if (!folder.Navigated)
 				{
-					UInt32 childNum;  
+					UInt32 storageID;  
 					// load child num
 					if (CoffeeFile.IsRootHandle(folder.Handle))
 					{
@@ -547,8 +547,8 @@ namespace BelsaNex.Storage
 					}
 
 					// load child handles
-					childNum = folder.IsVirtualNavigate ? mFs.GetVirtualStorageID() : folder.StorageID;
-					if (!mDevice.GetObjectHandles(childNum, folder.Handle, childHandles, token))
+					storageID = folder.IsVirtualNavigate ? mFs.GetVirtualStorageID() : folder.StorageID;
+					if (!mDevice.GetObjectHandles(storageID, folder.Handle, childHandles, token))
 					{
 						return false;
 					}
@@ -1173,7 +1173,7 @@ namespace BelsaNex.Storage
                     total_dirsize = (ulong)localFolder.Size; 
 				}
 
-				if (!mDevice.SendObjectPropList(0, inputParentHandle, total_dirsize, propList, token, out handle, out parentFolder, out storageID, out categoryID, out err))
+				if (!mDevice.SendObjectPropList(0, inputParentHandle, total_dirsize, propList, token, out handle, out storageID, out parentFolder, out categoryID, out err))
 				{
 					// Both a failed and a successful folder creation are reported to cb with a
 					// null file. A failure carries the device error code.
@@ -1183,8 +1183,8 @@ namespace BelsaNex.Storage
 				}
 				cb.OnFileTransfered(new TransferRecord(null, TransferDirect.SEND), new DataProgress());
 
-				mFs.Get(storageID);
-				CoffeeFile folder = new CoffeeFile(parentFolder, categoryID, storageID, handle, item, true); 
+				mFs.Get(parentFolder);
+				CoffeeFile folder = new CoffeeFile(storageID, categoryID, parentFolder, handle, item, true); 
 
 				// Files are sent before subfolders, and each child is created under the handle the
 				// device returned for this folder. Cancellation returns true.
@@ -1254,7 +1254,7 @@ namespace BelsaNex.Storage
 
 				// The device error code is written straight into progress.ErrrCode, so a failure
 				// reported to cb carries it.
-				if (!mDevice.SendObjectPropList(0, intputParentHandle, (ulong)fi.Length, propList, token, out handle, out parentFolder, out storageID, out categoryID, out progress.ErrrCode))
+				if (!mDevice.SendObjectPropList(0, intputParentHandle, (ulong)fi.Length, propList, token, out handle, out storageID, out parentFolder, out categoryID, out progress.ErrrCode))
 				{
 					propList.Dispose();
 					progress.Cancled = true; 
@@ -1264,10 +1264,10 @@ namespace BelsaNex.Storage
 				}
 				propList.Dispose();
 
-				mFs.Get(storageID);
+				mFs.Get(parentFolder);
 
 
-				CoffeeFile file = new CoffeeFile(parentFolder, categoryID, storageID, handle, item, false);
+				CoffeeFile file = new CoffeeFile(storageID, categoryID, parentFolder, handle, item, false);
 
 				if (!file.SetSendParameterNew(cb, token))
 				{
@@ -1279,7 +1279,7 @@ namespace BelsaNex.Storage
 
 				// The file is added to mFs only after the data was sent. Reading the properties
 				// back afterward replaces the local name and dates with what the device stored.
-				if (!mDevice.SendObjectNew(storageID, file.Reader, token))
+				if (!mDevice.SendObjectNew(parentFolder, file.Reader, token))
 				{
 					return false;
 				}
@@ -1336,13 +1336,13 @@ namespace BelsaNex.Storage
 
 				// This older path always sends parent 0 and size 0, so the device chooses where
 				// the object goes.
-				if (!mDevice.SendObjectPropList(0, 0, 0, propList, token, out handle, out parentFolder, out storageID, out categoryID, out err))
+				if (!mDevice.SendObjectPropList(0, 0, 0, propList, token, out handle, out storageID, out parentFolder, out categoryID, out err))
 				{
 					return false;
 				}
 
-				mFs.Get(storageID);
-				CoffeeFile folder = new CoffeeFile(parentFolder, categoryID, storageID, handle, item, true);
+				mFs.Get(parentFolder);
+				CoffeeFile folder = new CoffeeFile(storageID, categoryID, parentFolder, handle, item, true);
 				folder.SetSendParameter(null, token); 
 				mFs.Add(folder, categoryID);
 
@@ -1409,7 +1409,7 @@ namespace BelsaNex.Storage
 				UInt32 categoryID = 0;
 				UInt32 parentFolder = 0;
 
-				if (!mDevice.SendObjectPropList(0, 0, (ulong)fi.Length, propList, token, out handle, out parentFolder, out storageID, out categoryID, out progress.ErrrCode))
+				if (!mDevice.SendObjectPropList(0, 0, (ulong)fi.Length, propList, token, out handle, out storageID, out parentFolder, out categoryID, out progress.ErrrCode))
 				{
 					progress.Cancled = true; 
 					cb.OnFileTransfered(new TransferRecord(null, TransferDirect.SEND), progress);
@@ -1417,10 +1417,10 @@ namespace BelsaNex.Storage
 					return false;
 				}
 
-				mFs.Get(storageID);
+				mFs.Get(parentFolder);
 
 
-				CoffeeFile file = new CoffeeFile(parentFolder, categoryID, storageID, handle, item, false);
+				CoffeeFile file = new CoffeeFile(storageID, categoryID, parentFolder, handle, item, false);
 
 				if (!file.SetSendParameter(cb, token))
 				{
@@ -1430,7 +1430,7 @@ namespace BelsaNex.Storage
 					return false;
 				}
 
-				if (!mDevice.SendObject(storageID, file.Reader, token))
+				if (!mDevice.SendObject(parentFolder, file.Reader, token))
 				{
 					return false;
 				}
