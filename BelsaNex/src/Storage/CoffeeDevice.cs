@@ -409,7 +409,7 @@ namespace BelsaNex.Storage
 							CoffeeFileBasicProperties basicProperties = GetBasicProperties(propList);
 							// The inbox has no parent file. Its storage ID comes from the device
 							// properties and not from the virtual root.
-							var inBox = new CoffeeFile((CoffeeFile)null, basicProperties.StorageID, handle, basicProperties);
+							var inBox = new CoffeeFile(null, basicProperties.StorageID, handle, basicProperties);
 							mFs.Add(inBox, false);
 							mFs.InBox = inBox;
 						}

@@ -34,7 +34,7 @@ namespace BelsaNex.Storage
         }
 
         public CoffeeFile(uint storageID, uint categoryID, uint parentHandle, uint handle, CoffeeFileBasicProperties properties)
-            : this((CoffeeFile)null, storageID, handle, properties)
+            : this(null, storageID, handle, properties)
         {
             CategoryID = categoryID;
             mParents.Add(parentHandle);

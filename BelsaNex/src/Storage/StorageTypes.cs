@@ -92,7 +92,7 @@ namespace BelsaNex.Storage
         internal CoffeeStorage(uint id, MtpStorageInfo info, bool isArabic)
         {
             IsVirtual = info.StorageType == 0;
-            Root = new CoffeeFile((CoffeeFile)null, id, 0xFFFFFFFF, new CoffeeFileBasicProperties { Name = info.StorageDescription, IsFolder = true, StorageID = id });
+            Root = new CoffeeFile(null, id, 0xFFFFFFFF, new CoffeeFileBasicProperties { Name = info.StorageDescription, IsFolder = true, StorageID = id });
             Total = isArabic ? FileTool.FormatFileSizeAr(info.MaxCapacity) : FileTool.FormatFileSize(info.MaxCapacity);
             Free = isArabic ? FileTool.FormatFileSizeAr(info.FreeSpaceInBytes) : FileTool.FormatFileSize(info.FreeSpaceInBytes);
         }
