@@ -83,7 +83,7 @@ namespace BelsaNex.Mtp
             property.ProperyCode = 0xDC44;
             // The string properties use data type 0xffff, and the file type uses 0x4 with a ushort
             // value; the value's runtime type has to match the data type the encoder expects.
-            property.DataType = 0xffff;
+            property.DataType = MtpCdec.DATATYPE_STR;
             property.PropertyValue = name;
             mPropList.Add(property);
         }
@@ -108,7 +108,7 @@ namespace BelsaNex.Mtp
         {
             MtpProperty property = new MtpProperty();
             property.ProperyCode = 0xE003;
-            property.DataType = 0xffff;
+            property.DataType = MtpCdec.DATATYPE_STR;
             property.PropertyValue = mime;
             mPropList.Add(property);
         }

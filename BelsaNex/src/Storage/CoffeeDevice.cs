@@ -677,14 +677,14 @@ namespace BelsaNex.Storage
 
 			// do not get blank thumb for folder
 			// folder thumb will request separately
-			if (file.BasicProperties.IsFolder && file.CategoryID != 0x7FFFFFFF)
+			if (file.BasicProperties.IsFolder && file.CategoryID != (uint)CoffeeFileCategory.CATEGORY_PICTURE)
 			{
 				return null;
 			}
 
-			if (file.CategoryID == 0x7FFFFFFE ||
-				file.CategoryID == 0x7FFFFFFC ||
-				file.CategoryID == 0x7FFFFFFB)
+			if (file.CategoryID == (uint)CoffeeFileCategory.CATEGORY_AUDIO ||
+				file.CategoryID == (uint)CoffeeFileCategory.CATEGORY_DOCUMENT ||
+				file.CategoryID == (uint)CoffeeFileCategory.CATEGORY_COMPRESS)
 			{
 				return null;
 			}
@@ -1474,7 +1474,7 @@ namespace BelsaNex.Storage
 
 			basicProperties.Name = mtpBasicProperties.Name;
 			basicProperties.Size = mtpBasicProperties.ObjectSize;
-			basicProperties.IsFolder = (mtpBasicProperties.ObjectFormatCode == 0x3001);
+			basicProperties.IsFolder = (mtpBasicProperties.ObjectFormatCode == (ushort)MtpFileType.FOLDER);
 			basicProperties.Thumbnail = mtpBasicProperties.Thumbnail;
 			basicProperties.ChildNum = (int)mtpBasicProperties.ChildNum;
 			basicProperties.MimeType = mtpBasicProperties.MimeType;
@@ -1637,7 +1637,7 @@ namespace BelsaNex.Storage
 				}
 
 				// fix root file with virtual child folder.
-				if (category == 0x7FFFFFFF && !parentFile.Parent(category))
+				if (category == (uint)CoffeeFileCategory.CATEGORY_PICTURE && !parentFile.Parent(category))
 				{
 					CoffeeFile categoryFile = mFs.Get(category);
 					categoryFile.Add(parentFile);

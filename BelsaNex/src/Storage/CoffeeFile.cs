@@ -56,7 +56,7 @@ namespace BelsaNex.Storage
         /// <summary>Category pseudo-handles (0x7FFFFFFA..0x7FFFFFFF) and the storage root 0xFFFFFFFF.</summary>
         public static bool IsRootHandle(uint handle)
         {
-            return handle == 0xFFFFFFFF || (handle >= 0x7FFFFFFA && handle <= 0x7FFFFFFF);
+            return handle == 0xFFFFFFFF || (handle >= (uint)CoffeeFileCategory.CATEGORY_APPLICATION && handle <= (uint)CoffeeFileCategory.CATEGORY_PICTURE);
         }
 
         public uint Handle { get; private set; }
