@@ -35,9 +35,9 @@ namespace BelsaNex.Mtp
                 return false;
             }
 
-            string hostName = Dns.GetHostName();   //获取主机名称
+            string localHostName = Dns.GetHostName();   //获取主机名称
             byte[] remoteArray = remoteIP.GetAddressBytes();
-            foreach (IPAddress host in Dns.GetHostAddresses(hostName))//解析IP安排
+            foreach (IPAddress host in Dns.GetHostAddresses(localHostName))//解析IP安排
             {
                 Common.Logger.Instance.Info("MtpChannel:IsSameWlan", host.ToString());
                 byte[] local = host.GetAddressBytes();
