@@ -283,7 +283,7 @@ namespace BelsaNex.Mtp
                 // 0x1_0000_0010 gives parameter 3 = 1 and parameter 4 = 0x10.
                 op.Parameters[3] = (uint)((size >> 32 ) & 0xffffffff);
                 op.Parameters[4] = (uint)((size )&0xffffffff);
-                MtpDataReaderWrapper reader = new MtpDataReaderWrapper(BelsaNex.Mtp.MtpCdec.EncodePropertyList(list.Properties));
+                MtpDataReaderWrapper reader = new MtpDataReaderWrapper(MtpCdec.EncodePropertyList(list.Properties));
                 MtpResponse result = this.mCommunication.Request(op, null, reader, token);
                 if (result.Code == 0x2001)
                 {
