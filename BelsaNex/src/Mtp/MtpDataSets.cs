@@ -112,7 +112,7 @@ namespace BelsaNex.Mtp
     /// 0xDC01 storage, 0xDC02 format (0x3001 folder), 0xDC04 size, 0xDC07 file name, 0xDC08
     /// created, 0xDC09 modified, 0xDC44 name, 0xDC89 duration (ms), 0xDC86 representative sample
     /// (thumbnail, AUINT8). Vendor codes: 0xE003 MIME type; 0xE001 child count and 0xE002 child
-    /// count without category folders (chosen here: a device's own codes are not known).
+    /// count without category folders.
     /// </summary>
     class MtpBasicProperties
     {
