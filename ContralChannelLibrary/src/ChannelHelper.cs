@@ -237,7 +237,7 @@ namespace ContralChannelLibrary
                 if (!WaitEvent(EVENT_TIME_OUT, token))
                 {
                     // 100008 is the reason code this class reports for a reply timeout.
-                    EventReasonCode = 100008;
+                    EventReasonCode = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_RESPONSE_TIMEOUT;
                     Log.Instance().Error("ChannelHelper:OpenChannel", "OpenChannel timeout");
                     return false;
                 }
@@ -276,7 +276,7 @@ namespace ContralChannelLibrary
                 }
                 if (!WaitEvent(EVENT_TIME_OUT, token))
                 {
-                    EventReasonCode = 100008;
+                    EventReasonCode = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_RESPONSE_TIMEOUT;
                     Log.Instance().Error("ChannelHelper:EnableHotData", "EnableFileShare timeout");
                     return false;
                 }
@@ -317,7 +317,7 @@ namespace ContralChannelLibrary
                 }
                 if (!WaitEvent(EVENT_TIME_OUT, token))
                 {
-                    EventReasonCode = 100008;
+                    EventReasonCode = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_RESPONSE_TIMEOUT;
                     Log.Instance().Error("ChannelHelper:EnableFileShare", "EnableFileShare timeout");
                     return false;
                 }
@@ -353,7 +353,7 @@ namespace ContralChannelLibrary
                 }
                 if(!WaitEvent(EVENT_TIME_OUT, token))
                 {
-                    EventReasonCode = 100008;
+                    EventReasonCode = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_RESPONSE_TIMEOUT;
                     Log.Instance().Error("ChannelHelper:EnableFileShare", "OpenHotSpot timeout");
                     return false;
                 }

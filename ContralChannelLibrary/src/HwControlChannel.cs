@@ -252,7 +252,7 @@ namespace ContralChannelLibrary
 
         private bool ConnectNative(BluetoothDeviceInfo service, CancellationToken token, bool bNeedPair, out int reason)
         {
-            reason = 100001;
+            reason = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_UNKNOW;
             try
             {
                 if (null == service)
@@ -286,7 +286,7 @@ namespace ContralChannelLibrary
                     if (ret == 0) break;
                     if (ret == 1)
                     {
-                        reason = 100011;
+                        reason = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_ALL_FUNCTION_FORBIDDEN;
                         break;
                     }
                 }
@@ -330,7 +330,7 @@ namespace ContralChannelLibrary
 
         private bool OpenNative(BluetoothDeviceInfo service, out int reason, CancellationToken token)
         {
-            reason = 100001;
+            reason = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_UNKNOW;
             try
             {
                 Log.Instance().Info("HwControlChannel:Open", "start open ");
@@ -462,7 +462,7 @@ namespace ContralChannelLibrary
                 }
                 Log.Instance().Error("HwControlChannel:EnableFileShare", "RequestEnableFileShare send error,reconnect");
                 DisconnectSocket();
-                int reason = 100001;
+                int reason = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_UNKNOW;
                 if (!ConnectNative(RemoteDevice, CancellationToken.None, false, out reason))
                 {
                     return false;
@@ -485,7 +485,7 @@ namespace ContralChannelLibrary
                 }
                 Log.Instance().Error("HwControlChannel:OpenHotSpot", "RequestOpenHotPot send error,reconnect");
                 DisconnectSocket();
-                int reason = 100001;
+                int reason = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_UNKNOW;
                 if (!ConnectNative(RemoteDevice, CancellationToken.None, false, out reason))
                 {
                     return false;
@@ -758,7 +758,7 @@ namespace ContralChannelLibrary
 
                 Message msg = new Message();
                 Log.Instance().Info("HotspotNotifier:onNotify", "eventType:" + eventType);
-                if (1 == eventType)
+                if (HwHotsportEventType.EVENT_TYPE_HOTSPORT_ENABLE_SUCCESSFULL == eventType)
                 {
                     Log.Instance().Info("HotspotNotifier:onNotify", "receive: " + 1);
                     msg.cmd = (int)MessageCmdWord.OpenHotSpot;
@@ -771,7 +771,7 @@ namespace ContralChannelLibrary
                         msg.ip = info.mHotspotIp;
                     }
                 }
-                else if (2 == eventType)
+                else if (HwHotsportEventType.EVENT_TYPE_HOTSPORT_ENABLE_FAILED == eventType)
                 {
                     msg.cmd = (int)MessageCmdWord.OpenHotSpot;
                     msg.retCode = 0;
@@ -780,12 +780,12 @@ namespace ContralChannelLibrary
                         msg.reasoncode = (int)obj;
                     }
                 }
-                else if (3 == eventType)
+                else if (HwHotsportEventType.EVENT_TYPE_HOTSPORT_DISABLE_SUCCESSFULL == eventType)
                 {
                     msg.cmd = (int)MessageCmdWord.CloseHotSpot;
                     msg.retCode = 1;
                 }
-                else if (4 == eventType)
+                else if (HwHotsportEventType.EVENT_TYPE_HOTSPORT_DISABLE_FAILED == eventType)
                 {
                     msg.cmd = (int)MessageCmdWord.CloseHotSpot;
                     msg.retCode = 0;
@@ -794,12 +794,12 @@ namespace ContralChannelLibrary
                         msg.reasoncode = (int)obj;
                     }
                 }
-                else if (8 == eventType)
+                else if (HwHotsportEventType.EVENT_TYPE_HOTDATA_ENABLED == eventType)
                 {
                     msg.cmd = (int)MessageCmdWord.EnableHotData;
                     msg.retCode = 1;
                 }
-                else if (9 == eventType)
+                else if (HwHotsportEventType.EVENT_TYPE_HOTDATA_DISABLED == eventType)
                 {
                     msg.cmd = (int)MessageCmdWord.EnableHotData;
                     msg.retCode = 0;
@@ -808,7 +808,7 @@ namespace ContralChannelLibrary
                         msg.reasoncode = (int)obj;
                     }
                 }
-                else if (10 == eventType)
+                else if (HwHotsportEventType.CANCEL_CONNECT == eventType)
                 {
                     msg.cmd = (int)MessageCmdWord.HotDataStatuChange;
                     msg.retCode = 0;
@@ -817,7 +817,7 @@ namespace ContralChannelLibrary
                         msg.reasoncode = (int)obj;
                     }
                 }
-                else if (12 == eventType)
+                else if (HwHotsportEventType.EVENT_TYPE_HOTDATA_CLOSE == eventType)
                 {
                     msg.cmd = (int)MessageCmdWord.OpenedHotData;
                     msg.retCode = 0;
@@ -850,7 +850,7 @@ namespace ContralChannelLibrary
                 Message msg = new Message();
 
                 Log.Instance().Info("FileShareNotifier:onNotify", "FileShareNotifier onNotify.");
-                if (1 == eventType)
+                if (HwFileShareEventType.EVENT_TYPE_FILESHARE_ENABLE_SUCCESSFULL == eventType)
                 {
                     Log.Instance().Info("FileShareNotifier:onNotify", "OpenFileShare done.");
                     msg.cmd = (int)MessageCmdWord.OpenFileShare;
@@ -870,7 +870,7 @@ namespace ContralChannelLibrary
                         msg.encryptKey = info.mKey;
                     }
                 }
-                else if (2 == eventType)
+                else if (HwFileShareEventType.EVENT_TYPE_FILESHARE_ENABLE_FAILED == eventType)
                 {
                     msg.cmd = (int)MessageCmdWord.OpenFileShare;
                     msg.retCode = 0;
@@ -879,12 +879,12 @@ namespace ContralChannelLibrary
                         msg.reasoncode = (int)obj;
                     }
                 }
-                else if (3 == eventType)
+                else if (HwFileShareEventType.EVENT_TYPE_FILESHARE_DISABLE_SUCCESSFULL == eventType)
                 {
                     msg.cmd = (int)MessageCmdWord.CloseFileShare;
                     msg.retCode = 1;
                 }
-                else if (4 == eventType)
+                else if (HwFileShareEventType.EVENT_TYPE_FILESHARE_DISABLE_FAILED == eventType)
                 {
                     msg.cmd = (int)MessageCmdWord.CloseFileShare;
                     msg.retCode = 0;
@@ -893,7 +893,7 @@ namespace ContralChannelLibrary
                         msg.reasoncode = (int)obj;
                     }
                 }
-                else if (5 == eventType)
+                else if (HwFileShareEventType.EVENT_TYPE_WIFI_PING_SUCCESSFULL == eventType)
                 {
                     Log.Instance().Info("FileShareNotifier:onNotify", "PingWiFi done.");
                     msg.cmd = (int)MessageCmdWord.PingWifi;
@@ -909,7 +909,7 @@ namespace ContralChannelLibrary
                         int.TryParse(info.mPort, out msg.testport);
                     }
                 }
-                else if (6 == eventType)
+                else if (HwFileShareEventType.EVENT_TYPE_WIFI_PING_FAILED == eventType)
                 {
                     msg.cmd = (int)MessageCmdWord.PingWifi;
                     msg.retCode = 0;

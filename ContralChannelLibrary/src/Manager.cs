@@ -564,7 +564,7 @@ namespace ContralChannelLibrary
 
                     if (!mRouter.EnableInternet(RemoteIP))
                     {
-                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, 1005);
+                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, (int)LYNX_RET_CODE.ERROR_INTERNET_OPERATION_FAILED);
                         return;
                     }
                     else
@@ -575,7 +575,7 @@ namespace ContralChannelLibrary
                         // 1007 is raised whenever statistics fail to start, on all three paths.
                         if (!mStatistics.Start(RemoteIP, true, 4500))
                         {
-                            Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, 1007);
+                            Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, (int)LYNX_RET_CODE.ERROR_TRAFFIC_STATISTIC_FAILED);
                         }
                         else
                         {
@@ -617,7 +617,7 @@ namespace ContralChannelLibrary
 
                 // 100000 marks a file share that was enabled. On failure the reason code is stored
                 // and the flow goes on, reporting it at the end.
-                int filesharecode = 100000;
+                int filesharecode = (int)LYNX_RET_CODE.SUCESS_CODE_NUMBER_OK;
                 if (!mChannel.EnableFileShare(false, mCts.Token))
                 {
                     filesharecode = mChannel.EventReasonCode;
@@ -644,7 +644,7 @@ namespace ContralChannelLibrary
 
                     if (!mStatistics.Start(RemoteIP, true, 4500))
                     {
-                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, 1007);
+                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, (int)LYNX_RET_CODE.ERROR_TRAFFIC_STATISTIC_FAILED);
                     }
                     else
                     {
@@ -658,7 +658,7 @@ namespace ContralChannelLibrary
                 // If internet can't be switched off, the Wi-Fi link is dropped as well.
                 if (!mRouter.DisableInternet(RemoteIP))
                 {
-                    Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, 1004);
+                    Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, (int)LYNX_RET_CODE.ERROR_INTERNET_CONNECTING_FAILED);
                     DisconnectWifiNative();
                     return;
                 }
@@ -668,13 +668,13 @@ namespace ContralChannelLibrary
 
                     if (!mStatistics.Start(RemoteIP, true, 4500))
                     {
-                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, 1007);
+                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, (int)LYNX_RET_CODE.ERROR_TRAFFIC_STATISTIC_FAILED);
                     }
                     else
                     {
                         // With internet off, success is reported as a file share event, not as a
                         // hotspot completion.
-                        if (filesharecode == 100000)
+                        if (filesharecode == (int)LYNX_RET_CODE.SUCESS_CODE_NUMBER_OK)
                         {
                             Notify(EventCode.FILESHARESTATUS, ActionStatus.COMPLETED, false);
                         }
