@@ -78,13 +78,13 @@ namespace ContralChannelLibrary
         {
             if (buffer == null || buffer.Length < 1)
             {
-                return -1;
+                return Constants.INVALID_READWRITE;
             }
 
             try
             {
                 if (mStream == null)
-                    return -1;
+                    return Constants.INVALID_READWRITE;
                 // Returns the byte count read, which may be less than the buffer length. 0 means
                 // the remote end closed the stream. -1 covers an empty buffer, a closed channel or
                 // a read error.
@@ -93,7 +93,7 @@ namespace ContralChannelLibrary
             catch (Exception e)
             {
                 Log.Instance().Error("CommandChannel:receive", e.Message);
-                return -1;
+                return Constants.INVALID_READWRITE;
             }
         }
 
@@ -103,7 +103,7 @@ namespace ContralChannelLibrary
             {
                 if (buffer == null || buffer.Length < 1 || mStream == null)
                 {
-                    return -1;
+                    return Constants.INVALID_READWRITE;
                 }
 
                 mStream.Write(buffer, 0, buffer.Length);
@@ -115,7 +115,7 @@ namespace ContralChannelLibrary
             catch (Exception e)
             {
                 Log.Instance().Error("CommandChannel:send", e.Message);
-                return -1;
+                return Constants.INVALID_READWRITE;
             }
         }
     }
