@@ -3,6 +3,7 @@ using System.Threading;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
+using com.galvorio.lynx.security;
 
 namespace ContralChannelLibrary
 {
@@ -596,7 +597,7 @@ namespace ContralChannelLibrary
                 // earlier session stay in place. The same derived key is used in both directions.
                 if (!string.IsNullOrEmpty(msg.encryptKey))
                 {
-                    mChannel.DecryptKey = com.galvorio.lynx.security.HwSessionUtil.getTransAesKey(msg.encryptKey);
+                    mChannel.DecryptKey = HwSessionUtil.getTransAesKey(msg.encryptKey);
                     mChannel.EncryptKey = mChannel.DecryptKey;
                 }
                 // RemoteTestPort comes from the ping reply, not from this one.

@@ -4,6 +4,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using com.galvorio.lynx.adapter.api;
+using InTheHand.Net.Bluetooth;
 
 namespace ContralChannelLibrary
 {
@@ -845,7 +846,7 @@ namespace ContralChannelLibrary
         {
             try
             {
-                InTheHand.Net.Bluetooth.BluetoothSecurity.RemoveDevice(device.DeviceInfo.DeviceAddress);
+                BluetoothSecurity.RemoveDevice(device.DeviceInfo.DeviceAddress);
             }
             catch (Exception e)
             {

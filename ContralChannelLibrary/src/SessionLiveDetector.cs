@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Net;
 using Util;
 using System.Threading.Tasks;
+using System.Runtime.InteropServices;
 
 namespace ContralChannelLibrary
 {
@@ -276,7 +277,7 @@ namespace ContralChannelLibrary
                         if (Client != null)
                             DisposeSocket();
 
-                        IPAddress target = System.Net.IPAddress.Any;
+                        IPAddress target = IPAddress.Any;
                         if (!IPAddress.TryParse(hostname, out target))
                         {
                             Log.Instance().Error("SessionLiveDetector:ConnectTo(cnt)", hostname + " is invalid ip address.");
@@ -355,7 +356,7 @@ namespace ContralChannelLibrary
         {
             try
             {
-                byte[] datab = System.Text.Encoding.Default.GetBytes(data.ToString());
+                byte[] datab = Encoding.Default.GetBytes(data.ToString());
 
                 if (NetworkChannel != null)
                 {
@@ -432,14 +433,14 @@ namespace ContralChannelLibrary
     /// </summary>
     public class TrafficStatistics : IWatcher
     {
-        [System.Runtime.InteropServices.DllImport("TrafficStatistics.dll", EntryPoint = "StartCapture", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern int StartCaptureNative([System.Runtime.InteropServices.In, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U4)] uint address,[System.Runtime.InteropServices.In, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.I4)] int timeout);
+        [DllImport("TrafficStatistics.dll", EntryPoint = "StartCapture", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        private static extern int StartCaptureNative([In, MarshalAs(UnmanagedType.U4)] uint address,[In, MarshalAs(UnmanagedType.I4)] int timeout);
 
-        [System.Runtime.InteropServices.DllImport("TrafficStatistics.dll", EntryPoint = "StopCapture", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [DllImport("TrafficStatistics.dll", EntryPoint = "StopCapture", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern void StopCaptureNative();
 
-        [System.Runtime.InteropServices.DllImport("TrafficStatistics.dll", EntryPoint = "RunLoop", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern void RunLoop([System.Runtime.InteropServices.In, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.FunctionPtr)]DispatchHandlerDelegate handler);
+        [DllImport("TrafficStatistics.dll", EntryPoint = "RunLoop", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        private static extern void RunLoop([In, MarshalAs(UnmanagedType.FunctionPtr)]DispatchHandlerDelegate handler);
 
         public delegate void DispatchHandlerDelegate(ulong receivedbytes);
 
@@ -517,7 +518,7 @@ namespace ContralChannelLibrary
         {
             try
             {
-                int ret = StartCaptureNative(TrafficStatistics.IpToInt(address), timeout);
+                int ret = StartCaptureNative(IpToInt(address), timeout);
                 if (ret == 0)
                     return false;
 

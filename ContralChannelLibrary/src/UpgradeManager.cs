@@ -61,7 +61,7 @@ namespace ContralChannelLibrary
         {
         }
 
-        private void GetCurrentVersion(System.Version ver)
+        private void GetCurrentVersion(Version ver)
         {
             try
             {
@@ -83,7 +83,7 @@ namespace ContralChannelLibrary
                 return false;
             return true;
         }
-        public Task CheckUpdate(Action<UpgradeInfo> OnFoundNewVersion,System.Version ver)
+        public Task CheckUpdate(Action<UpgradeInfo> OnFoundNewVersion,Version ver)
         {
             return Task.Run(() =>
             {
@@ -96,11 +96,11 @@ namespace ContralChannelLibrary
                     {
                         if (IsEnglishVer())
                         {
-                            mUpgradeInfo = GetUpgradeInfo(Util.Configuration.ConfigurationHelper.GetAppSettingValue(Util.Configuration.ConfigurationHelper.APP_CONFIG_KEY_VERSION_FILE_EN_URI, UpgradeManager.UPGRADE_URL_EN));
+                            mUpgradeInfo = GetUpgradeInfo(ConfigurationHelper.GetAppSettingValue(ConfigurationHelper.APP_CONFIG_KEY_VERSION_FILE_EN_URI, UPGRADE_URL_EN));
                         }
                         else
                         {
-                            mUpgradeInfo = GetUpgradeInfo(Util.Configuration.ConfigurationHelper.GetAppSettingValue(Util.Configuration.ConfigurationHelper.APP_CONFIG_KEY_VERSION_FILE_CN_URI, UpgradeManager.UPGRADE_URL));
+                            mUpgradeInfo = GetUpgradeInfo(ConfigurationHelper.GetAppSettingValue(ConfigurationHelper.APP_CONFIG_KEY_VERSION_FILE_CN_URI, UPGRADE_URL));
                         }
                     }
                 }
@@ -166,9 +166,9 @@ namespace ContralChannelLibrary
         /// <returns></returns>
         private string GetVersionName(int ver)
         {
-            int major = (int)(ver / 10000);
+            int major = ver / 10000;
             ver -= major * 10000;
-            int minor = (int)(ver / 100);
+            int minor = ver / 100;
             ver -= minor * 100;
             int revision = ver;
 
@@ -181,24 +181,24 @@ namespace ContralChannelLibrary
                 UpgradeInfo info = new UpgradeInfo();
                 foreach (XmlNode node in xml.SelectSingleNode("VERSION").ChildNodes)
                 {
-                    if (node.Name == UpgradeManager.VER_CODE)
+                    if (node.Name == VER_CODE)
                     {
                         info.Version = int.Parse(node.InnerText);
                         info.VersionName = GetVersionName(info.Version);
                     }
-                    else if (node.Name == UpgradeManager.VER_NAME)
+                    else if (node.Name == VER_NAME)
                     {
                         info.Name = node.InnerText;
                     }
-                    else if (node.Name == UpgradeManager.DESC)
+                    else if (node.Name == DESC)
                     {
                         info.Description = node.InnerText;
                     }
-                    else if (node.Name == UpgradeManager.URL)
+                    else if (node.Name == URL)
                     {
                         info.DownloadUrl = node.InnerText;
                     }
-                    else if (node.Name == UpgradeManager.LOCAL_VER_CODE)
+                    else if (node.Name == LOCAL_VER_CODE)
                     {
                         info.LocalVersion = int.Parse(node.InnerText);
                         info.LocalVesionName = GetVersionName(info.LocalVersion);

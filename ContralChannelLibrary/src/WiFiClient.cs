@@ -59,7 +59,7 @@ namespace ContralChannelLibrary
         private AutoResetEvent mSignal = new AutoResetEvent(true);
 
 
-        private System.Action  OnWifiDisconnected;
+        private Action  OnWifiDisconnected;
         private Wlan.WlanAvailableNetwork mCurNetwork;
         private WlanClient mClient;
 
@@ -93,7 +93,7 @@ namespace ContralChannelLibrary
 		{
             // Outside the try, so that a Connect that timed out here does not set the signal that the
             // running Connect holds.
-            if (!this.mSignal.WaitOne(WiFiClient.TIME_OUT))
+            if (!this.mSignal.WaitOne(TIME_OUT))
             {
                 return false;
             }
@@ -239,10 +239,10 @@ namespace ContralChannelLibrary
                 radioState.dwPhyIndex = 0;
                 radioState.dot11HardwareRadioState = Wlan.DOT11_RADIO_STATE.dot11_radio_state_on;
                 radioState.dot11SoftwareRadioState = Wlan.DOT11_RADIO_STATE.dot11_radio_state_on;
-                radioPtr = Marshal.AllocHGlobal(Marshal.SizeOf<Wlan.WLAN_PHY_RADIO_STATE>(radioState));
+                radioPtr = Marshal.AllocHGlobal(Marshal.SizeOf(radioState));
                 try
                 {
-                    Marshal.StructureToPtr<Wlan.WLAN_PHY_RADIO_STATE>(radioState, radioPtr, false);
+                    Marshal.StructureToPtr(radioState, radioPtr, false);
 
                     Wlan.WlanSetInterface(this.mClient.ClientHandle, this.mAdapter.InterfaceGuid,
                     Wlan.WlanIntfOpcode.RadioState,
@@ -319,11 +319,11 @@ namespace ContralChannelLibrary
                         break;
                 }
 
-                profile = string.Format(WiFiClient.STRING_PROFILE_WPA2, name, hex, keyMaterial, auth, cipher, keyType);
+                profile = string.Format(STRING_PROFILE_WPA2, name, hex, keyMaterial, auth, cipher, keyType);
 
                 // Logs the same XML with the key replaced by asterisks, so the key material is not
                 // written to the log.
-                Log.Instance().Debug("WiFiClient:CreateProfileEncrypt", string.Format(WiFiClient.STRING_PROFILE_WPA2, name, hex, "******", auth, cipher, keyType));
+                Log.Instance().Debug("WiFiClient:CreateProfileEncrypt", string.Format(STRING_PROFILE_WPA2, name, hex, "******", auth, cipher, keyType));
             }
             else
             {
@@ -334,9 +334,9 @@ namespace ContralChannelLibrary
                 var cipher = cipherList[idx % 4];
                 var keyType = "passPhrase";
 
-                profile = string.Format(WiFiClient.STRING_PROFILE_WPA2, name, hex, keyMaterial, auth, cipher, keyType);
+                profile = string.Format(STRING_PROFILE_WPA2, name, hex, keyMaterial, auth, cipher, keyType);
 
-                Log.Instance().Debug("WiFiClient:CreateProfileEncrypt", string.Format(WiFiClient.STRING_PROFILE_WPA2, name, hex, "******", auth, cipher, keyType));
+                Log.Instance().Debug("WiFiClient:CreateProfileEncrypt", string.Format(STRING_PROFILE_WPA2, name, hex, "******", auth, cipher, keyType));
             }
             return profile;
         }
@@ -506,7 +506,7 @@ namespace ContralChannelLibrary
                 {
                     return true;
                 }
-                var profile = WiFiClient.CreateProfile(idx, new Wlan.WlanAvailableNetwork(), this.mSsid, pwd);
+                var profile = CreateProfile(idx, new Wlan.WlanAvailableNetwork(), this.mSsid, pwd);
                 // Saved for all users and overwriting any profile of the same name, so DisConnect
                 // can later delete it by mSsid.
                 this.SetProfile(this.mSsid, profile);
@@ -529,7 +529,7 @@ namespace ContralChannelLibrary
                         return false;
                     }
                     //再次构建profile连接
-                    profile = WiFiClient.CreateProfile(idx, this.mCurNetwork, this.mSsid, pwd);
+                    profile = CreateProfile(idx, this.mCurNetwork, this.mSsid, pwd);
                     this.SetProfile(this.mSsid, profile);
                     if (this.mAdapter.ConnectSynchronously(Wlan.WlanConnectionMode.TemporaryProfile, Wlan.Dot11BssType.Any, profile, 15000, this.mSsid))
                     {
