@@ -599,8 +599,7 @@ namespace ContralChannelLibrary
                     {
                         Log.Instance().Info("HwControlChannel:ConnectTo", "connect success");
 
-                        DeviceDatabase db = new DeviceDatabase();
-                        db.Store(service);
+                        new DeviceDatabase().Store(service);
                         return 0;
                     }
                     else if (1 == ret)

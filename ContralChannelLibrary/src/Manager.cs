@@ -797,8 +797,7 @@ namespace ContralChannelLibrary
 
         public async Task<bool> IsSameWlan()
         {
-            Task<bool> task = NetworkDetector.IsSameWlan(mSessionDetecter.ConnectTo, RemoteIP, mChannel.RemoteTestPort);
-            return await task;
+            return await NetworkDetector.IsSameWlan(mSessionDetecter.ConnectTo, RemoteIP, mChannel.RemoteTestPort);
         }
 
         public bool IsRemoteHotspot()

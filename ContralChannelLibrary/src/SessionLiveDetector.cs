@@ -109,8 +109,7 @@ namespace ContralChannelLibrary
                 NetworkChannel = null;
                 if (Client == null)
                 {
-                    bool r = await ConnectTo(ip, port);
-                    if (r)
+                    if (await ConnectTo(ip, port))
                     {
                         NetworkChannel = Client.GetStream();
                         Task.Run(() => { MainLoop(); });
@@ -287,8 +286,7 @@ namespace ContralChannelLibrary
 
                         for (int i = 0; i < 3; i++)
                         {
-                            bool bConnect = await ConnectNative(target, port);
-                            if (bConnect)
+                            if (await ConnectNative(target, port))
                                 return true;
 
                             Thread.Sleep(500);     //重试一次
@@ -556,8 +554,7 @@ namespace ContralChannelLibrary
         }
         public static uint IpToInt(string ip)
         {
-            char[] separator = new char[] { '.' };
-            string[] items = ip.Split(separator);
+            string[] items = ip.Split('.');
             return uint.Parse(items[3]) << 24
                     | uint.Parse(items[2]) << 16
                     | uint.Parse(items[1]) << 8 | uint.Parse(items[0]);

@@ -66,8 +66,7 @@ namespace ContralChannelLibrary
             try
             {
                 VersionCode = ver.Major * 10000 + ver.Minor * 100 + ver.Build;
-                String verStr = "{0}.{1}.{2}";
-                VersionName = String.Format(verStr, ver.Major, ver.Minor, ver.Build);
+                VersionName = String.Format("{0}.{1}.{2}", ver.Major, ver.Minor, ver.Build);
 
                 Log.Instance().Info("UpgradeManager:GetCurrentVersion", "version: " + VersionName);
             }
@@ -232,8 +231,7 @@ namespace ContralChannelLibrary
 
         private String RandomParm()
         {
-            DateTime time = DateTime.Now;
-            return "&random=" + time.Ticks.ToString();
+            return "&random=" + DateTime.Now.Ticks.ToString();
         }
 
         private UpgradeInfo GetUpgradeInfo(String upgradeUrl)
