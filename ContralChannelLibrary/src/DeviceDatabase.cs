@@ -121,15 +121,15 @@ namespace ContralChannelLibrary
                     t = new DeviceObject();
                     // The file holds one Base64 line "address#name"; the name part may be empty,
                     // for example "123456#".
-                    string[] name = Base64.DecodeBase64(sr.ReadLine()).Split('#');
+                    string[] parts = Base64.DecodeBase64(sr.ReadLine()).Split('#');
                     // A non-numeric address discards the whole record, and Read then returns null.
-                    if (!long.TryParse(name[0], out t.DeviceAddress))
+                    if (!long.TryParse(parts[0], out t.DeviceAddress))
                     {
                         t = null;
                     }
-                    else if ((name.Length > 1) && !string.IsNullOrEmpty(name[1]))
+                    else if ((parts.Length > 1) && !string.IsNullOrEmpty(parts[1]))
                     {
-                        t.DeviceName = name[1];
+                        t.DeviceName = parts[1];
                     }
                 }
                 catch (Exception ex)

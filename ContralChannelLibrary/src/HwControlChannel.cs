@@ -364,7 +364,7 @@ namespace ContralChannelLibrary
             }
         }
 
-        private void HandleRequests(object that, BluetoothWin32AuthenticationEventArgs e)
+        private void HandleRequests(object sender, BluetoothWin32AuthenticationEventArgs e)
         {
             try
             {

@@ -79,7 +79,7 @@ namespace ContralChannelLibrary
             mChannel = new ChannelHelper();
             // These handlers are never unsubscribed, so the helper lives as long as this manager.
             mChannel.EnableHotDataChanged += new ChannelHelper.EnableHotDataChangedHandle(MChannel_EnableHotDataChanged);
-            mChannel.CancelConnectChanged += new ChannelHelper.CancelConnectHandle(MChannel_CancelConnectChanged1);
+            mChannel.CancelConnectChanged += new ChannelHelper.CancelConnectHandle(MChannel_CancelConnectChanged);
             mChannel.onHotDataClosed += new ChannelHelper.CloseHotData(Mchannel_CloseHotData);
 
             mWiFiClient = new WiFiClient(this);
@@ -95,7 +95,7 @@ namespace ContralChannelLibrary
             mChannel.Register(() => mSessionDetecter.ExecuteDisconnectedDelegate(ChannelFailedCode.UNKNOWN));
         }
 
-        private void MChannel_CancelConnectChanged1(Message msg)
+        private void MChannel_CancelConnectChanged(Message msg)
         {
             // Only retCode 0 raises an event. Any other code is ignored.
             if (msg.retCode == 0)
@@ -345,9 +345,9 @@ namespace ContralChannelLibrary
         public Task ReOpen()
         {
             // Reopens to the last remote device, with the same radio checks and gate as Open.
-            BTDeviceInfo e = new BTDeviceInfo();
-            e.DeviceInfo = mChannel.RemoteDevice;
-            return Open(e);
+            BTDeviceInfo device = new BTDeviceInfo();
+            device.DeviceInfo = mChannel.RemoteDevice;
+            return Open(device);
         }
 
         public Task Close()
@@ -481,8 +481,8 @@ namespace ContralChannelLibrary
 
         async Task<bool> ConnectToHotSpot(CancellationToken token)
         {
-            bool bRet1 = await mWiFiClient.Connect(RemoteSSID, mChannel.RemotePwd, RemoteIP, token);
-            if (bRet1)
+            bool connected = await mWiFiClient.Connect(RemoteSSID, mChannel.RemotePwd, RemoteIP, token);
+            if (connected)
             {
                 return true;
             }
@@ -818,9 +818,9 @@ namespace ContralChannelLibrary
         {
             try
             {
-                string[] a = mChannel.RemoteVersion.Split(new char[] { '.' });
-                int major = int.Parse(a[0]);
-                int minor = int.Parse(a[1]);
+                string[] parts = mChannel.RemoteVersion.Split(new char[] { '.' });
+                int major = int.Parse(parts[0]);
+                int minor = int.Parse(parts[1]);
                 if (major != ver.Major)
                 {
                     return false;

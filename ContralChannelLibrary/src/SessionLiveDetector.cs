@@ -354,11 +354,11 @@ namespace ContralChannelLibrary
         {
             try
             {
-                byte[] datab = Encoding.Default.GetBytes(data.ToString());
+                byte[] bytes = Encoding.Default.GetBytes(data.ToString());
 
                 if (NetworkChannel != null)
                 {
-                    NetworkChannel.Write(datab, 0, datab.Length);
+                    NetworkChannel.Write(bytes, 0, bytes.Length);
                     NetworkChannel.Flush();
 
                     Log.Instance().Debug("SessionLiveDetector:SendData", "SendData");

@@ -453,11 +453,11 @@ namespace ContralChannelLibrary
         {
             try
             {
-                var pre_conn = this.mAdapter.CurrentConnection;
-                if (WiFiFinder.GetStringForSSID(pre_conn.wlanAssociationAttributes.dot11Ssid) ==ssid)
+                var current = this.mAdapter.CurrentConnection;
+                if (WiFiFinder.GetStringForSSID(current.wlanAssociationAttributes.dot11Ssid) ==ssid)
                 {
-                    if (pre_conn.isState == Wlan.WlanInterfaceState.Connected ||
-                         pre_conn.isState == Wlan.WlanInterfaceState.Associating)
+                    if (current.isState == Wlan.WlanInterfaceState.Connected ||
+                         current.isState == Wlan.WlanInterfaceState.Associating)
                     {
                         Log.Instance().Info("IsConnected:ConnectTo",
                            string.Format("network {0} already connected", this.mSsid));

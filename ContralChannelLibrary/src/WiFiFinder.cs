@@ -78,9 +78,9 @@ namespace ContralChannelLibrary
                 Wait(10000, token);
                 // The first network whose SSID matches wins. A blank result has an empty
                 // profileName, which ConnectTo treats as "not found".
-                var wl = this.mAdapter.GetAvailableNetworkList(0);
+                var networks = this.mAdapter.GetAvailableNetworkList(0);
 
-                foreach (Wlan.WlanAvailableNetwork w in wl)
+                foreach (Wlan.WlanAvailableNetwork w in networks)
                 {
                     Log.Instance().Error(this.GetType().Name + "Scan", " " + GetStringForSSID(w.dot11Ssid));
                     if (ssid == GetStringForSSID(w.dot11Ssid))
