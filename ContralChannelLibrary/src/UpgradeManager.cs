@@ -214,16 +214,16 @@ namespace ContralChannelLibrary
 
         private String ReplaceUrl(string content, out string url)
         {
-            int index1 = content.IndexOf("<URL>",StringComparison.InvariantCultureIgnoreCase);
-            int index2 = content.IndexOf("</URL>", StringComparison.InvariantCultureIgnoreCase);
+            int openTag = content.IndexOf("<URL>",StringComparison.InvariantCultureIgnoreCase);
+            int closeTag = content.IndexOf("</URL>", StringComparison.InvariantCultureIgnoreCase);
             url = "";
             string newcont = content;
-            if (index1 >= 0 && index2 >= 0)
+            if (openTag >= 0 && closeTag >= 0)
             {
-                url = content.Substring(index1 + 5, index2 - index1 - 5);
+                url = content.Substring(openTag + 5, closeTag - openTag - 5);
 
-                string left = content.Substring(0, index1);
-                string right = content.Substring(index2 + 6);
+                string left = content.Substring(0, openTag);
+                string right = content.Substring(closeTag + 6);
                 newcont = left + right;
             }
             return newcont;
