@@ -3,6 +3,7 @@ using System.Threading;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
+using com.galvorio.lynx.security;
 
 namespace ContralChannelLibrary
 {
@@ -237,7 +238,7 @@ namespace ContralChannelLibrary
                 if (!WaitEvent(EVENT_TIME_OUT, token))
                 {
                     // 100008 is the reason code this class reports for a reply timeout.
-                    EventReasonCode = 100008;
+                    EventReasonCode = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_RESPONSE_TIMEOUT;
                     Log.Instance().Error("ChannelHelper:OpenChannel", "OpenChannel timeout");
                     return false;
                 }
@@ -276,7 +277,7 @@ namespace ContralChannelLibrary
                 }
                 if (!WaitEvent(EVENT_TIME_OUT, token))
                 {
-                    EventReasonCode = 100008;
+                    EventReasonCode = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_RESPONSE_TIMEOUT;
                     Log.Instance().Error("ChannelHelper:EnableHotData", "EnableFileShare timeout");
                     return false;
                 }
@@ -317,7 +318,7 @@ namespace ContralChannelLibrary
                 }
                 if (!WaitEvent(EVENT_TIME_OUT, token))
                 {
-                    EventReasonCode = 100008;
+                    EventReasonCode = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_RESPONSE_TIMEOUT;
                     Log.Instance().Error("ChannelHelper:EnableFileShare", "EnableFileShare timeout");
                     return false;
                 }
@@ -353,7 +354,7 @@ namespace ContralChannelLibrary
                 }
                 if(!WaitEvent(EVENT_TIME_OUT, token))
                 {
-                    EventReasonCode = 100008;
+                    EventReasonCode = (int)LYNX_RET_CODE.ERROR_CODE_NUMBER_RESPONSE_TIMEOUT;
                     Log.Instance().Error("ChannelHelper:EnableFileShare", "OpenHotSpot timeout");
                     return false;
                 }
@@ -596,7 +597,7 @@ namespace ContralChannelLibrary
                 // earlier session stay in place. The same derived key is used in both directions.
                 if (!string.IsNullOrEmpty(msg.encryptKey))
                 {
-                    mChannel.DecryptKey = com.galvorio.lynx.security.HwSessionUtil.getTransAesKey(msg.encryptKey);
+                    mChannel.DecryptKey = HwSessionUtil.getTransAesKey(msg.encryptKey);
                     mChannel.EncryptKey = mChannel.DecryptKey;
                 }
                 // RemoteTestPort comes from the ping reply, not from this one.

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Net;
 using Util;
 using System.Threading.Tasks;
+using System.Runtime.InteropServices;
 
 namespace ContralChannelLibrary
 {
@@ -108,8 +109,7 @@ namespace ContralChannelLibrary
                 NetworkChannel = null;
                 if (Client == null)
                 {
-                    bool r = await ConnectTo(ip, port);
-                    if (r)
+                    if (await ConnectTo(ip, port))
                     {
                         NetworkChannel = Client.GetStream();
                         Task.Run(() => { MainLoop(); });
@@ -276,7 +276,7 @@ namespace ContralChannelLibrary
                         if (Client != null)
                             DisposeSocket();
 
-                        IPAddress target = System.Net.IPAddress.Any;
+                        IPAddress target = IPAddress.Any;
                         if (!IPAddress.TryParse(hostname, out target))
                         {
                             Log.Instance().Error("SessionLiveDetector:ConnectTo(cnt)", hostname + " is invalid ip address.");
@@ -286,8 +286,7 @@ namespace ContralChannelLibrary
 
                         for (int i = 0; i < 3; i++)
                         {
-                            bool bConnect = await ConnectNative(target, port);
-                            if (bConnect)
+                            if (await ConnectNative(target, port))
                                 return true;
 
                             Thread.Sleep(500);     //重试一次
@@ -355,11 +354,11 @@ namespace ContralChannelLibrary
         {
             try
             {
-                byte[] datab = System.Text.Encoding.Default.GetBytes(data.ToString());
+                byte[] bytes = Encoding.Default.GetBytes(data.ToString());
 
                 if (NetworkChannel != null)
                 {
-                    NetworkChannel.Write(datab, 0, datab.Length);
+                    NetworkChannel.Write(bytes, 0, bytes.Length);
                     NetworkChannel.Flush();
 
                     Log.Instance().Debug("SessionLiveDetector:SendData", "SendData");
@@ -432,14 +431,14 @@ namespace ContralChannelLibrary
     /// </summary>
     public class TrafficStatistics : IWatcher
     {
-        [System.Runtime.InteropServices.DllImport("TrafficStatistics.dll", EntryPoint = "StartCapture", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern int StartCaptureNative([System.Runtime.InteropServices.In, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U4)] uint address,[System.Runtime.InteropServices.In, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.I4)] int timeout);
+        [DllImport("TrafficStatistics.dll", EntryPoint = "StartCapture", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        private static extern int StartCaptureNative([In, MarshalAs(UnmanagedType.U4)] uint address,[In, MarshalAs(UnmanagedType.I4)] int timeout);
 
-        [System.Runtime.InteropServices.DllImport("TrafficStatistics.dll", EntryPoint = "StopCapture", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [DllImport("TrafficStatistics.dll", EntryPoint = "StopCapture", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern void StopCaptureNative();
 
-        [System.Runtime.InteropServices.DllImport("TrafficStatistics.dll", EntryPoint = "RunLoop", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern void RunLoop([System.Runtime.InteropServices.In, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.FunctionPtr)]DispatchHandlerDelegate handler);
+        [DllImport("TrafficStatistics.dll", EntryPoint = "RunLoop", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        private static extern void RunLoop([In, MarshalAs(UnmanagedType.FunctionPtr)]DispatchHandlerDelegate handler);
 
         public delegate void DispatchHandlerDelegate(ulong receivedbytes);
 
@@ -517,7 +516,7 @@ namespace ContralChannelLibrary
         {
             try
             {
-                int ret = StartCaptureNative(TrafficStatistics.IpToInt(address), timeout);
+                int ret = StartCaptureNative(IpToInt(address), timeout);
                 if (ret == 0)
                     return false;
 
@@ -555,8 +554,7 @@ namespace ContralChannelLibrary
         }
         public static uint IpToInt(string ip)
         {
-            char[] separator = new char[] { '.' };
-            string[] items = ip.Split(separator);
+            string[] items = ip.Split('.');
             return uint.Parse(items[3]) << 24
                     | uint.Parse(items[2]) << 16
                     | uint.Parse(items[1]) << 8 | uint.Parse(items[0]);

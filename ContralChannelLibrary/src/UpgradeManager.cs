@@ -61,13 +61,12 @@ namespace ContralChannelLibrary
         {
         }
 
-        private void GetCurrentVersion(System.Version ver)
+        private void GetCurrentVersion(Version ver)
         {
             try
             {
                 VersionCode = ver.Major * 10000 + ver.Minor * 100 + ver.Build;
-                String verStr = "{0}.{1}.{2}";
-                VersionName = String.Format(verStr, ver.Major, ver.Minor, ver.Build);
+                VersionName = String.Format("{0}.{1}.{2}", ver.Major, ver.Minor, ver.Build);
 
                 Log.Instance().Info("UpgradeManager:GetCurrentVersion", "version: " + VersionName);
             }
@@ -83,7 +82,7 @@ namespace ContralChannelLibrary
                 return false;
             return true;
         }
-        public Task CheckUpdate(Action<UpgradeInfo> OnFoundNewVersion,System.Version ver)
+        public Task CheckUpdate(Action<UpgradeInfo> OnFoundNewVersion,Version ver)
         {
             return Task.Run(() =>
             {
@@ -96,11 +95,11 @@ namespace ContralChannelLibrary
                     {
                         if (IsEnglishVer())
                         {
-                            mUpgradeInfo = GetUpgradeInfo(Util.Configuration.ConfigurationHelper.GetAppSettingValue(Util.Configuration.ConfigurationHelper.APP_CONFIG_KEY_VERSION_FILE_EN_URI, UpgradeManager.UPGRADE_URL_EN));
+                            mUpgradeInfo = GetUpgradeInfo(ConfigurationHelper.GetAppSettingValue(ConfigurationHelper.APP_CONFIG_KEY_VERSION_FILE_EN_URI, UPGRADE_URL_EN));
                         }
                         else
                         {
-                            mUpgradeInfo = GetUpgradeInfo(Util.Configuration.ConfigurationHelper.GetAppSettingValue(Util.Configuration.ConfigurationHelper.APP_CONFIG_KEY_VERSION_FILE_CN_URI, UpgradeManager.UPGRADE_URL));
+                            mUpgradeInfo = GetUpgradeInfo(ConfigurationHelper.GetAppSettingValue(ConfigurationHelper.APP_CONFIG_KEY_VERSION_FILE_CN_URI, UPGRADE_URL));
                         }
                     }
                 }
@@ -166,9 +165,9 @@ namespace ContralChannelLibrary
         /// <returns></returns>
         private string GetVersionName(int ver)
         {
-            int major = (int)(ver / 10000);
+            int major = ver / 10000;
             ver -= major * 10000;
-            int minor = (int)(ver / 100);
+            int minor = ver / 100;
             ver -= minor * 100;
             int revision = ver;
 
@@ -181,24 +180,24 @@ namespace ContralChannelLibrary
                 UpgradeInfo info = new UpgradeInfo();
                 foreach (XmlNode node in xml.SelectSingleNode("VERSION").ChildNodes)
                 {
-                    if (node.Name == UpgradeManager.VER_CODE)
+                    if (node.Name == VER_CODE)
                     {
                         info.Version = int.Parse(node.InnerText);
                         info.VersionName = GetVersionName(info.Version);
                     }
-                    else if (node.Name == UpgradeManager.VER_NAME)
+                    else if (node.Name == VER_NAME)
                     {
                         info.Name = node.InnerText;
                     }
-                    else if (node.Name == UpgradeManager.DESC)
+                    else if (node.Name == DESC)
                     {
                         info.Description = node.InnerText;
                     }
-                    else if (node.Name == UpgradeManager.URL)
+                    else if (node.Name == URL)
                     {
                         info.DownloadUrl = node.InnerText;
                     }
-                    else if (node.Name == UpgradeManager.LOCAL_VER_CODE)
+                    else if (node.Name == LOCAL_VER_CODE)
                     {
                         info.LocalVersion = int.Parse(node.InnerText);
                         info.LocalVesionName = GetVersionName(info.LocalVersion);
@@ -215,16 +214,16 @@ namespace ContralChannelLibrary
 
         private String ReplaceUrl(string content, out string url)
         {
-            int index1 = content.IndexOf("<URL>",StringComparison.InvariantCultureIgnoreCase);
-            int index2 = content.IndexOf("</URL>", StringComparison.InvariantCultureIgnoreCase);
+            int openTag = content.IndexOf("<URL>",StringComparison.InvariantCultureIgnoreCase);
+            int closeTag = content.IndexOf("</URL>", StringComparison.InvariantCultureIgnoreCase);
             url = "";
             string newcont = content;
-            if (index1 >= 0 && index2 >= 0)
+            if (openTag >= 0 && closeTag >= 0)
             {
-                url = content.Substring(index1 + 5, index2 - index1 - 5);
+                url = content.Substring(openTag + 5, closeTag - openTag - 5);
 
-                string left = content.Substring(0, index1);
-                string right = content.Substring(index2 + 6);
+                string left = content.Substring(0, openTag);
+                string right = content.Substring(closeTag + 6);
                 newcont = left + right;
             }
             return newcont;
@@ -232,8 +231,7 @@ namespace ContralChannelLibrary
 
         private String RandomParm()
         {
-            DateTime time = DateTime.Now;
-            return "&random=" + time.Ticks.ToString();
+            return "&random=" + DateTime.Now.Ticks.ToString();
         }
 
         private UpgradeInfo GetUpgradeInfo(String upgradeUrl)

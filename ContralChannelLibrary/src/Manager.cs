@@ -4,6 +4,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using com.galvorio.lynx.adapter.api;
+using InTheHand.Net.Bluetooth;
 
 namespace ContralChannelLibrary
 {
@@ -78,7 +79,7 @@ namespace ContralChannelLibrary
             mChannel = new ChannelHelper();
             // These handlers are never unsubscribed, so the helper lives as long as this manager.
             mChannel.EnableHotDataChanged += new ChannelHelper.EnableHotDataChangedHandle(MChannel_EnableHotDataChanged);
-            mChannel.CancelConnectChanged += new ChannelHelper.CancelConnectHandle(MChannel_CancelConnectChanged1);
+            mChannel.CancelConnectChanged += new ChannelHelper.CancelConnectHandle(MChannel_CancelConnectChanged);
             mChannel.onHotDataClosed += new ChannelHelper.CloseHotData(Mchannel_CloseHotData);
 
             mWiFiClient = new WiFiClient(this);
@@ -94,7 +95,7 @@ namespace ContralChannelLibrary
             mChannel.Register(() => mSessionDetecter.ExecuteDisconnectedDelegate(ChannelFailedCode.UNKNOWN));
         }
 
-        private void MChannel_CancelConnectChanged1(Message msg)
+        private void MChannel_CancelConnectChanged(Message msg)
         {
             // Only retCode 0 raises an event. Any other code is ignored.
             if (msg.retCode == 0)
@@ -344,9 +345,9 @@ namespace ContralChannelLibrary
         public Task ReOpen()
         {
             // Reopens to the last remote device, with the same radio checks and gate as Open.
-            BTDeviceInfo e = new BTDeviceInfo();
-            e.DeviceInfo = mChannel.RemoteDevice;
-            return Open(e);
+            BTDeviceInfo device = new BTDeviceInfo();
+            device.DeviceInfo = mChannel.RemoteDevice;
+            return Open(device);
         }
 
         public Task Close()
@@ -480,8 +481,8 @@ namespace ContralChannelLibrary
 
         async Task<bool> ConnectToHotSpot(CancellationToken token)
         {
-            bool bRet1 = await mWiFiClient.Connect(RemoteSSID, mChannel.RemotePwd, RemoteIP, token);
-            if (bRet1)
+            bool connected = await mWiFiClient.Connect(RemoteSSID, mChannel.RemotePwd, RemoteIP, token);
+            if (connected)
             {
                 return true;
             }
@@ -564,7 +565,7 @@ namespace ContralChannelLibrary
 
                     if (!mRouter.EnableInternet(RemoteIP))
                     {
-                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, 1005);
+                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, (int)LYNX_RET_CODE.ERROR_INTERNET_OPERATION_FAILED);
                         return;
                     }
                     else
@@ -575,7 +576,7 @@ namespace ContralChannelLibrary
                         // 1007 is raised whenever statistics fail to start, on all three paths.
                         if (!mStatistics.Start(RemoteIP, true, 4500))
                         {
-                            Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, 1007);
+                            Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, (int)LYNX_RET_CODE.ERROR_TRAFFIC_STATISTIC_FAILED);
                         }
                         else
                         {
@@ -617,7 +618,7 @@ namespace ContralChannelLibrary
 
                 // 100000 marks a file share that was enabled. On failure the reason code is stored
                 // and the flow goes on, reporting it at the end.
-                int filesharecode = 100000;
+                int filesharecode = (int)LYNX_RET_CODE.SUCESS_CODE_NUMBER_OK;
                 if (!mChannel.EnableFileShare(false, mCts.Token))
                 {
                     filesharecode = mChannel.EventReasonCode;
@@ -644,7 +645,7 @@ namespace ContralChannelLibrary
 
                     if (!mStatistics.Start(RemoteIP, true, 4500))
                     {
-                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, 1007);
+                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, (int)LYNX_RET_CODE.ERROR_TRAFFIC_STATISTIC_FAILED);
                     }
                     else
                     {
@@ -658,7 +659,7 @@ namespace ContralChannelLibrary
                 // If internet can't be switched off, the Wi-Fi link is dropped as well.
                 if (!mRouter.DisableInternet(RemoteIP))
                 {
-                    Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, 1004);
+                    Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, (int)LYNX_RET_CODE.ERROR_INTERNET_CONNECTING_FAILED);
                     DisconnectWifiNative();
                     return;
                 }
@@ -668,13 +669,13 @@ namespace ContralChannelLibrary
 
                     if (!mStatistics.Start(RemoteIP, true, 4500))
                     {
-                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, 1007);
+                        Notify(EventCode.OPENNETSHARE_CONNECT_HOTSPOT, ActionStatus.ERROR, (int)LYNX_RET_CODE.ERROR_TRAFFIC_STATISTIC_FAILED);
                     }
                     else
                     {
                         // With internet off, success is reported as a file share event, not as a
                         // hotspot completion.
-                        if (filesharecode == 100000)
+                        if (filesharecode == (int)LYNX_RET_CODE.SUCESS_CODE_NUMBER_OK)
                         {
                             Notify(EventCode.FILESHARESTATUS, ActionStatus.COMPLETED, false);
                         }
@@ -796,8 +797,7 @@ namespace ContralChannelLibrary
 
         public async Task<bool> IsSameWlan()
         {
-            Task<bool> task = NetworkDetector.IsSameWlan(mSessionDetecter.ConnectTo, RemoteIP, mChannel.RemoteTestPort);
-            return await task;
+            return await NetworkDetector.IsSameWlan(mSessionDetecter.ConnectTo, RemoteIP, mChannel.RemoteTestPort);
         }
 
         public bool IsRemoteHotspot()
@@ -818,9 +818,9 @@ namespace ContralChannelLibrary
         {
             try
             {
-                string[] a = mChannel.RemoteVersion.Split(new char[] { '.' });
-                int major = int.Parse(a[0]);
-                int minor = int.Parse(a[1]);
+                string[] parts = mChannel.RemoteVersion.Split(new char[] { '.' });
+                int major = int.Parse(parts[0]);
+                int minor = int.Parse(parts[1]);
                 if (major != ver.Major)
                 {
                     return false;
@@ -845,7 +845,7 @@ namespace ContralChannelLibrary
         {
             try
             {
-                InTheHand.Net.Bluetooth.BluetoothSecurity.RemoveDevice(device.DeviceInfo.DeviceAddress);
+                BluetoothSecurity.RemoveDevice(device.DeviceInfo.DeviceAddress);
             }
             catch (Exception e)
             {
