@@ -121,18 +121,18 @@ namespace SylaNia.Utils
             try
             {
                 image = System.Drawing.Image.FromFile(path);
-                int thumbWidth = 80;
+                int thumbHeight = 80;
                 // The height is capped at 80 but never raised, so a 200x50 picture becomes 80x50,
                 // while width is always 80 whatever the aspect ratio.
-                if (thumbWidth > image.Height)
+                if (thumbHeight > image.Height)
                 {
-                    thumbWidth = image.Height;
+                    thumbHeight = image.Height;
                 }
-                int tw = 80;
+                int thumbWidth = 80;
                 Image.GetThumbnailImageAbort callb = new Image.GetThumbnailImageAbort(ThumbnailCallback);
                 // GetThumbnailImage may return an embedded thumbnail rather than scaling the full
                 // image.
-                thumb = image.GetThumbnailImage(tw, thumbWidth, callb, IntPtr.Zero);
+                thumb = image.GetThumbnailImage(thumbWidth, thumbHeight, callb, IntPtr.Zero);
 
                 ms = new MemoryStream();
                 thumb.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
