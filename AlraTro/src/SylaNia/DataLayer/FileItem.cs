@@ -119,7 +119,7 @@ namespace SylaNia.DataLayer
             {
                 // Only this exact handle value marks the picture category. Every other handle gets
                 // the plain child count and extension-based icons instead.
-                return CategoryHandle == 2147483647u;
+                return CategoryHandle == (uint)FileCategory.PicCategory;
             }
         }
 
