@@ -136,7 +136,7 @@ namespace AlraTro
             string strurl = ConfigManager.Instance.GetEnUrl();
             // A language flag of 56 selects the address from GetZhUrl, and every other value uses
             // GetEnUrl.
-            if (56 == ConfigManager.Instance.GetLanguageFlag())
+            if ((int)ConfigManager.em_LanguageSetting.zh_CN == ConfigManager.Instance.GetLanguageFlag())
             {
                 strurl = ConfigManager.Instance.GetZhUrl();
             }
@@ -3603,7 +3603,7 @@ namespace AlraTro
         private void Run_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             string strurl = ConfigManager.Instance.GetEnUrl();
-            if (56 == ConfigManager.Instance.GetLanguageFlag())
+            if ((int)ConfigManager.em_LanguageSetting.zh_CN == ConfigManager.Instance.GetLanguageFlag())
             {
                 strurl = ConfigManager.Instance.GetZhUrl();
             }
