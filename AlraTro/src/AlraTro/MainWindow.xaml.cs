@@ -2694,7 +2694,7 @@ namespace AlraTro
                     {
                         // A code of 1003 shows the access-point toast and leaves the page
                         // unchanged.
-                        if ((int)transobj == 1003)
+                        if ((int)transobj == (int)LYNX_RET_CODE.SUCESS_INTERNET_ENABLED)
                         {
                             ToastWhenConnectedAp();
                         }
@@ -2750,7 +2750,7 @@ namespace AlraTro
                     else
                     {
                         // Code 1007 gets the same dialog as service-not-available.
-                        if (errcode == (int)LYNX_RET_CODE.LYNX_ERR_SERIVCE_NOT_AVAILD || errcode == 1007)
+                        if (errcode == (int)LYNX_RET_CODE.LYNX_ERR_SERIVCE_NOT_AVAILD || errcode == (int)LYNX_RET_CODE.ERROR_TRAFFIC_STATISTIC_FAILED)
                         {
                             ServiceWarnDlg dlg = new ServiceWarnDlg(LYNX_RET_CODE.LYNX_ERR_SERIVCE_NOT_AVAILD);
                             dlg.Show();
