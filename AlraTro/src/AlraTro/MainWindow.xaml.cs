@@ -3370,7 +3370,7 @@ namespace AlraTro
                     break;
                 case (int)em_fileshare.em_failed:
                     {
-                        FileShareFailed(2);
+                        FileShareFailed((int)em_fileshare.em_failed);
                     }
                     break;
                 case (int)em_fileshare.em_clean:
@@ -3380,12 +3380,12 @@ namespace AlraTro
                     break;
                 case (int)em_fileshare.em_disabled:
                     {
-                        FileShareFailed(4);
+                        FileShareFailed((int)em_fileshare.em_disabled);
                     }
                     break;
                 case (int)em_fileshare.em_not_in_wlan:
                     {
-                        FileShareFailed(6);
+                        FileShareFailed((int)em_fileshare.em_not_in_wlan);
                     }
                     break;
                 default:
@@ -3416,11 +3416,11 @@ namespace AlraTro
         private void FileShareFailed(int reason)
         {
             this.GRD_NetFailue.Visibility = Visibility.Visible;
-            if (4 == reason)
+            if ((int)em_fileshare.em_disabled == reason)
             {
                 txtFileShareFaildMsg.Text = Application.Current.TryFindResource("filesharefailedremotedevice") as string;
             }
-            else if (6 == reason)
+            else if ((int)em_fileshare.em_not_in_wlan == reason)
             {
                 txtFileShareFaildMsg.Text = Application.Current.TryFindResource("fileshare_failed_notinwlan") as string;
             }
