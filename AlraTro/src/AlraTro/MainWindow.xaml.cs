@@ -384,7 +384,7 @@ namespace AlraTro
                 FileShareSwitch((int)em_fileshare.em_success);
             }
             // Keeps the round button in the state it had before the page switch, closed or open.
-            if (m_circlebtnstatu == 0)
+            if ((int)em_circlebtnstate.em_close == m_circlebtnstatu)
             {
                 CircleButtonUISwitch((int)em_cirrclebtn.em_open_normal);
             }
@@ -570,7 +570,7 @@ namespace AlraTro
                 this.sp_connectedwifi.Visibility = Visibility.Collapsed;
 
                 CircleButtonUISwitch((int)em_cirrclebtn.em_close_normal);
-                m_circlebtnstatu = 1;
+                m_circlebtnstatu = (int)em_circlebtnstate.em_open;
             }));
 
             // The usage timers are paused during the intro, so the ring is not drawn under the
@@ -730,8 +730,8 @@ namespace AlraTro
             {
                 //把动画播放完毕标志位置false
                 DataTransManager.Instance.SetCircleButtonRunningFlag(false);
-                m_circlebtnstatu = 1;
-                m_connectedstatu = 1;
+                m_circlebtnstatu = (int)em_circlebtnstate.em_open;
+                m_connectedstatu = (int)em_connectedstate.em_connected;
                 grd_successhotpot.Visibility = Visibility.Visible;
                 grid_flow.Visibility = Visibility.Visible;
                 FSF_page.ShowFlow();
@@ -1511,7 +1511,7 @@ namespace AlraTro
                     //检查选项，并修改状态信息
                     if (1 == ConfigManager.Instance.GetCBtnFlag())
                     {
-                        m_circlebtnstatu = 0;
+                        m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                         m_flowtimer.Stop();
                         m_lbfowtimer.Stop();
@@ -2376,7 +2376,7 @@ namespace AlraTro
                             //检查选项，并修改状态信息
                             if (1 == ConfigManager.Instance.GetCBtnFlag())
                             {
-                                m_circlebtnstatu = 0;
+                                m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                                 m_flowtimer.Stop();
                                 m_lbfowtimer.Stop();
@@ -2765,9 +2765,9 @@ namespace AlraTro
                         UISwitch((int)em_pages.em_connectfailed);
                     }
                     DataTransManager.Instance.SetCircleButtonRunningFlag(false);
-                    m_connectedstatu = 0;
+                    m_connectedstatu = (int)em_connectedstate.em_disconnected;
                     //改变连接图标状态
-                    if (1 == m_circlebtnstatu)
+                    if ((int)em_circlebtnstate.em_open == m_circlebtnstatu)
                     {
                         img_tunning_01.Visibility = Visibility.Collapsed;
                         img_tunning.Visibility = Visibility.Collapsed;
@@ -2778,7 +2778,7 @@ namespace AlraTro
                         //检查选项，并修改状态信息
                         if (1 == ConfigManager.Instance.GetCBtnFlag())
                         {
-                            m_circlebtnstatu = 0;
+                            m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                             m_flowtimer.Stop();
                             m_lbfowtimer.Stop();
@@ -2803,10 +2803,10 @@ namespace AlraTro
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
                     DataTransManager.Instance.SetCircleButtonRunningFlag(false);
-                    m_connectedstatu = 0;
+                    m_connectedstatu = (int)em_connectedstate.em_disconnected;
                     UISwitch((int)em_pages.em_connectfailed);
                     //改变连接图标状态
-                    if (1 == m_circlebtnstatu)
+                    if ((int)em_circlebtnstate.em_open == m_circlebtnstatu)
                     {
                         img_tunning_01.Visibility = Visibility.Collapsed;
                         img_tunning.Visibility = Visibility.Collapsed;
@@ -2817,7 +2817,7 @@ namespace AlraTro
                         //检查选项，并修改状态信息
                         if (1 == ConfigManager.Instance.GetCBtnFlag())
                         {
-                            m_circlebtnstatu = 0;
+                            m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                             m_flowtimer.Stop();
                             m_lbfowtimer.Stop();
@@ -2833,7 +2833,7 @@ namespace AlraTro
         private void CloseCircule()
         {
             //改变连接图标状态
-            if (1 == m_circlebtnstatu)
+            if ((int)em_circlebtnstate.em_open == m_circlebtnstatu)
             {
                 img_tunning_01.Visibility = Visibility.Collapsed;
                 img_tunning.Visibility = Visibility.Collapsed;
@@ -2844,7 +2844,7 @@ namespace AlraTro
                 //检查选项，并修改状态信息
                 if (1 == ConfigManager.Instance.GetCBtnFlag())
                 {
-                    m_circlebtnstatu = 0;
+                    m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                     m_flowtimer.Stop();
                     m_lbfowtimer.Stop();
@@ -2947,7 +2947,7 @@ namespace AlraTro
         {
             img_button.Opacity = 0.7;
             //鼠标悬浮，显示
-            if (m_circlebtnstatu == 0)
+            if ((int)em_circlebtnstate.em_close == m_circlebtnstatu)
             {
                 //关闭
                 CircleButtonUISwitch((int)em_cirrclebtn.em_open_on);
@@ -2962,7 +2962,7 @@ namespace AlraTro
         private void img_button_MouseLeave(object sender, MouseEventArgs e)
         {
             img_button.Opacity = 1;
-            if (m_circlebtnstatu == 0)
+            if ((int)em_circlebtnstate.em_close == m_circlebtnstatu)
             {
                 //关闭
                 CircleButtonUISwitch((int)em_cirrclebtn.em_open_normal);
@@ -2977,7 +2977,7 @@ namespace AlraTro
         private void img_button_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             img_button.Opacity = 1;
-            if (m_circlebtnstatu == 0)
+            if ((int)em_circlebtnstate.em_close == m_circlebtnstatu)
             {
                 //关闭
                 CircleButtonUISwitch((int)em_cirrclebtn.em_open_click);
@@ -3058,7 +3058,7 @@ namespace AlraTro
                     this.sp_connectedwifi.Visibility = Visibility.Collapsed;
 
                     CircleButtonUISwitch((int)em_cirrclebtn.em_close_on);
-                    m_circlebtnstatu = 1;
+                    m_circlebtnstatu = (int)em_circlebtnstate.em_open;
                 }
                 else if ((int)em_circlebtnstate.em_open == m_circlebtnstatu)
                 {
@@ -3081,7 +3081,7 @@ namespace AlraTro
                     //检查选项，并修改状态信息
                     if (1 == ConfigManager.Instance.GetCBtnFlag())
                     {
-                        m_circlebtnstatu = 0;
+                        m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                         m_flowtimer.Stop();
                         m_lbfowtimer.Stop();
@@ -3166,8 +3166,8 @@ namespace AlraTro
             InitUI();
 
             DataTransManager.Instance.SetCircleButtonRunningFlag(false);
-            m_connectedstatu = 0;
-            m_circlebtnstatu = 0;
+            m_connectedstatu = (int)em_connectedstate.em_disconnected;
+            m_circlebtnstatu = (int)em_circlebtnstate.em_close;
             m_flowtimer.Stop();
             m_lbfowtimer.Stop();
 
@@ -3446,7 +3446,7 @@ namespace AlraTro
                     {
                         img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_NORMAL_OPEN.png", UriKind.RelativeOrAbsolute));
                         this.tb_clicktoopen.Visibility = Visibility.Visible;
-                        m_connectedstatu = 0;
+                        m_connectedstatu = (int)em_connectedstate.em_disconnected;
                         DataTransManager.Instance.SetCircleButtonRunningFlag(false);
                         this.img_button.Width = ball_big;
                         this.img_button.Height = ball_big;
@@ -3458,7 +3458,7 @@ namespace AlraTro
                     {
                         img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_CLICK_OPEN.png", UriKind.RelativeOrAbsolute));
                         this.tb_clicktoopen.Visibility = Visibility.Visible;
-                        m_connectedstatu = 0;
+                        m_connectedstatu = (int)em_connectedstate.em_disconnected;
                         DataTransManager.Instance.SetCircleButtonRunningFlag(false);
                         this.img_button.Width = ball_big;
                         this.img_button.Height = ball_big;
@@ -3469,7 +3469,7 @@ namespace AlraTro
                     {
                         img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_NORMAL_OPEN.png", UriKind.RelativeOrAbsolute));
                         this.tb_clicktoopen.Visibility = Visibility.Visible;
-                        m_connectedstatu = 0;
+                        m_connectedstatu = (int)em_connectedstate.em_disconnected;
                         DataTransManager.Instance.SetCircleButtonRunningFlag(false);
 
                         this.img_button.Width = ball_big;
@@ -3486,7 +3486,7 @@ namespace AlraTro
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_BKG.png", UriKind.RelativeOrAbsolute));
                         }
-                        else if (0 == m_connectedstatu)
+                        else if ((int)em_connectedstate.em_disconnected == m_connectedstatu)
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_NORMAL_CLOSE.png", UriKind.RelativeOrAbsolute));
                         }
@@ -3503,7 +3503,7 @@ namespace AlraTro
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_BKG_CLICK.png", UriKind.RelativeOrAbsolute));
                         }
-                        else if (0 == m_connectedstatu)
+                        else if ((int)em_connectedstate.em_disconnected == m_connectedstatu)
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_CLICK_CLOSE.png", UriKind.RelativeOrAbsolute));
                         }
@@ -3518,7 +3518,7 @@ namespace AlraTro
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_BKG.png", UriKind.RelativeOrAbsolute));
                         }
-                        else if (0 == m_connectedstatu)
+                        else if ((int)em_connectedstate.em_disconnected == m_connectedstatu)
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_NORMAL_CLOSE.png", UriKind.RelativeOrAbsolute));
                         }
