@@ -354,7 +354,7 @@ namespace AlraTro
             // Only em_faild_reason.network_fail (value 1) opens the disconnected panel. Any other
             // value, or null, opens the connect-failed panel.
             if (parms != null && parms is em_faild_reason
-                && 1 == (int)parms)
+                && (int)em_faild_reason.network_fail == (int)parms)
             {
                 FailedReason_Disconected_Default();
             }
@@ -4535,9 +4535,6 @@ namespace AlraTro
             em_not_in_wlan
         }
 
-        /// <summary>
-        /// UI_Connectfailed compares this value with the literal 1, so network_fail must stay 1.
-        /// </summary>
         private enum em_faild_reason
         {
             connect_fail = 0,
