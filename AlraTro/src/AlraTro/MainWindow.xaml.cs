@@ -2870,9 +2870,8 @@ namespace AlraTro
                     FileShareManager.Instance.Close();
                     UISwitch((int)em_pages.em_connectfailed, em_faild_reason.network_fail);
 
-                    string ttile = string.Format("{0}", Application.Current.TryFindResource("toast2desc") as string);
-                    string xbody = ttile;
-                    ToastNotifyManager.Instance.ToastNotifyUser("", xbody, null, "MateTrans", @"..\Resources\SL_ICON.png");
+                    string body = string.Format("{0}", Application.Current.TryFindResource("toast2desc") as string);
+                    ToastNotifyManager.Instance.ToastNotifyUser("", body, null, "MateTrans", @"..\Resources\SL_ICON.png");
                     CloseCircule();
                 }
                 else
