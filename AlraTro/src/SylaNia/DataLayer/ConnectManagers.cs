@@ -398,8 +398,7 @@ namespace SylaNia.DataLayer
 
         public async Task<bool> IsSameWlan()
         {
-            bool ret = await _manager.IsSameWlan();
-            return ret;
+            return await _manager.IsSameWlan();
         }
 
         public bool IsRemoteHotspot()

@@ -157,8 +157,7 @@ namespace SylaNia.DataLayer
         public async Task<bool> NavigateCategories(OnCoffeeFileReceived OnReceived)
         {
             OperationTime = DateTime.Now;
-            bool ret = await mDevice.NavigateCategoriesAsync(OnReceived);
-            return ret;
+            return await mDevice.NavigateCategoriesAsync(OnReceived);
         }
 
         public CoffeeFile InBox
@@ -210,8 +209,7 @@ namespace SylaNia.DataLayer
         {
             OperationTime = DateTime.Now;
             // Not cancellable; use DeleteFileAsync when the caller needs to stop it.
-            bool result = await mDevice.DeleteFileAsync(f, CancellationToken.None);
-            return result;
+            return await mDevice.DeleteFileAsync(f, CancellationToken.None);
         }
 
         public IAsyncOperation<bool> DeleteFileAsync(CoffeeFile f)
