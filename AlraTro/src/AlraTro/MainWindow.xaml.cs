@@ -4386,39 +4386,39 @@ namespace AlraTro
             double temp = 0;
             double menuheigth = 140;
 
-            string str1 = Application.Current.TryFindResource("opt_settingdesc") as string;
+            string settingDesc = Application.Current.TryFindResource("opt_settingdesc") as string;
 
-            string str2 = Application.Current.TryFindResource("opt_helpdesc") as string;
+            string helpDesc = Application.Current.TryFindResource("opt_helpdesc") as string;
 
-            string str3 = Application.Current.TryFindResource("opt_disconnectdesc") as string;
+            string disconnectDesc = Application.Current.TryFindResource("opt_disconnectdesc") as string;
 
 
             // The menu width follows the widest of its three labels measured at 15 points, plus 60
             // for padding and icon space, so translated labels are not cut off.
-            FormattedText text = new FormattedText(str1, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
+            FormattedText settingText = new FormattedText(settingDesc, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
 
-            double len0 = text.WidthIncludingTrailingWhitespace;
+            double settingWidth = settingText.WidthIncludingTrailingWhitespace;
 
-            FormattedText ftec2 = new FormattedText(str2, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
+            FormattedText helpText = new FormattedText(helpDesc, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
 
-            double len2 = ftec2.WidthIncludingTrailingWhitespace;
+            double helpWidth = helpText.WidthIncludingTrailingWhitespace;
 
-            FormattedText ftec3 = new FormattedText(str3, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
+            FormattedText disconnectText = new FormattedText(disconnectDesc, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
 
-            double len3 = ftec3.WidthIncludingTrailingWhitespace;
+            double disconnectWidth = disconnectText.WidthIncludingTrailingWhitespace;
 
-            if (len0 > len2)
+            if (settingWidth > helpWidth)
             {
-                temp = len0;
+                temp = settingWidth;
             }
             else
             {
-                temp = len2;
+                temp = helpWidth;
             }
 
-            if (temp < len3)
+            if (temp < disconnectWidth)
             {
-                temp = len3;
+                temp = disconnectWidth;
             }
 
             this.menu.Width = temp + 60;
