@@ -136,7 +136,7 @@ namespace AlraTro
             string strurl = ConfigManager.Instance.GetEnUrl();
             // A language flag of 56 selects the address from GetZhUrl, and every other value uses
             // GetEnUrl.
-            if (56 == ConfigManager.Instance.GetLanguageFlag())
+            if ((int)ConfigManager.em_LanguageSetting.zh_CN == ConfigManager.Instance.GetLanguageFlag())
             {
                 strurl = ConfigManager.Instance.GetZhUrl();
             }
@@ -354,7 +354,7 @@ namespace AlraTro
             // Only em_faild_reason.network_fail (value 1) opens the disconnected panel. Any other
             // value, or null, opens the connect-failed panel.
             if (parms != null && parms is em_faild_reason
-                && 1 == (int)parms)
+                && (int)em_faild_reason.network_fail == (int)parms)
             {
                 FailedReason_Disconected_Default();
             }
@@ -384,7 +384,7 @@ namespace AlraTro
                 FileShareSwitch((int)em_fileshare.em_success);
             }
             // Keeps the round button in the state it had before the page switch, closed or open.
-            if (m_circlebtnstatu == 0)
+            if ((int)em_circlebtnstate.em_close == m_circlebtnstatu)
             {
                 CircleButtonUISwitch((int)em_cirrclebtn.em_open_normal);
             }
@@ -570,7 +570,7 @@ namespace AlraTro
                 this.sp_connectedwifi.Visibility = Visibility.Collapsed;
 
                 CircleButtonUISwitch((int)em_cirrclebtn.em_close_normal);
-                m_circlebtnstatu = 1;
+                m_circlebtnstatu = (int)em_circlebtnstate.em_open;
             }));
 
             // The usage timers are paused during the intro, so the ring is not drawn under the
@@ -730,8 +730,8 @@ namespace AlraTro
             {
                 //把动画播放完毕标志位置false
                 DataTransManager.Instance.SetCircleButtonRunningFlag(false);
-                m_circlebtnstatu = 1;
-                m_connectedstatu = 1;
+                m_circlebtnstatu = (int)em_circlebtnstate.em_open;
+                m_connectedstatu = (int)em_connectedstate.em_connected;
                 grd_successhotpot.Visibility = Visibility.Visible;
                 grid_flow.Visibility = Visibility.Visible;
                 FSF_page.ShowFlow();
@@ -1511,7 +1511,7 @@ namespace AlraTro
                     //检查选项，并修改状态信息
                     if (1 == ConfigManager.Instance.GetCBtnFlag())
                     {
-                        m_circlebtnstatu = 0;
+                        m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                         m_flowtimer.Stop();
                         m_lbfowtimer.Stop();
@@ -2376,7 +2376,7 @@ namespace AlraTro
                             //检查选项，并修改状态信息
                             if (1 == ConfigManager.Instance.GetCBtnFlag())
                             {
-                                m_circlebtnstatu = 0;
+                                m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                                 m_flowtimer.Stop();
                                 m_lbfowtimer.Stop();
@@ -2694,7 +2694,7 @@ namespace AlraTro
                     {
                         // A code of 1003 shows the access-point toast and leaves the page
                         // unchanged.
-                        if ((int)transobj == 1003)
+                        if ((int)transobj == (int)LYNX_RET_CODE.SUCESS_INTERNET_ENABLED)
                         {
                             ToastWhenConnectedAp();
                         }
@@ -2750,7 +2750,7 @@ namespace AlraTro
                     else
                     {
                         // Code 1007 gets the same dialog as service-not-available.
-                        if (errcode == (int)LYNX_RET_CODE.LYNX_ERR_SERIVCE_NOT_AVAILD || errcode == 1007)
+                        if (errcode == (int)LYNX_RET_CODE.LYNX_ERR_SERIVCE_NOT_AVAILD || errcode == (int)LYNX_RET_CODE.ERROR_TRAFFIC_STATISTIC_FAILED)
                         {
                             ServiceWarnDlg dlg = new ServiceWarnDlg(LYNX_RET_CODE.LYNX_ERR_SERIVCE_NOT_AVAILD);
                             dlg.Show();
@@ -2765,9 +2765,9 @@ namespace AlraTro
                         UISwitch((int)em_pages.em_connectfailed);
                     }
                     DataTransManager.Instance.SetCircleButtonRunningFlag(false);
-                    m_connectedstatu = 0;
+                    m_connectedstatu = (int)em_connectedstate.em_disconnected;
                     //改变连接图标状态
-                    if (1 == m_circlebtnstatu)
+                    if ((int)em_circlebtnstate.em_open == m_circlebtnstatu)
                     {
                         img_tunning_01.Visibility = Visibility.Collapsed;
                         img_tunning.Visibility = Visibility.Collapsed;
@@ -2778,7 +2778,7 @@ namespace AlraTro
                         //检查选项，并修改状态信息
                         if (1 == ConfigManager.Instance.GetCBtnFlag())
                         {
-                            m_circlebtnstatu = 0;
+                            m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                             m_flowtimer.Stop();
                             m_lbfowtimer.Stop();
@@ -2803,10 +2803,10 @@ namespace AlraTro
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
                     DataTransManager.Instance.SetCircleButtonRunningFlag(false);
-                    m_connectedstatu = 0;
+                    m_connectedstatu = (int)em_connectedstate.em_disconnected;
                     UISwitch((int)em_pages.em_connectfailed);
                     //改变连接图标状态
-                    if (1 == m_circlebtnstatu)
+                    if ((int)em_circlebtnstate.em_open == m_circlebtnstatu)
                     {
                         img_tunning_01.Visibility = Visibility.Collapsed;
                         img_tunning.Visibility = Visibility.Collapsed;
@@ -2817,7 +2817,7 @@ namespace AlraTro
                         //检查选项，并修改状态信息
                         if (1 == ConfigManager.Instance.GetCBtnFlag())
                         {
-                            m_circlebtnstatu = 0;
+                            m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                             m_flowtimer.Stop();
                             m_lbfowtimer.Stop();
@@ -2833,7 +2833,7 @@ namespace AlraTro
         private void CloseCircule()
         {
             //改变连接图标状态
-            if (1 == m_circlebtnstatu)
+            if ((int)em_circlebtnstate.em_open == m_circlebtnstatu)
             {
                 img_tunning_01.Visibility = Visibility.Collapsed;
                 img_tunning.Visibility = Visibility.Collapsed;
@@ -2844,7 +2844,7 @@ namespace AlraTro
                 //检查选项，并修改状态信息
                 if (1 == ConfigManager.Instance.GetCBtnFlag())
                 {
-                    m_circlebtnstatu = 0;
+                    m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                     m_flowtimer.Stop();
                     m_lbfowtimer.Stop();
@@ -2870,9 +2870,8 @@ namespace AlraTro
                     FileShareManager.Instance.Close();
                     UISwitch((int)em_pages.em_connectfailed, em_faild_reason.network_fail);
 
-                    string ttile = string.Format("{0}", Application.Current.TryFindResource("toast2desc") as string);
-                    string xbody = ttile;
-                    ToastNotifyManager.Instance.ToastNotifyUser("", xbody, null, "MateTrans", @"..\Resources\SL_ICON.png");
+                    string body = string.Format("{0}", Application.Current.TryFindResource("toast2desc") as string);
+                    ToastNotifyManager.Instance.ToastNotifyUser("", body, null, "MateTrans", @"..\Resources\SL_ICON.png");
                     CloseCircule();
                 }
                 else
@@ -2947,7 +2946,7 @@ namespace AlraTro
         {
             img_button.Opacity = 0.7;
             //鼠标悬浮，显示
-            if (m_circlebtnstatu == 0)
+            if ((int)em_circlebtnstate.em_close == m_circlebtnstatu)
             {
                 //关闭
                 CircleButtonUISwitch((int)em_cirrclebtn.em_open_on);
@@ -2962,7 +2961,7 @@ namespace AlraTro
         private void img_button_MouseLeave(object sender, MouseEventArgs e)
         {
             img_button.Opacity = 1;
-            if (m_circlebtnstatu == 0)
+            if ((int)em_circlebtnstate.em_close == m_circlebtnstatu)
             {
                 //关闭
                 CircleButtonUISwitch((int)em_cirrclebtn.em_open_normal);
@@ -2977,7 +2976,7 @@ namespace AlraTro
         private void img_button_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             img_button.Opacity = 1;
-            if (m_circlebtnstatu == 0)
+            if ((int)em_circlebtnstate.em_close == m_circlebtnstatu)
             {
                 //关闭
                 CircleButtonUISwitch((int)em_cirrclebtn.em_open_click);
@@ -3058,7 +3057,7 @@ namespace AlraTro
                     this.sp_connectedwifi.Visibility = Visibility.Collapsed;
 
                     CircleButtonUISwitch((int)em_cirrclebtn.em_close_on);
-                    m_circlebtnstatu = 1;
+                    m_circlebtnstatu = (int)em_circlebtnstate.em_open;
                 }
                 else if ((int)em_circlebtnstate.em_open == m_circlebtnstatu)
                 {
@@ -3081,7 +3080,7 @@ namespace AlraTro
                     //检查选项，并修改状态信息
                     if (1 == ConfigManager.Instance.GetCBtnFlag())
                     {
-                        m_circlebtnstatu = 0;
+                        m_circlebtnstatu = (int)em_circlebtnstate.em_close;
 
                         m_flowtimer.Stop();
                         m_lbfowtimer.Stop();
@@ -3166,8 +3165,8 @@ namespace AlraTro
             InitUI();
 
             DataTransManager.Instance.SetCircleButtonRunningFlag(false);
-            m_connectedstatu = 0;
-            m_circlebtnstatu = 0;
+            m_connectedstatu = (int)em_connectedstate.em_disconnected;
+            m_circlebtnstatu = (int)em_circlebtnstate.em_close;
             m_flowtimer.Stop();
             m_lbfowtimer.Stop();
 
@@ -3370,7 +3369,7 @@ namespace AlraTro
                     break;
                 case (int)em_fileshare.em_failed:
                     {
-                        FileShareFailed(2);
+                        FileShareFailed((int)em_fileshare.em_failed);
                     }
                     break;
                 case (int)em_fileshare.em_clean:
@@ -3380,12 +3379,12 @@ namespace AlraTro
                     break;
                 case (int)em_fileshare.em_disabled:
                     {
-                        FileShareFailed(4);
+                        FileShareFailed((int)em_fileshare.em_disabled);
                     }
                     break;
                 case (int)em_fileshare.em_not_in_wlan:
                     {
-                        FileShareFailed(6);
+                        FileShareFailed((int)em_fileshare.em_not_in_wlan);
                     }
                     break;
                 default:
@@ -3416,11 +3415,11 @@ namespace AlraTro
         private void FileShareFailed(int reason)
         {
             this.GRD_NetFailue.Visibility = Visibility.Visible;
-            if (4 == reason)
+            if ((int)em_fileshare.em_disabled == reason)
             {
                 txtFileShareFaildMsg.Text = Application.Current.TryFindResource("filesharefailedremotedevice") as string;
             }
-            else if (6 == reason)
+            else if ((int)em_fileshare.em_not_in_wlan == reason)
             {
                 txtFileShareFaildMsg.Text = Application.Current.TryFindResource("fileshare_failed_notinwlan") as string;
             }
@@ -3446,7 +3445,7 @@ namespace AlraTro
                     {
                         img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_NORMAL_OPEN.png", UriKind.RelativeOrAbsolute));
                         this.tb_clicktoopen.Visibility = Visibility.Visible;
-                        m_connectedstatu = 0;
+                        m_connectedstatu = (int)em_connectedstate.em_disconnected;
                         DataTransManager.Instance.SetCircleButtonRunningFlag(false);
                         this.img_button.Width = ball_big;
                         this.img_button.Height = ball_big;
@@ -3458,7 +3457,7 @@ namespace AlraTro
                     {
                         img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_CLICK_OPEN.png", UriKind.RelativeOrAbsolute));
                         this.tb_clicktoopen.Visibility = Visibility.Visible;
-                        m_connectedstatu = 0;
+                        m_connectedstatu = (int)em_connectedstate.em_disconnected;
                         DataTransManager.Instance.SetCircleButtonRunningFlag(false);
                         this.img_button.Width = ball_big;
                         this.img_button.Height = ball_big;
@@ -3469,7 +3468,7 @@ namespace AlraTro
                     {
                         img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_NORMAL_OPEN.png", UriKind.RelativeOrAbsolute));
                         this.tb_clicktoopen.Visibility = Visibility.Visible;
-                        m_connectedstatu = 0;
+                        m_connectedstatu = (int)em_connectedstate.em_disconnected;
                         DataTransManager.Instance.SetCircleButtonRunningFlag(false);
 
                         this.img_button.Width = ball_big;
@@ -3486,7 +3485,7 @@ namespace AlraTro
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_BKG.png", UriKind.RelativeOrAbsolute));
                         }
-                        else if (0 == m_connectedstatu)
+                        else if ((int)em_connectedstate.em_disconnected == m_connectedstatu)
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_NORMAL_CLOSE.png", UriKind.RelativeOrAbsolute));
                         }
@@ -3503,7 +3502,7 @@ namespace AlraTro
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_BKG_CLICK.png", UriKind.RelativeOrAbsolute));
                         }
-                        else if (0 == m_connectedstatu)
+                        else if ((int)em_connectedstate.em_disconnected == m_connectedstatu)
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_CLICK_CLOSE.png", UriKind.RelativeOrAbsolute));
                         }
@@ -3518,7 +3517,7 @@ namespace AlraTro
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_BKG.png", UriKind.RelativeOrAbsolute));
                         }
-                        else if (0 == m_connectedstatu)
+                        else if ((int)em_connectedstate.em_disconnected == m_connectedstatu)
                         {
                             img_button.Source = new BitmapImage(new Uri(@"Resources\SL_BALL_NORMAL_CLOSE.png", UriKind.RelativeOrAbsolute));
                         }
@@ -3603,7 +3602,7 @@ namespace AlraTro
         private void Run_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             string strurl = ConfigManager.Instance.GetEnUrl();
-            if (56 == ConfigManager.Instance.GetLanguageFlag())
+            if ((int)ConfigManager.em_LanguageSetting.zh_CN == ConfigManager.Instance.GetLanguageFlag())
             {
                 strurl = ConfigManager.Instance.GetZhUrl();
             }
@@ -4387,39 +4386,39 @@ namespace AlraTro
             double temp = 0;
             double menuheigth = 140;
 
-            string str1 = Application.Current.TryFindResource("opt_settingdesc") as string;
+            string settingDesc = Application.Current.TryFindResource("opt_settingdesc") as string;
 
-            string str2 = Application.Current.TryFindResource("opt_helpdesc") as string;
+            string helpDesc = Application.Current.TryFindResource("opt_helpdesc") as string;
 
-            string str3 = Application.Current.TryFindResource("opt_disconnectdesc") as string;
+            string disconnectDesc = Application.Current.TryFindResource("opt_disconnectdesc") as string;
 
 
             // The menu width follows the widest of its three labels measured at 15 points, plus 60
             // for padding and icon space, so translated labels are not cut off.
-            FormattedText text = new FormattedText(str1, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
+            FormattedText settingText = new FormattedText(settingDesc, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
 
-            double len0 = text.WidthIncludingTrailingWhitespace;
+            double settingWidth = settingText.WidthIncludingTrailingWhitespace;
 
-            FormattedText ftec2 = new FormattedText(str2, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
+            FormattedText helpText = new FormattedText(helpDesc, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
 
-            double len2 = ftec2.WidthIncludingTrailingWhitespace;
+            double helpWidth = helpText.WidthIncludingTrailingWhitespace;
 
-            FormattedText ftec3 = new FormattedText(str3, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
+            FormattedText disconnectText = new FormattedText(disconnectDesc, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface("Arial,Microsoft YaHei"), 15, Brushes.Black);
 
-            double len3 = ftec3.WidthIncludingTrailingWhitespace;
+            double disconnectWidth = disconnectText.WidthIncludingTrailingWhitespace;
 
-            if (len0 > len2)
+            if (settingWidth > helpWidth)
             {
-                temp = len0;
+                temp = settingWidth;
             }
             else
             {
-                temp = len2;
+                temp = helpWidth;
             }
 
-            if (temp < len3)
+            if (temp < disconnectWidth)
             {
-                temp = len3;
+                temp = disconnectWidth;
             }
 
             this.menu.Width = temp + 60;
@@ -4535,9 +4534,6 @@ namespace AlraTro
             em_not_in_wlan
         }
 
-        /// <summary>
-        /// UI_Connectfailed compares this value with the literal 1, so network_fail must stay 1.
-        /// </summary>
         private enum em_faild_reason
         {
             connect_fail = 0,
