@@ -4,11 +4,7 @@ using SylaNia.DataLayer;
 
 namespace AlraTro.Views.UserGuiding
 {
-    // The four pages of the first-run guide that slide in UserGuiding_Page.
-    public partial class UG_01 : UserControl { public UG_01() { InitializeComponent(); } }
-    public partial class UG_02 : UserControl { public UG_02() { InitializeComponent(); } }
-    public partial class UG_04 : UserControl { public UG_04() { InitializeComponent(); } }
-
+    // A page of the first-run guide that slides in UserGuiding_Page.
     public partial class UG_03 : UserControl
     {
         public UG_03() { InitializeComponent(); }
