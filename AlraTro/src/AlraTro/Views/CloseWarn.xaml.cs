@@ -1,10 +1,8 @@
 using SylaNia.DataLayer;
 using System;
-using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Media.Imaging;
 using AlraTro;
 
@@ -13,7 +11,7 @@ namespace AlraTro.Views
     /// <summary>
     /// CloseWarn.xaml 的交互逻辑
     /// </summary>
-    public partial class CloseWarn : WindowBase, System.Windows.Markup.IComponentConnector
+    public partial class CloseWarn : WindowBase
     {
         public CloseWarn()
         {

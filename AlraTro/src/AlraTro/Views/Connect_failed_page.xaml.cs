@@ -1,8 +1,6 @@
 using SylaNia.DataLayer;
-using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 
 namespace AlraTro.Views
 {

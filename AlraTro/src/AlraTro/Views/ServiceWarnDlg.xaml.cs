@@ -1,18 +1,15 @@
 using ContralChannelLibrary;
 using SylaNia.DataLayer;
 using System;
-using System.CodeDom.Compiler;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 
 namespace AlraTro.Views
 {
     /// <summary>
     /// ServiceWarnDlg.xaml 的交互逻辑
     /// </summary>
-    public partial class ServiceWarnDlg : WindowBase, System.Windows.Markup.IComponentConnector
+    public partial class ServiceWarnDlg : WindowBase
     {
 
         private LYNX_RET_CODE _reason = LYNX_RET_CODE.ERROR_CANADA_CONNECT_SERVICE_2;
