@@ -1247,7 +1247,7 @@ namespace AlraTro.Views
                 mTree.Clear();
                 Logger.Instance.Info("FileBrowsePage:ImgBack_MouseUp", "ImgBack_MouseUp Root Folder");
                 CancelOperation();
-                MainWindow.Current.UISwitch(4, 0);
+                MainWindow.Current.UISwitch((int)MainWindow.em_pages.em_connected, 0);
                 MainWindow.Current.SetTabflag(false); //设置操作标志  
             }
             catch (Exception exp)
@@ -1266,7 +1266,7 @@ namespace AlraTro.Views
                 {
                     Logger.Instance.Info("FileBrowsePage:BacktoUpLevel", "ImgBack_MouseUp Root Folder");
                     CancelOperation();
-                    MainWindow.Current.UISwitch(4, 0);
+                    MainWindow.Current.UISwitch((int)MainWindow.em_pages.em_connected, 0);
                     MainWindow.Current.SetTabflag(false); //设置操作标志  
                 }
                 else

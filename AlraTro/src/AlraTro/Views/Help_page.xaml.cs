@@ -112,7 +112,7 @@ namespace AlraTro.Views
             string url = ConfigManager.Instance.GetEnUrl();
             // Language flag 56 selects the Chinese download page; every other value keeps the
             // English one.
-            if (56 == ConfigManager.Instance.GetLanguageFlag())
+            if ((int)ConfigManager.em_LanguageSetting.zh_CN == ConfigManager.Instance.GetLanguageFlag())
             {
                 url = ConfigManager.Instance.GetZhUrl();
             }
@@ -120,7 +120,7 @@ namespace AlraTro.Views
 
             // SwitchSelection clears all item colours, so the selected colour has to be set again
             // after the call.
-            SwitchSelection(0);
+            SwitchSelection((int)selectitems.HELP_WAHTISTHIS);
             sp_whatisthis.Background = new SolidColorBrush(MouseLeave_Selected_Color);
             FormattedText formattedText;
             formattedText = new FormattedText(
@@ -146,7 +146,7 @@ namespace AlraTro.Views
         /// </summary>
         public void SwitchToSurfInternet()
         {
-            SwitchSelection(3);
+            SwitchSelection((int)selectitems.HELP_HOTPOT);
             sp_hotpot.Background = new SolidColorBrush(MouseLeave_Selected_Color);
         }
 

@@ -212,7 +212,7 @@ namespace AlraTro.Views
                     string changurl = ConfigManager.Instance.GetEnUrl();
                     // Language flag 56 selects the Zh tutorial URL. Every other value uses the En
                     // URL.
-                    if (56 == ConfigManager.Instance.GetLanguageFlag())
+                    if ((int)ConfigManager.em_LanguageSetting.zh_CN == ConfigManager.Instance.GetLanguageFlag())
                     {
                         changurl = ConfigManager.Instance.GetZhUrl();
                     }
@@ -248,7 +248,7 @@ namespace AlraTro.Views
                 // Same URL choice as the QR code. If the browser launch fails, the exception is
                 // swallowed so the guide keeps running.
                 string changurl = ConfigManager.Instance.GetEnUrl();
-                if (56 == ConfigManager.Instance.GetLanguageFlag())
+                if ((int)ConfigManager.em_LanguageSetting.zh_CN == ConfigManager.Instance.GetLanguageFlag())
                 {
                     changurl = ConfigManager.Instance.GetZhUrl();
                 }
@@ -642,7 +642,7 @@ namespace AlraTro.Views
         private void img_qrcode_MouseEnter(object sender, MouseEventArgs e)
         {
             string changurl = ConfigManager.Instance.GetEnUrl();
-            if (56 == ConfigManager.Instance.GetLanguageFlag())
+            if ((int)ConfigManager.em_LanguageSetting.zh_CN == ConfigManager.Instance.GetLanguageFlag())
             {
                 changurl = ConfigManager.Instance.GetZhUrl();
             }
@@ -685,7 +685,7 @@ namespace AlraTro.Views
         {
             // 0x004A is WM_COPYDATA. A second launch of the app sends the string "moreprocess"
             // this way so that this window is restored and shown.
-            if (msg == 0x004A)  //这个就是判断是否是第二次打开的程序发送过来的激活窗口的命令（如果没有别的窗口也发送了这个命令这个语句会很安全）
+            if (msg == ProcessMessageHelper.WM_COPYDATA)  //这个就是判断是否是第二次打开的程序发送过来的激活窗口的命令（如果没有别的窗口也发送了这个命令这个语句会很安全）
             {
                 AlraTro.DataLayer.ProcessMessageHelper.CopyDataStruct cds = (AlraTro.DataLayer.ProcessMessageHelper.CopyDataStruct)
                           Marshal.PtrToStructure(lParam, typeof(AlraTro.DataLayer.ProcessMessageHelper.CopyDataStruct));

@@ -15,7 +15,7 @@ namespace AlraTro.Views
         {
             InitializeComponent();
             // Language flag 56 (zh-CN) uses the Chinese documents, as the QR codes do.
-            bool zh = 56 == ConfigManager.Instance.GetLanguageFlag();
+            bool zh = (int)ConfigManager.em_LanguageSetting.zh_CN == ConfigManager.Instance.GetLanguageFlag();
             hl_user.NavigateUri = new Uri(zh ? ConfigManager.Instance.GetZhUser() : ConfigManager.Instance.GetEnUser());
             hl_privacy.NavigateUri = new Uri(zh ? ConfigManager.Instance.GetZhDBHIDE() : ConfigManager.Instance.GetEnDBHIDE());
         }

@@ -14,7 +14,7 @@ namespace AlraTro.Views.UserGuiding
         /// </summary>
         public void SerQrCode()
         {
-            string url = 56 == ConfigManager.Instance.GetLanguageFlag() ? ConfigManager.Instance.GetZhUrl() : ConfigManager.Instance.GetEnUrl();
+            string url = (int)ConfigManager.em_LanguageSetting.zh_CN == ConfigManager.Instance.GetLanguageFlag() ? ConfigManager.Instance.GetZhUrl() : ConfigManager.Instance.GetEnUrl();
             img_qrcode.Source = ((UserGuiding_Page)Window.GetWindow(this)).createQRCode(url, 65, 65);
         }
     }
