@@ -824,7 +824,7 @@ namespace AlraTro.Views
                 int itemCnt = ((string[])e.Data.GetData(DataFormats.FileDrop)).Length;
                 foreach (string item in (string[])e.Data.GetData(DataFormats.FileDrop))
                 {
-                    string filepath = (string)item;
+                    string filepath = item;
                 }
             }
         }

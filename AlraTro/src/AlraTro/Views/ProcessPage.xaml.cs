@@ -436,7 +436,7 @@ namespace AlraTro.Views
             {
                 if (!coffeeFile.BasicProperties.IsFolder)
                 {
-                    num += (ulong)coffeeFile.BasicProperties.Size;
+                    num += coffeeFile.BasicProperties.Size;
                     this.mFilesCount++;
                 }
                 else
@@ -447,7 +447,7 @@ namespace AlraTro.Views
             this.mRestFilesCount = this.mFilesCount;
             InitTitleInfo(this.mFilesCount, num, true);
             this.PgbTransfer.Minimum = 0.0;
-            this.PgbTransfer.Maximum = (double)num;
+            this.PgbTransfer.Maximum = num;
             this.PgbTransfer.Value = 0.0;
             this.BtnCancel.Content = STR_CANCEL;
             LimitStringLength();
@@ -497,7 +497,7 @@ namespace AlraTro.Views
             this.mRestFilesCount = this.mFilesCount;
             InitTitleInfo(this.mFilesCount, num, false);
             this.PgbTransfer.Minimum = 0.0;
-            this.PgbTransfer.Maximum = (double)num;
+            this.PgbTransfer.Maximum = num;
             this.PgbTransfer.Value = 0.0;
             this.BtnCancel.Content = STR_CANCEL;
             LimitStringLength();
@@ -573,7 +573,7 @@ namespace AlraTro.Views
             this.mRestFilesCount = this.mFilesCount;
             InitTitleInfo(this.mFilesCount, num, false);
             this.PgbTransfer.Minimum = 0.0;
-            this.PgbTransfer.Maximum = (double)num;
+            this.PgbTransfer.Maximum = num;
             this.PgbTransfer.Value = 0.0;
             this.BtnCancel.Content = STR_CANCEL;
             LimitStringLength();

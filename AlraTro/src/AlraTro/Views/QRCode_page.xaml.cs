@@ -142,21 +142,21 @@ namespace AlraTro.Views
             // The hover styling is reset here, since the window that opens may take focus before
             // MouseLeave fires.
             this.Cursor = Cursors.Arrow;
-            run_url.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, (byte)118, (byte)118, (byte)118));
+            run_url.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 118, 118, 118));
             run_url.TextDecorations = null;
         }
 
         private void run_url_MouseEnter(object sender, MouseEventArgs e)
         {
             this.Cursor = Cursors.Hand;
-            run_url.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, (byte)35, (byte)150, (byte)226));
+            run_url.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 35, 150, 226));
             run_url.TextDecorations = TextDecorations.Underline;
         }
 
         private void run_url_MouseLeave(object sender, MouseEventArgs e)
         {
             this.Cursor = Cursors.Arrow;
-            run_url.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, (byte)118, (byte)118, (byte)118));
+            run_url.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 118, 118, 118));
             run_url.TextDecorations = null;
         }
     }

@@ -88,7 +88,7 @@ namespace AlraTro.Views
             LoadTFR(tb_show_licence, filename);
 
             //设置连接管理文本长度
-            FormattedText txtformatted = new FormattedText((string)this.tb_licence.Text,   //你的文本 
+            FormattedText txtformatted = new FormattedText(this.tb_licence.Text,   //你的文本 
                        System.Globalization.CultureInfo.InvariantCulture,
                        FlowDirection.LeftToRight,
                        new Typeface("Arial,Microsoft YaHei".ToString()),           //字体 

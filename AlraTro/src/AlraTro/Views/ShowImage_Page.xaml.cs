@@ -64,7 +64,7 @@ namespace AlraTro.Views
 
                 if (!string.IsNullOrEmpty(file.File.LocalPath) && FileTool.FileExist(file.File.LocalPath))
                 {
-                    ShowImage(file.File.LocalPath, (BitmapSource)file.Thumbnail, true);
+                    ShowImage(file.File.LocalPath, file.Thumbnail, true);
                     return;
                 }
 
@@ -85,7 +85,7 @@ namespace AlraTro.Views
                         // download.
                         if (fi.Length > 0)
                         {
-                            ShowImage(path, (BitmapSource)file.Thumbnail, true);
+                            ShowImage(path, file.Thumbnail, true);
                             return;
                         }
                     }
@@ -210,7 +210,7 @@ namespace AlraTro.Views
                     // SaveFile.
                     if (progress.Transfered >= progress.Count)
                     {
-                        ShowImage(mFile.File.LocalPath, (BitmapSource)mFile.Thumbnail, true);
+                        ShowImage(mFile.File.LocalPath, mFile.Thumbnail, true);
                         Logger.Instance.Error("ShowImagePage:OnFileTransfered", rec.File.Handle + " save operation done");
                         // Clears the operation under the same lock that CancelOperation uses, so
                         // that Cancel is never called on a finished operation.
