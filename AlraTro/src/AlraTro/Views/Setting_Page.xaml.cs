@@ -700,8 +700,7 @@ namespace AlraTro.Views
         /// <param name="e"></param>
         private void swt_btn_nomore_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-           int mType = Convert.ToInt32(swt_btn_nomore.GetCurState()); 
-            ConfigManager.Instance.SetCloseWarnFlag(mType);
+            ConfigManager.Instance.SetCloseWarnFlag(Convert.ToInt32(swt_btn_nomore.GetCurState()));
 
         }
 
