@@ -215,10 +215,10 @@ namespace AlraTro.Views
         {
             try
             {
-                var flag = false;
+                var found = false;
                 foreach (var item in ds)
                 {
-                    flag = false;
+                    found = false;
                     foreach (devitem citem in this.list_devices.Items)
                     {
                         if (null != citem && citem.Device.Equals(item.Device))
@@ -229,11 +229,11 @@ namespace AlraTro.Views
                                 citem.devshowname = "";
                                 citem.devstatus = item.devstatus;
                             }
-                            flag = true;
+                            found = true;
                             break;
                         }
                     }
-                    if (!flag) this.list_devices.Items.Add(item);
+                    if (!found) this.list_devices.Items.Add(item);
                 }
             }
             catch (Exception)

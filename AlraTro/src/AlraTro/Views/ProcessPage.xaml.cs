@@ -406,20 +406,20 @@ namespace AlraTro.Views
                     throw new OperationCanceledException();
                 }
             }
-            ulong num = 0uL;
+            ulong totalSize = 0uL;
             foreach (CoffeeFile coffeeFile in folder.Children)
             {
                 if (coffeeFile.BasicProperties.IsFolder)
                 {
-                    num += RecruisveFolder(coffeeFile);
+                    totalSize += RecruisveFolder(coffeeFile);
                 }
                 else
                 {
-                    num += coffeeFile.BasicProperties.Size;
+                    totalSize += coffeeFile.BasicProperties.Size;
                     this.mFilesCount++;
                 }
             }
-            return num;
+            return totalSize;
         }
 
 
@@ -431,23 +431,23 @@ namespace AlraTro.Views
         /// </summary>
         public void InitReceiveUI()
         {
-            ulong num = 0uL;
+            ulong totalSize = 0uL;
             foreach (CoffeeFile coffeeFile in this.mFilesToReceive)
             {
                 if (!coffeeFile.BasicProperties.IsFolder)
                 {
-                    num += coffeeFile.BasicProperties.Size;
+                    totalSize += coffeeFile.BasicProperties.Size;
                     this.mFilesCount++;
                 }
                 else
                 {
-                    try { num += RecruisveFolder(coffeeFile); } catch (OperationCanceledException) { }
+                    try { totalSize += RecruisveFolder(coffeeFile); } catch (OperationCanceledException) { }
                 }
             }
             this.mRestFilesCount = this.mFilesCount;
-            InitTitleInfo(this.mFilesCount, num, true);
+            InitTitleInfo(this.mFilesCount, totalSize, true);
             this.PgbTransfer.Minimum = 0.0;
-            this.PgbTransfer.Maximum = num;
+            this.PgbTransfer.Maximum = totalSize;
             this.PgbTransfer.Value = 0.0;
             this.BtnCancel.Content = STR_CANCEL;
             LimitStringLength();
@@ -493,11 +493,11 @@ namespace AlraTro.Views
         /// </summary>
         public void InitSendUINew()
         {
-            ulong num = this.GetFileInfo();
+            ulong totalSize = this.GetFileInfo();
             this.mRestFilesCount = this.mFilesCount;
-            InitTitleInfo(this.mFilesCount, num, false);
+            InitTitleInfo(this.mFilesCount, totalSize, false);
             this.PgbTransfer.Minimum = 0.0;
-            this.PgbTransfer.Maximum = num;
+            this.PgbTransfer.Maximum = totalSize;
             this.PgbTransfer.Value = 0.0;
             this.BtnCancel.Content = STR_CANCEL;
             LimitStringLength();
@@ -560,20 +560,20 @@ namespace AlraTro.Views
         /// </summary>
         public void InitSendUI()
         {
-            ulong num = 0uL;
+            ulong totalSize = 0uL;
             foreach (var file in this.mFilesToSend)
             {
                 var info = FileTool.OpenFile(file.Path);
                 if (info != null)
                 {
-                    num += (ulong)info.Length;
+                    totalSize += (ulong)info.Length;
                     this.mFilesCount++;
                 }
             }
             this.mRestFilesCount = this.mFilesCount;
-            InitTitleInfo(this.mFilesCount, num, false);
+            InitTitleInfo(this.mFilesCount, totalSize, false);
             this.PgbTransfer.Minimum = 0.0;
-            this.PgbTransfer.Maximum = num;
+            this.PgbTransfer.Maximum = totalSize;
             this.PgbTransfer.Value = 0.0;
             this.BtnCancel.Content = STR_CANCEL;
             LimitStringLength();

@@ -17,9 +17,9 @@ namespace AlraTro.Views
 
             // The tip is chosen once, at construction, from the Wi-Fi state at that moment. It is
             // not refreshed if the network changes while the dialog is open.
-            var b = ConnectManagers.IsWiFiConnected();
+            var wifiConnected = ConnectManagers.IsWiFiConnected();
 
-            ShowTip(b);
+            ShowTip(wifiConnected);
         }
 
         public void ShowTip(bool bConnected)
@@ -89,10 +89,10 @@ namespace AlraTro.Views
             // This sums the top margin (68), the row margins (8 each) and each visible row's
             // height. For example, 68+20+16+16+40+30+24+25 gives 239, which keeps the 257 default.
             // The window only grows, never shrinks.
-            double b = 68 + tb_r1.ActualHeight + 8 * 2 + 8 * 2 + tbHeight + sp_r2.ActualHeight + 8 * 3 + btn_cancle.ActualHeight;
-            if (b > 257)
+            double height = 68 + tb_r1.ActualHeight + 8 * 2 + 8 * 2 + tbHeight + sp_r2.ActualHeight + 8 * 3 + btn_cancle.ActualHeight;
+            if (height > 257)
             {
-                this.Height = b;
+                this.Height = height;
             }
         }
     }

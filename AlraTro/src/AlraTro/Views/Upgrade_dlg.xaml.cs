@@ -130,9 +130,9 @@ namespace AlraTro.Views
         {
             try
             {
-                Version temp = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-                Logger.Instance.Error("UpdateDlg:GetAppVersion", temp.ToString());
-                return temp;
+                Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+                Logger.Instance.Error("UpdateDlg:GetAppVersion", version.ToString());
+                return version;
             }
             catch (Exception ex)
             {
