@@ -371,24 +371,13 @@ namespace AlraTro.Views
             // order.
             if (ConfigManager.Instance.CurrentLanguageSetting == ConfigManager.em_LanguageSetting.ar_sa)
             {
-                this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                {
-                    this.mRestFilesCount.ToString(),
-                    BelsaNex.Storage.FileTool.FormatFileSizeAr(size)
-                });
+                this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount.ToString(), BelsaNex.Storage.FileTool.FormatFileSizeAr(size));
             }
             else
             {
-                this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                {
-                    this.mRestFilesCount.ToString(),
-                    BelsaNex.Storage.FileTool.FormatFileSize(size)
-                });
+                this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount.ToString(), BelsaNex.Storage.FileTool.FormatFileSize(size));
             }
-            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, new object[]
-            {
-                0
-            });
+            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, 0);
         }
 
         /// <summary>
@@ -650,24 +639,13 @@ namespace AlraTro.Views
                     // is added to the bar, so the text runs one chunk behind the bar.
                     if (ConfigManager.Instance.CurrentLanguageSetting == ConfigManager.em_LanguageSetting.ar_sa)
                     {
-                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                                {
-                                    this.mRestFilesCount,
-                                    BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                                });
+                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                     }
                     else
                     {
-                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                        {
-                            this.mRestFilesCount,
-                            BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                        });
+                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                     }
-                    tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, new object[]
-                    {
-                        Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString()
-                    });
+                    tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString());
                     lock (this)
                     {
                         this.PgbTransfer.Value += parms[0];
@@ -719,33 +697,19 @@ namespace AlraTro.Views
                         this.PgbTransfer.Value += length;
                         if (ConfigManager.Instance.CurrentLanguageSetting == ConfigManager.em_LanguageSetting.ar_sa)
                         {
-                            this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                                    {
-                                        this.mRestFilesCount,
-                                        BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                                    });
+                            this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                         }
                         else
                         {
-                            this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                            {
-                            this.mRestFilesCount,
-                            BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                            });
+                            this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                         }
 
                         // An all-empty selection gives Maximum 0. Showing 100 here avoids dividing
                         // by zero in Percentage.
                         if (this.PgbTransfer.Maximum == 0.0)
-                            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, new object[]
-                            {
-                          100.ToString()
-                            });
+                            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, 100.ToString());
                         else
-                            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, new object[]
-                            {
-                                Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString()
-                            });
+                            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString());
                         if (progress.Cancled)
                         {
                             this.CloseDialog(progress.ErrrCode);
@@ -780,24 +744,13 @@ namespace AlraTro.Views
                 {
                     if (ConfigManager.Instance.CurrentLanguageSetting == ConfigManager.em_LanguageSetting.ar_sa)
                     {
-                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                        {
-                    this.mRestFilesCount,
-                    BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                        });
+                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                     }
                     else
                     {
-                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                {
-                    this.mRestFilesCount,
-                    BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                    });
+                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                     }
-                    tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, new object[]
-                    {
-                Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString()
-                    });
+                    tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString());
                     lock (this)
                     {
                         this.PgbTransfer.Value += parms[0];
