@@ -492,12 +492,12 @@ namespace AlraTro.Views
         {
 
             var currentpoint = e.GetTouchPoint(sender as ScrollViewer).Position;
-            var temp = currentpoint.Y - m_startpoint.Y;
-            if (temp > 0)
+            var deltaY = currentpoint.Y - m_startpoint.Y;
+            if (deltaY > 0)
             {
                 (sender as ScrollViewer).ScrollToTop();
             }
-            else if (temp<0)
+            else if (deltaY<0)
             {
                 (sender as ScrollViewer).ScrollToEnd();
             }
