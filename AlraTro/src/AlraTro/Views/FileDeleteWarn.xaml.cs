@@ -1,9 +1,6 @@
 using Microsoft.Win32;
 using SylaNia.DataLayer;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Input;
 using System.Windows.Threading;
 
 namespace AlraTro.Views
