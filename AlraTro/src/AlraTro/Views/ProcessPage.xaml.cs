@@ -7,7 +7,6 @@ namespace AlraTro.Views
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using System.Runtime.CompilerServices;
     using System.Threading;
     using System.Threading.Tasks;
     using System.Windows;
@@ -372,24 +371,13 @@ namespace AlraTro.Views
             // order.
             if (ConfigManager.Instance.CurrentLanguageSetting == ConfigManager.em_LanguageSetting.ar_sa)
             {
-                this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                {
-                    this.mRestFilesCount.ToString(),
-                    BelsaNex.Storage.FileTool.FormatFileSizeAr(size)
-                });
+                this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount.ToString(), BelsaNex.Storage.FileTool.FormatFileSizeAr(size));
             }
             else
             {
-                this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                {
-                    this.mRestFilesCount.ToString(),
-                    BelsaNex.Storage.FileTool.FormatFileSize(size)
-                });
+                this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount.ToString(), BelsaNex.Storage.FileTool.FormatFileSize(size));
             }
-            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, new object[]
-            {
-                0
-            });
+            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, 0);
         }
 
         /// <summary>
@@ -407,20 +395,20 @@ namespace AlraTro.Views
                     throw new OperationCanceledException();
                 }
             }
-            ulong num = 0uL;
+            ulong totalSize = 0uL;
             foreach (CoffeeFile coffeeFile in folder.Children)
             {
                 if (coffeeFile.BasicProperties.IsFolder)
                 {
-                    num += RecruisveFolder(coffeeFile);
+                    totalSize += RecruisveFolder(coffeeFile);
                 }
                 else
                 {
-                    num += coffeeFile.BasicProperties.Size;
+                    totalSize += coffeeFile.BasicProperties.Size;
                     this.mFilesCount++;
                 }
             }
-            return num;
+            return totalSize;
         }
 
 
@@ -432,23 +420,23 @@ namespace AlraTro.Views
         /// </summary>
         public void InitReceiveUI()
         {
-            ulong num = 0uL;
+            ulong totalSize = 0uL;
             foreach (CoffeeFile coffeeFile in this.mFilesToReceive)
             {
                 if (!coffeeFile.BasicProperties.IsFolder)
                 {
-                    num += (ulong)coffeeFile.BasicProperties.Size;
+                    totalSize += coffeeFile.BasicProperties.Size;
                     this.mFilesCount++;
                 }
                 else
                 {
-                    try { num += RecruisveFolder(coffeeFile); } catch (OperationCanceledException) { }
+                    try { totalSize += RecruisveFolder(coffeeFile); } catch (OperationCanceledException) { }
                 }
             }
             this.mRestFilesCount = this.mFilesCount;
-            InitTitleInfo(this.mFilesCount, num, true);
+            InitTitleInfo(this.mFilesCount, totalSize, true);
             this.PgbTransfer.Minimum = 0.0;
-            this.PgbTransfer.Maximum = (double)num;
+            this.PgbTransfer.Maximum = totalSize;
             this.PgbTransfer.Value = 0.0;
             this.BtnCancel.Content = STR_CANCEL;
             LimitStringLength();
@@ -494,11 +482,11 @@ namespace AlraTro.Views
         /// </summary>
         public void InitSendUINew()
         {
-            ulong num = this.GetFileInfo();
+            ulong totalSize = this.GetFileInfo();
             this.mRestFilesCount = this.mFilesCount;
-            InitTitleInfo(this.mFilesCount, num, false);
+            InitTitleInfo(this.mFilesCount, totalSize, false);
             this.PgbTransfer.Minimum = 0.0;
-            this.PgbTransfer.Maximum = (double)num;
+            this.PgbTransfer.Maximum = totalSize;
             this.PgbTransfer.Value = 0.0;
             this.BtnCancel.Content = STR_CANCEL;
             LimitStringLength();
@@ -561,20 +549,20 @@ namespace AlraTro.Views
         /// </summary>
         public void InitSendUI()
         {
-            ulong num = 0uL;
+            ulong totalSize = 0uL;
             foreach (var file in this.mFilesToSend)
             {
                 var info = FileTool.OpenFile(file.Path);
                 if (info != null)
                 {
-                    num += (ulong)info.Length;
+                    totalSize += (ulong)info.Length;
                     this.mFilesCount++;
                 }
             }
             this.mRestFilesCount = this.mFilesCount;
-            InitTitleInfo(this.mFilesCount, num, false);
+            InitTitleInfo(this.mFilesCount, totalSize, false);
             this.PgbTransfer.Minimum = 0.0;
-            this.PgbTransfer.Maximum = (double)num;
+            this.PgbTransfer.Maximum = totalSize;
             this.PgbTransfer.Value = 0.0;
             this.BtnCancel.Content = STR_CANCEL;
             LimitStringLength();
@@ -651,24 +639,13 @@ namespace AlraTro.Views
                     // is added to the bar, so the text runs one chunk behind the bar.
                     if (ConfigManager.Instance.CurrentLanguageSetting == ConfigManager.em_LanguageSetting.ar_sa)
                     {
-                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                                {
-                                    this.mRestFilesCount,
-                                    BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                                });
+                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                     }
                     else
                     {
-                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                        {
-                            this.mRestFilesCount,
-                            BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                        });
+                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                     }
-                    tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, new object[]
-                    {
-                        Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString()
-                    });
+                    tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString());
                     lock (this)
                     {
                         this.PgbTransfer.Value += parms[0];
@@ -720,33 +697,19 @@ namespace AlraTro.Views
                         this.PgbTransfer.Value += length;
                         if (ConfigManager.Instance.CurrentLanguageSetting == ConfigManager.em_LanguageSetting.ar_sa)
                         {
-                            this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                                    {
-                                        this.mRestFilesCount,
-                                        BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                                    });
+                            this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                         }
                         else
                         {
-                            this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                            {
-                            this.mRestFilesCount,
-                            BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                            });
+                            this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                         }
 
                         // An all-empty selection gives Maximum 0. Showing 100 here avoids dividing
                         // by zero in Percentage.
                         if (this.PgbTransfer.Maximum == 0.0)
-                            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, new object[]
-                            {
-                          100.ToString()
-                            });
+                            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, 100.ToString());
                         else
-                            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, new object[]
-                            {
-                                Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString()
-                            });
+                            tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString());
                         if (progress.Cancled)
                         {
                             this.CloseDialog(progress.ErrrCode);
@@ -781,24 +744,13 @@ namespace AlraTro.Views
                 {
                     if (ConfigManager.Instance.CurrentLanguageSetting == ConfigManager.em_LanguageSetting.ar_sa)
                     {
-                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                        {
-                    this.mRestFilesCount,
-                    BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                        });
+                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSizeAr((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                     }
                     else
                     {
-                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, new object[]
-                {
-                    this.mRestFilesCount,
-                    BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value))
-                    });
+                        this.Tbk_RestInfo.Text = String.Format(STR_REST_FILE_INFO, this.mRestFilesCount, BelsaNex.Storage.FileTool.FormatFileSize((ulong)(this.PgbTransfer.Maximum - this.PgbTransfer.Value)));
                     }
-                    tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, new object[]
-                    {
-                Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString()
-                    });
+                    tb_processnum.Text = String.Format(STR_PROC_NUM_INFO, Percentage(this.PgbTransfer.Value, this.PgbTransfer.Maximum).ToString());
                     lock (this)
                     {
                         this.PgbTransfer.Value += parms[0];

@@ -88,7 +88,7 @@ namespace AlraTro.Views
             LoadTFR(tb_show_licence, filename);
 
             //设置连接管理文本长度
-            FormattedText txtformatted = new FormattedText((string)this.tb_licence.Text,   //你的文本 
+            FormattedText txtformatted = new FormattedText(this.tb_licence.Text,   //你的文本 
                        System.Globalization.CultureInfo.InvariantCulture,
                        FlowDirection.LeftToRight,
                        new Typeface("Arial,Microsoft YaHei".ToString()),           //字体 
@@ -700,8 +700,7 @@ namespace AlraTro.Views
         /// <param name="e"></param>
         private void swt_btn_nomore_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-           int mType = Convert.ToInt32(swt_btn_nomore.GetCurState()); 
-            ConfigManager.Instance.SetCloseWarnFlag(mType);
+            ConfigManager.Instance.SetCloseWarnFlag(Convert.ToInt32(swt_btn_nomore.GetCurState()));
 
         }
 
